@@ -1,0 +1,9 @@
+namespace Volo.Abp.Studio.Packages.Building.Builders;
+
+/// <summary>
+/// Template-only package. PackageBuilderBase does all the building from this template path.
+/// </summary>
+public class ApplicationContractsPackageBuilder : PackageBuilderBase
+{
+    protected override string TemplatePath { get; set; } = "/Volo/Abp/Studio/TextTemplates/Dotnet/ApplicationLayer/Application.Contracts";
+}

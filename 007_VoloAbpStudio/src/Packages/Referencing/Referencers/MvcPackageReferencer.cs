@@ -1,0 +1,21 @@
+using System.Threading.Tasks;
+using Volo.Abp.Cli.LIbs;
+using Volo.Abp.Studio.Package;
+
+namespace Volo.Abp.Studio.Packages.Referencing.Referencers;
+
+public class MvcPackageReferencer : DatabasePackageReferencerBase
+{
+    public override async Task BuildAsync(PackageReferencerContext context)
+    {
+        await AddReferenceToProjectFile(context.TargetPackage.Path, context.ReferencePackage.Path);
+        await AddDependencyToAbpModuleFile(context.TargetPackage.Path, context.ReferencePackage.Path);
+
+        // Client libraries are installed only for host projects, in the background.
+        if (PackageTypes.IsHostProject(context.TargetPackage.Role))
+        {
+            await RunInstallLibsAsync(FileSystem.Path.GetDirectoryName(context.TargetPackage.Path));
+        }
+    }
+
+}

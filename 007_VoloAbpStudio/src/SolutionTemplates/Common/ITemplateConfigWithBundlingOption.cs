@@ -1,0 +1,7 @@
+namespace Volo.Abp.Studio.SolutionTemplates.Common;
+
+public interface ITemplateConfigWithBundlingOption : ITemplateConfigWithUiFramework,
+    ITemplateConfigWithOutputFolderAndSolutionName
+{
+    bool RunBundling { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace Volo.Abp.Studio.SolutionTemplates.Common;
+
+public interface ITemplateConfigWithGrafanaDashboardOption
+{
+    bool GrafanaDashboard { get; set; }
+}

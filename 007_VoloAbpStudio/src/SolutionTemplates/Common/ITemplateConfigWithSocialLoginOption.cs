@@ -1,0 +1,6 @@
+namespace Volo.Abp.Studio.SolutionTemplates.Common;
+
+public interface ITemplateConfigWithSocialLoginOption
+{
+    bool SocialLogins { get; set; }
+}

@@ -1,0 +1,7 @@
+namespace Volo.Abp.Studio.SolutionTemplates.Common;
+
+public interface ITemplateConfigWithTargetHelmConfig : ITemplateConfigWithTargetSolutionIntegration,
+    ITemplateConfigWithRandomLaunchPorts
+{
+    string TargetHelmDirectory { get; set; }
+}

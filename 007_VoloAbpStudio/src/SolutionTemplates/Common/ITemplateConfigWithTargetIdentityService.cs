@@ -1,0 +1,7 @@
+namespace Volo.Abp.Studio.SolutionTemplates.Common;
+
+public interface ITemplateConfigWithTargetIdentityService : ITemplateConfigWithTargetSolutionIntegration,
+    ITemplateConfigWithRandomLaunchPorts
+{
+    string TargetIdentityServicePackage { get; set; }
+}

@@ -1,0 +1,7 @@
+namespace Volo.Abp.Studio.SolutionTemplates.Common;
+
+public interface ITemplateConfigWithTargetSolution : ITemplateConfigWithOutputFolderAndSolutionName,
+    ITemplateConfigWithSolutionFolder
+{
+    public string TargetSolutionPath { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace Volo.Abp.Studio.SolutionTemplates.Common;
+
+public interface ITemplateConfigWithTestProjectsOption
+{
+    bool IncludeTests { get; set; }
+}

@@ -1,0 +1,11 @@
+using System.Threading.Tasks;
+
+namespace Volo.Abp.Studio.SolutionTemplates;
+
+/// <summary>
+/// Builds a solution from the context and returns a string result.
+/// </summary>
+public interface ISolutionBuilder
+{
+    Task<string> BuildAsync(SolutionBuilderContext context);
+}
