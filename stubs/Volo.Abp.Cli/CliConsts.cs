@@ -11,7 +11,7 @@ public static class CliConsts
 public static class CliPaths
 {
     /// <summary>Read on every access, so a changed HOME (e.g. a test's temp home) is followed.</summary>
-    public static string Root => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".abp", "cli");
+    public static string Root => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile, Environment.SpecialFolderOption.DoNotVerify), ".abp", "cli");
 
     /// <summary>Written by the login command, read by the licence check.</summary>
     public static string AccessToken => Path.Combine(Root, "access-token.bin");
