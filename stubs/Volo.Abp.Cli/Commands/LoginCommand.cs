@@ -16,13 +16,13 @@ public class LoginCommand : IConsoleCommand, ITransientDependency
         var userName = commandLineArgs.Target ?? Read("User name: ", hidden: false);
         if (string.IsNullOrWhiteSpace(userName))
         {
-            throw new CliUsageException("User name is missing!" + Environment.NewLine + GetUsageInfo());
+            throw new CliUsageException("User name is missing!");
         }
 
         var password = commandLineArgs.Options.GetOrNull("p", "password") ?? Read("Password: ", hidden: true);
         if (string.IsNullOrEmpty(password))
         {
-            throw new CliUsageException("Password is missing!" + Environment.NewLine + GetUsageInfo());
+            throw new CliUsageException("Password is missing!");
         }
 
         Directory.CreateDirectory(CliPaths.Root);
@@ -37,7 +37,7 @@ public class LoginCommand : IConsoleCommand, ITransientDependency
         var sb = new StringBuilder();
         sb.AppendLine("");
         sb.AppendLine("Usage:");
-        sb.AppendLine("  abp login <username> [options]");
+        sb.AppendLine("  abp login <username> -p <password>");
         sb.AppendLine("");
         sb.AppendLine("Options:");
         sb.AppendLine("  -p|--password <password>               (asked when not given)");
