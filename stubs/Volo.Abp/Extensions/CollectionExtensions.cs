@@ -1,6 +1,6 @@
-// Stands in for the framework's collection and dictionary extension methods (kept in namespace
-// System.Collections.Generic so every caller sees them).
-namespace System.Collections.Generic;
+// Stands in for the framework's collection and dictionary extension methods (in namespace Volo.Abp,
+// like the string extensions).
+namespace Volo.Abp;
 
 public static class AbpCollectionExtensions
 {
@@ -15,6 +15,31 @@ public static class AbpCollectionExtensions
 
         source.Add(item);
         return true;
+    }
+
+    /// <summary>Removes the items that match and returns them.</summary>
+    public static IList<T> RemoveAll<T>(this ICollection<T> source, Func<T, bool> predicate)
+    {
+        var items = source.Where(predicate).ToList();
+        foreach (var item in items)
+        {
+            source.Remove(item);
+        }
+
+        return items;
+    }
+
+    public static int FindIndex<T>(this IList<T> source, Predicate<T> selector)
+    {
+        for (var i = 0; i < source.Count; i++)
+        {
+            if (selector(source[i]))
+            {
+                return i;
+            }
+        }
+
+        return -1;
     }
 
     public static void AddLast<T>(this IList<T> source, T item) => source.Insert(source.Count, item);

@@ -1,7 +1,8 @@
-// Stands in for the framework's object extension methods As<T> and To<T> (kept in namespace System).
+// Stands in for the framework's object extension methods As<T> and To<T> (in namespace Volo.Abp, like
+// the string extensions).
 using System.Globalization;
 
-namespace System;
+namespace Volo.Abp;
 
 public static class AbpObjectExtensions
 {

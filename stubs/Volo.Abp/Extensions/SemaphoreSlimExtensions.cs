@@ -10,6 +10,12 @@ public static class AbpSemaphoreSlimExtensions
         return new Releaser(semaphore);
     }
 
+    public static IDisposable Lock(this SemaphoreSlim semaphore)
+    {
+        semaphore.Wait();
+        return new Releaser(semaphore);
+    }
+
     private sealed class Releaser(SemaphoreSlim semaphore) : IDisposable
     {
         private SemaphoreSlim _semaphore = semaphore;

@@ -1,8 +1,9 @@
-// Stands in for the framework's string extension methods (kept in namespace System so every caller sees them).
+// Stands in for the framework's string extension methods. They sit in namespace Volo.Abp, which the
+// callers' enclosing namespaces reach before any using (so NUglify.Helpers' IsNullOrWhiteSpace doesn't clash).
 using System.Text;
 using System.Text.RegularExpressions;
 
-namespace System;
+namespace Volo.Abp;
 
 public static class AbpStringExtensions
 {
@@ -23,6 +24,11 @@ public static class AbpStringExtensions
     /// <summary>Removes the first of the given postfixes that the string ends with.</summary>
     public static string RemovePostFix(this string str, params string[] postFixes)
     {
+        return str.RemovePostFix(StringComparison.Ordinal, postFixes);
+    }
+
+    public static string RemovePostFix(this string str, StringComparison comparisonType, params string[] postFixes)
+    {
         if (string.IsNullOrEmpty(str))
         {
             return str;
@@ -30,7 +36,7 @@ public static class AbpStringExtensions
 
         foreach (var postFix in postFixes)
         {
-            if (!string.IsNullOrEmpty(postFix) && str.EndsWith(postFix, StringComparison.Ordinal))
+            if (!string.IsNullOrEmpty(postFix) && str.EndsWith(postFix, comparisonType))
             {
                 return str.Substring(0, str.Length - postFix.Length);
             }
