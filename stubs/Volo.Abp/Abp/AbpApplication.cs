@@ -172,7 +172,10 @@ internal class AbpApplication : IAbpApplication
         services.AddLogging(builder => builder
             .AddConsole(options => options.FormatterName = CliConsoleFormatter.FormatterName)
             .AddConsoleFormatter<CliConsoleFormatter, Microsoft.Extensions.Logging.Console.ConsoleFormatterOptions>()
-            .SetMinimumLevel(LogLevel.Information));
+            .SetMinimumLevel(LogLevel.Information)
+            // The framework's own request and host lines stay out of the program's output.
+            .AddFilter("System", LogLevel.Warning)
+            .AddFilter("Microsoft", LogLevel.Warning));
         services.AddLocalization();
         services.AddHttpClient();
         services.AddDistributedMemoryCache();
