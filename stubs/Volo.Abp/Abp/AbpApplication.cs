@@ -51,10 +51,6 @@ public interface IAbpApplication : IDisposable
     void Initialize();
 
     Task InitializeAsync();
-
-    void Shutdown();
-
-    Task ShutdownAsync();
 }
 
 public static class AbpApplicationFactory
@@ -68,12 +64,6 @@ public static class AbpApplicationFactory
     public static IAbpApplication Create(Type startupModuleType, Action<AbpApplicationCreationOptions> optionsAction = null)
     {
         return new AbpApplication(startupModuleType, new ServiceCollection(), optionsAction);
-    }
-
-    public static Task<IAbpApplication> CreateAsync<TStartupModule>(Action<AbpApplicationCreationOptions> optionsAction = null)
-        where TStartupModule : AbpModule
-    {
-        return Task.FromResult(Create(typeof(TStartupModule), optionsAction));
     }
 }
 
@@ -210,26 +200,6 @@ internal class AbpApplication : IAbpApplication
     public Task InitializeAsync()
     {
         Initialize();
-        return Task.CompletedTask;
-    }
-
-    public void Shutdown()
-    {
-        if (ServiceProvider == null)
-        {
-            return;
-        }
-
-        var context = new ApplicationShutdownContext(ServiceProvider);
-        for (var i = _modules.Count - 1; i >= 0; i--)
-        {
-            _modules[i].OnApplicationShutdown(context);
-        }
-    }
-
-    public Task ShutdownAsync()
-    {
-        Shutdown();
         return Task.CompletedTask;
     }
 

@@ -5,10 +5,6 @@ namespace Volo.Abp;
 
 public class AbpException : Exception
 {
-    public AbpException()
-    {
-    }
-
     public AbpException(string message, Exception innerException = null)
         : base(message, innerException)
     {

@@ -89,12 +89,6 @@ internal static class ConventionalRegistrar
 
     private static ServiceLifetime? GetLifetime(Type type)
     {
-        var dependency = type.GetCustomAttribute<DependencyAttribute>(true);
-        if (dependency?.Lifetime != null)
-        {
-            return dependency.Lifetime;
-        }
-
         if (typeof(ISingletonDependency).IsAssignableFrom(type))
         {
             return ServiceLifetime.Singleton;

@@ -1,7 +1,5 @@
 // Stands in for the framework's namespace Volo.Abp.DependencyInjection: the marker interfaces and
 // attributes that the conventional registration (see AbpApplication) reads.
-using Microsoft.Extensions.DependencyInjection;
-
 namespace Volo.Abp.DependencyInjection;
 
 /// <summary>Registered as transient by the module's assembly scan.</summary>
@@ -22,22 +20,11 @@ public interface IScopedDependency
 [AttributeUsage(AttributeTargets.Class)]
 public class DependencyAttribute : Attribute
 {
-    public ServiceLifetime? Lifetime { get; }
-
     /// <summary>Removes the earlier registrations of the exposed services.</summary>
     public bool ReplaceServices { get; set; }
 
     /// <summary>Registers a service only if nothing is registered for it yet.</summary>
     public bool TryRegister { get; set; }
-
-    public DependencyAttribute()
-    {
-    }
-
-    public DependencyAttribute(ServiceLifetime lifetime)
-    {
-        Lifetime = lifetime;
-    }
 }
 
 /// <summary>Names the service types a class is registered as, besides itself.</summary>

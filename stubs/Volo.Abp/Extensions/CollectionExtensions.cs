@@ -46,19 +46,12 @@ public static class AbpCollectionExtensions
 
     public static string JoinAsString(this IEnumerable<string> source, string separator) => string.Join(separator, source);
 
-    public static string JoinAsString<T>(this IEnumerable<T> source, string separator) => string.Join(separator, source);
-
     public static IEnumerable<T> WhereIf<T>(this IEnumerable<T> source, bool condition, Func<T, bool> predicate)
     {
         return condition ? source.Where(predicate) : source;
     }
 
     public static bool IsIn<T>(this T item, params T[] list) => list.Contains(item);
-
-    public static TValue GetOrDefault<TKey, TValue>(this Dictionary<TKey, TValue> dictionary, TKey key)
-    {
-        return dictionary.TryGetValue(key, out var value) ? value : default;
-    }
 
     public static TValue GetOrDefault<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key)
     {

@@ -101,16 +101,6 @@ public static class AbpStringExtensions
         return char.ToLowerInvariant(str[0]) + str.Substring(1);
     }
 
-    public static string ToPascalCase(this string str)
-    {
-        if (string.IsNullOrWhiteSpace(str))
-        {
-            return str;
-        }
-
-        return char.ToUpperInvariant(str[0]) + str.Substring(1);
-    }
-
     /// <summary>"HelloWorld" -> "hello_world".</summary>
     public static string ToSnakeCase(this string str)
     {
