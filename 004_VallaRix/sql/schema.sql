@@ -268,3 +268,58 @@ BEGIN
     UPDATE dbo.PdvFolio SET PdvFolio_Cmd = PdvFolio_Cmd + 1 OUTPUT inserted.PdvFolio_Cmd;
 END
 GO
+
+-- Super categories, categories (PdvCat_Sup) and sub categories (PdvSub_Cat); an item names its
+-- category in PdvPlu_Cat
+CREATE TABLE dbo.PdvSup (
+    PdvSup_Cve VARCHAR(10) NOT NULL PRIMARY KEY,
+    PdvSup_NomL VARCHAR(100) NULL,
+    PdvSup_NomC VARCHAR(50) NULL
+);
+GO
+
+CREATE TABLE dbo.PdvCat (
+    PdvCat_Cve VARCHAR(10) NOT NULL PRIMARY KEY,
+    PdvCat_NomL VARCHAR(100) NULL,
+    PdvCat_NomC VARCHAR(50) NULL,
+    PdvCat_Sup VARCHAR(10) NULL
+);
+GO
+
+CREATE TABLE dbo.PdvSub (
+    PdvSub_Cve VARCHAR(10) NOT NULL PRIMARY KEY,
+    PdvSub_NomL VARCHAR(100) NULL,
+    PdvSub_NomC VARCHAR(50) NULL,
+    PdvSub_Cat VARCHAR(10) NULL
+);
+GO
+
+-- Button boards, two tabs each. Cfg: one size code a cell ('0' single, '1' double horizontal,
+-- '2' double vertical, '3' double, 'e' covered by a neighbour); Asp: one occupancy code a cell
+-- ('1' occupied, '0' free); rows separated by ','
+CREATE TABLE dbo.PdvTbr (
+    PdvTbr_Cve VARCHAR(10) NOT NULL PRIMARY KEY,
+    PdvTbr_Des VARCHAR(100) NULL,
+    PdvTbr_Cfg1 VARCHAR(500) NULL,
+    PdvTbr_Asp1 VARCHAR(500) NULL,
+    PdvTbr_Cfg2 VARCHAR(500) NULL,
+    PdvTbr_Asp2 VARCHAR(500) NULL
+);
+GO
+
+-- The buttons of a board's tab; PdvBot_Bot is the cell's place in the tab counted row by row
+-- from 1, PdvBot_Col a ColorEnum name (IMAGEN: the button shows PdvBot_Img)
+CREATE TABLE dbo.PdvBot (
+    PdvBot_Cve INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    PdvBot_Tbr VARCHAR(10) NOT NULL,
+    PdvBot_Tab INT NOT NULL,
+    PdvBot_Bot INT NOT NULL,
+    PdvBot_Plu VARCHAR(20) NULL,
+    PdvBot_Nom VARCHAR(100) NULL,
+    PdvBot_Img VARCHAR(200) NULL,
+    PdvBot_Col VARCHAR(20) NULL,
+    PdvBot_LetBla INT NOT NULL DEFAULT 0,
+    PdvBot_LetNeg INT NOT NULL DEFAULT 0,
+    PdvBot_TamLet INT NOT NULL DEFAULT 12
+);
+GO
