@@ -48,9 +48,10 @@ public interface IAbpApplication : IDisposable
     IServiceProvider CreateServiceProvider();
 
     /// <summary>Builds the service provider if needed and runs each module's OnApplicationInitialization.</summary>
-    void Initialize();
-
     Task InitializeAsync();
+
+    /// <summary>Runs each module's OnApplicationShutdown, the last module first.</summary>
+    Task ShutdownAsync();
 }
 
 public static class AbpApplicationFactory
@@ -64,6 +65,12 @@ public static class AbpApplicationFactory
     public static IAbpApplication Create(Type startupModuleType, Action<AbpApplicationCreationOptions> optionsAction = null)
     {
         return new AbpApplication(startupModuleType, new ServiceCollection(), optionsAction);
+    }
+
+    public static Task<IAbpApplication> CreateAsync<TStartupModule>(Action<AbpApplicationCreationOptions> optionsAction = null)
+        where TStartupModule : AbpModule
+    {
+        return Task.FromResult(Create(typeof(TStartupModule), optionsAction));
     }
 }
 
@@ -187,7 +194,7 @@ internal class AbpApplication : IAbpApplication
         return ServiceProvider;
     }
 
-    public void Initialize()
+    public Task InitializeAsync()
     {
         CreateServiceProvider();
         var context = new ApplicationInitializationContext(ServiceProvider);
@@ -195,11 +202,21 @@ internal class AbpApplication : IAbpApplication
         {
             module.OnApplicationInitialization(context);
         }
+
+        return Task.CompletedTask;
     }
 
-    public Task InitializeAsync()
+    public Task ShutdownAsync()
     {
-        Initialize();
+        if (ServiceProvider != null)
+        {
+            var context = new ApplicationShutdownContext(ServiceProvider);
+            for (var i = _modules.Count - 1; i >= 0; i--)
+            {
+                _modules[i].OnApplicationShutdown(context);
+            }
+        }
+
         return Task.CompletedTask;
     }
 

@@ -25,6 +25,10 @@ public abstract class AbpModule
     {
     }
 
+    public virtual void OnApplicationShutdown(ApplicationShutdownContext context)
+    {
+    }
+
     /// <summary>Adds a configure action for the options type (Microsoft.Extensions.Options); actions run in order.</summary>
     protected void Configure<TOptions>(Action<TOptions> configureOptions)
         where TOptions : class
@@ -64,6 +68,16 @@ public class ApplicationInitializationContext
     public IServiceProvider ServiceProvider { get; }
 
     public ApplicationInitializationContext(IServiceProvider serviceProvider)
+    {
+        ServiceProvider = serviceProvider;
+    }
+}
+
+public class ApplicationShutdownContext
+{
+    public IServiceProvider ServiceProvider { get; }
+
+    public ApplicationShutdownContext(IServiceProvider serviceProvider)
     {
         ServiceProvider = serviceProvider;
     }
