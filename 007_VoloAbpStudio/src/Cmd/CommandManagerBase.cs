@@ -20,7 +20,7 @@ public abstract class CommandManagerBase : ISingletonDependency
 
     protected virtual Command Create(string path = null)
     {
-        return Cli.Wrap(CommandName)
+        return CliWrap.Cli.Wrap(CommandName)
             .WithWorkingDirectory(path ?? FileSystem.Directory.GetCurrentDirectory())
             .WithValidation(CommandResultValidation.None);
     }

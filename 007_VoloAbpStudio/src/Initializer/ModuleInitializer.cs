@@ -115,7 +115,7 @@ public class ModuleInitializer : IModuleInitializer, ITransientDependency
             );
 
             // In upgrade mode the old entry is removed so AddPackageAsync records it again.
-            // saveFile is false, which defers the write.
+            // deletePackageFolder is false, so the package folder stays on disk.
             if (upgradeExisting)
             {
                 await _moduleFileManager.RemovePackageAsync(modulePath,
@@ -138,7 +138,7 @@ public class ModuleInitializer : IModuleInitializer, ITransientDependency
         {
             if (!_fileSystem.File.Exists(package.Value.Path))
             {
-                await _moduleFileManager.RemovePackageAsync(modulePath, package.Key, saveFile: false);
+                await _moduleFileManager.RemovePackageAsync(modulePath, package.Key, deletePackageFolder: false);
             }
         }
     }

@@ -74,7 +74,7 @@ public class RunProfileInitializer : IRunProfileInitializer, ITransientDependenc
         );
 
         await _solutionManager.CreateRunProfileAsync(solution.Id, solutionPath, defaultRunProfileName, filePath,
-            new SecretInfo(), initializeProjects: true);
+            new SecretInfo());
 
         foreach (var hostPackage in hostPackages)
         {
@@ -90,8 +90,7 @@ public class RunProfileInitializer : IRunProfileInitializer, ITransientDependenc
                     hostPackage.Name,
                     hostPackage.Path.RemovePostFix(".abppkg") + ".csproj",
                     hostPackageLaunchUrl,
-                    modulePath: hostPackage.ModuleName,
-                    initializeProject: true
+                    folderPath: hostPackage.ModuleName
                 );
             }
             catch (AbpStudioException ex)

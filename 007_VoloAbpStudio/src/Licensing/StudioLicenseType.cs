@@ -23,6 +23,12 @@ public enum StudioLicenseType : byte
     Business = 4,
 
     [Display(Name = "Enterprise Edition")]
-    Enterprise = 5
+    Enterprise = 5,
+
+    // Group names the callers compare with: the free edition, the first paid edition and the
+    // first of the higher tiers.
+    OpenSource = CommunityEdition,
+    Commercial = Personal,
+    Explorer = Business
 
 }

@@ -169,10 +169,10 @@ internal sealed class StudioModelHandler : ISingletonDependency
     {
         return licenseType switch
         {
-            LicenseType.Individual or LicenseType.Individual2 => StudioLicenseType.Personal,
-            LicenseType.ProTeam or LicenseType.ProTeam2 => StudioLicenseType.Team,
-            LicenseType.Business or LicenseType.Business2 => StudioLicenseType.Business,
-            LicenseType.Enterprise or LicenseType.Enterprise2 => StudioLicenseType.Enterprise,
+            Volo.Abp.Cli.Licensing.LicenseType.Individual or Volo.Abp.Cli.Licensing.LicenseType.Individual2 => StudioLicenseType.Personal,
+            Volo.Abp.Cli.Licensing.LicenseType.ProTeam or Volo.Abp.Cli.Licensing.LicenseType.ProTeam2 => StudioLicenseType.Team,
+            Volo.Abp.Cli.Licensing.LicenseType.Business or Volo.Abp.Cli.Licensing.LicenseType.Business2 => StudioLicenseType.Business,
+            Volo.Abp.Cli.Licensing.LicenseType.Enterprise or Volo.Abp.Cli.Licensing.LicenseType.Enterprise2 => StudioLicenseType.Enterprise,
             _ => StudioLicenseType.CommunityEdition
         };
     }

@@ -46,6 +46,11 @@ public class PackageInfoWithAnalyze : PackageInfo
     {
         Analyze = analyze;
     }
+
+    public PackageInfo ToPackageInfo()
+    {
+        return new PackageInfo(Path, Role) { NpmDependencies = NpmDependencies };
+    }
 }
 
 /// <summary>An npm package the package needs in its host's package.json; the version may be null.</summary>

@@ -160,9 +160,9 @@ public class RunProfileFileManager : JsonFileManagerBase, ITransientDependency
         string filePath, 
         string name, 
         string startCommand, 
-        string? stopCommand, 
-        string? workingDirectory, 
-        string? launchUrl, 
+        string? stopCommand = null, 
+        string? workingDirectory = null, 
+        string? launchUrl = null, 
         string? folderPath = null)
     {
         Check.NotNull(filePath, nameof(filePath));

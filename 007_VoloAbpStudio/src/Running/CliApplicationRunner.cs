@@ -56,7 +56,7 @@ public class CliApplicationRunner : ApplicationRunner
         
         // Disabling CliWrap validation keeps a nonzero exit from throwing there, so output is
         // logged before the exit code is checked.
-        var command = Cli.Wrap("pwsh")
+        var command = CliWrap.Cli.Wrap("pwsh")
             .WithArguments("-Command \"" + StartCommand + " " + StartCommandArgs)
             .WithWorkingDirectory(WorkingDirectory)
             .WithEnvironmentVariables(EnvironmentVariables)
@@ -177,7 +177,7 @@ public class CliApplicationRunner : ApplicationRunner
         // instead of an exit code.
         using var forcefulCts = new CancellationTokenSource(TimeSpan.FromMinutes(1)); 
         
-        var command = Cli.Wrap("pwsh")
+        var command = CliWrap.Cli.Wrap("pwsh")
             .WithArguments("-Command " + StopCommand + " " + StopCommandArgs)
             .WithWorkingDirectory(WorkingDirectory)
             .WithEnvironmentVariables(EnvironmentVariables)

@@ -213,7 +213,7 @@ public class DotnetProjectApplicationRunner : ApplicationRunner
         // ForEachAsync is not awaited, so RunAsync returns once the command is launched and events
         // are handled in the background. With validation off, a nonzero exit code does not throw
         // and arrives as ExitedCommandEvent.
-        Cli.Wrap("dotnet")
+        CliWrap.Cli.Wrap("dotnet")
             .WithWorkingDirectory(workingDirectory!)
             .WithEnvironmentVariables(EnvironmentVariables)
             .WithValidation(CommandResultValidation.None)

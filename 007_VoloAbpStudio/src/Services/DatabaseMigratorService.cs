@@ -21,7 +21,7 @@ public class DatabaseMigratorService : ITransientDependency
         // exception rather than the failure below.
         cancellationTokenSource.CancelAfter(TimeSpan.FromMinutes(2));
         
-        var result = await Cli.Wrap("dotnet")
+        var result = await CliWrap.Cli.Wrap("dotnet")
             .WithArguments("run --migrate-database")
             .WithWorkingDirectory(Path.GetDirectoryName(projectFolderPath))
             .WithWorkingDirectory(projectFolderPath)

@@ -5,10 +5,6 @@ using Volo.Abp.Cli.ProjectBuilding;
 using Volo.Abp.Localization;
 using Volo.Abp.Studio.LanguageSelection;
 using Volo.Abp.Studio.SolutionTemplates.Common;
-using Volo.Abp.Studio.SolutionTemplates.Modules;
-using Volo.Abp.Studio.SolutionTemplates.Modules.ProfessionalTemplate;
-using Volo.Abp.Studio.SolutionTemplates.PackageTemplate;
-using Volo.Abp.Studio.SolutionTemplates.Solution;
 
 namespace Volo.Abp.Studio.SolutionTemplates;
 

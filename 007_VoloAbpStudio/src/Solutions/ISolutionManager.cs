@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Volo.Abp.Studio.ApplicationModel;
 using Volo.Abp.Studio.Kubernetes.Helm;
 using Volo.Abp.Studio.MetadataDefinitions;
 using Volo.Abp.Studio.Modules;

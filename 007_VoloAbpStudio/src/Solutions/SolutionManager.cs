@@ -473,7 +473,7 @@ public class SolutionManager : StudioDomainServiceBase, ISolutionManager
         var moduleRelativePath = PathHelper.GetRelativePath(
             solutionInfo.Path,
             modulePath,
-            isRelativeToCurrentDirectory: false
+            ensureForwardSlash: false
         );
 
         await _solutionFileManager.AddModuleAsync(
@@ -566,10 +566,10 @@ public class SolutionManager : StudioDomainServiceBase, ISolutionManager
 
         await _solutionFileManager.AdjustVersionsAsync(
             solutionPath,
-            abpFramework: abpVersion,
-            abpCommercial: abpVersion,
-            abpStudio: abpStudioVersion,
-            leptonX: leptonXVersion
+            abpFrameworkVersion: abpVersion,
+            abpCommercialVersion: abpVersion,
+            abpStudioVersion: abpStudioVersion,
+            leptonXVersion: leptonXVersion
         );
     }
 
@@ -785,5 +785,10 @@ public class SolutionManager : StudioDomainServiceBase, ISolutionManager
         }
 
         await _solutionFileManager.UpdateDefaultRunProfileAsync(solutionPath,defaultRunProfileName);
+    }
+
+    private async Task<SolutionInfo> GetSolutionAsync(string solutionPath)
+    {
+        return await _solutionStore.GetAsync(solutionPath);
     }
 }

@@ -58,14 +58,14 @@ public class ExecutableRunner : IExecutableRunner, ISingletonDependency
         // folder.
         if (PlatformHelper.GetPlatform() == RuntimePlatform.Windows)
         {
-            cmd = Cli.Wrap("pwsh")
+            cmd = CliWrap.Cli.Wrap("pwsh")
                 .WithArguments($"-Command \"{path}")
                 .WithWorkingDirectory(Path.GetDirectoryName(path))
                 .WithValidation(CommandResultValidation.None);
         }
         else
         {
-            cmd = Cli.Wrap(path)
+            cmd = CliWrap.Cli.Wrap(path)
                 .WithWorkingDirectory(Path.GetDirectoryName(path))
                 .WithValidation(CommandResultValidation.None);
         }

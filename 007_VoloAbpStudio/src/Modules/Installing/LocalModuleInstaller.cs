@@ -5,7 +5,6 @@ using System.IO.Abstractions;
 using System.Linq;
 using System.Threading.Tasks;
 using Volo.Abp.DependencyInjection;
-using Volo.Abp.Studio.External.Cli;
 using Volo.Abp.Studio.Modifying;
 using Volo.Abp.Studio.Modules.Installing.Angular;
 using Volo.Abp.Studio.Packages;
@@ -13,9 +12,6 @@ using Volo.Abp.Studio.Package;
 using Microsoft.Extensions.Logging;
 using Volo.Abp.Studio.Modules.Installing.Modifying;
 using Volo.Abp.Studio.Package.Matching;
-using Volo.Abp.Studio.Package.NpmProjectAdapter;
-using Volo.Abp.Studio.Package.PackageJson;
-using Volo.Abp.Studio.Utils;
 using Volo.Abp.TextTemplating;
 
 namespace Volo.Abp.Studio.Modules.Installing;

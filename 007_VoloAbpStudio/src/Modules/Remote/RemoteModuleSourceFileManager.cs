@@ -6,7 +6,6 @@ using Microsoft.Extensions.Logging.Abstractions;
 using System.Xml;
 using Volo.Abp.DependencyInjection;
 using Volo.Abp.Studio.Xml;
-using Volo.Abp.Studio.Paths;
 
 namespace Volo.Abp.Studio.Modules.Remote;
 

@@ -8,6 +8,8 @@ using Volo.Abp.DependencyInjection;
 
 namespace Volo.Abp.Studio.Modules.Remote;
 
+using ModuleInfo = Volo.Abp.Cli.ProjectBuilding.Building.ModuleInfo;
+
 /// <summary>
 /// Replaces the registered IModuleInfoProvider, so module lookups use the configured Studio
 /// sources.

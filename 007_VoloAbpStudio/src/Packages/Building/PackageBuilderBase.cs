@@ -19,7 +19,6 @@ using Volo.Abp.DependencyInjection;
 using Volo.Abp.Localization;
 using Volo.Abp.Modularity;
 using Volo.Abp.Studio.Helpers;
-using Volo.Abp.Studio.IO;
 using Volo.Abp.Studio.Modifying;
 using Volo.Abp.Studio.Modules;
 using Volo.Abp.Studio.Package;

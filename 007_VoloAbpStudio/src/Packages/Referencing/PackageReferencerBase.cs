@@ -72,7 +72,7 @@ public abstract class PackageReferencerBase : IPackageReferencer, ITransientDepe
             Definition = "Installing client side libraries",
             Task = async () =>
             {
-                var result = await Cli.Wrap("abp")
+                var result = await CliWrap.Cli.Wrap("abp")
                     .WithArguments("install-libs")
                     .WithWorkingDirectory(directory)
                     .WithValidation(CommandResultValidation.None)

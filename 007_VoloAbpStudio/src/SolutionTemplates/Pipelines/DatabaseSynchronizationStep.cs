@@ -35,7 +35,7 @@ public class DatabaseSynchronizationStep : SolutionBuildPipelineStep
                     taskStatusUpdater,
                     migrationService);
             }
-        }, "The solution is being prepared before first run in the background tasks", taskId, addToFirst: true, logProcessStatus: false);
+        }, "The solution is being prepared before first run in the background tasks", taskId);
     }
 
     private async Task TryCreateMigrationAsync(

@@ -8,7 +8,6 @@ using Scriban.Runtime;
 using Volo.Abp.Cli;
 using Volo.Abp.Cli.ProjectBuilding.Files;
 using Volo.Abp.Cli.ProjectModification;
-using Volo.Abp.Studio.ModuleInstalling;
 
 namespace Volo.Abp.Studio.SolutionTemplates.Pipelines;
 

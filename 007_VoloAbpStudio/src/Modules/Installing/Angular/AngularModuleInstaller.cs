@@ -362,7 +362,7 @@ public class AngularModuleInstaller : IAngularModuleInstaller, ITransientDepende
             
             // Each package is a separate npm run in the project folder. The exit code is ignored,
             // so a failed install neither throws nor stops the next one.
-            await Cli.Wrap("pwsh")
+            await CliWrap.Cli.Wrap("pwsh")
                 .WithArguments($"-o XML -Command \"" +
                                $"npm install {package.Name}{versionArg} --save")
                 .WithWorkingDirectory(targetAngularFolder)

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Volo.Abp.DependencyInjection;
-using Volo.Abp.Studio.Microservices;
-using Volo.Abp.Studio.Microservices.Modifying;
 
 namespace Volo.Abp.Studio.Packages.Building.Utils;
 

@@ -46,14 +46,12 @@ public class EmptyModuleTemplateSolutionBuilder : TemplateSolutionBuilderBase
             await _moduleManager
                 .CreateAsync(modulePath);
 
-        // Both flags are false, so the module is only recorded in the target solution; no project
-        // is added to the .sln and no reference is added.
+        // The module is only recorded in the target solution; no project is added to the .sln
+        // and no reference is added.
         await _solutionManager.AddModuleAsync(
             templateConfig.TargetSolutionPath,
             modulePath,
-            templateConfig.SolutionFolder,
-            addProjectToSln: false,
-            addProjectReference: false);
+            templateConfig.SolutionFolder);
 
         // Returns the path the module manager reports rather than the computed modulePath.
         return moduleInfo.Path;
