@@ -5,12 +5,13 @@ namespace Volo.Abp.Studio;
 
 /// <summary>
 /// The files and folders the studio keeps under the user's home folder (~/.abp/studio). Each is
-/// computed on access, so a changed home folder is followed.
+/// computed on access, so a changed home folder is followed; the root folder is created when it is
+/// missing, so the files in it can be written directly.
 /// </summary>
 public static class AbpStudioPaths
 {
-    public static string StudioRoot => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".abp", "studio");
+    public static string StudioRoot => Directory.CreateDirectory(Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".abp", "studio")).FullName;
 
     public static string SecretsFile => Path.Combine(StudioRoot, "secrets.json");
 

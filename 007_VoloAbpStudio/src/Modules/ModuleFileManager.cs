@@ -18,6 +18,17 @@ namespace Volo.Abp.Studio.Modules;
 /// </summary>
 public class ModuleFileManager : JsonFileManagerBase, IModuleFileManager, ITransientDependency
 {
+    private readonly IDotnetSlnFileService _dotnetSlnFileService;
+
+    public ModuleFileManager(IDotnetSlnFileService dotnetSlnFileService)
+    {
+        _dotnetSlnFileService = dotnetSlnFileService;
+    }
+
+    /// <summary>
+    /// Writes an empty module file, and the module's .sln beside it (same name) when there is none
+    /// yet.
+    /// </summary>
     public async Task CreateAsync(string path)
     {
         Check.NotNullOrWhiteSpace(path, nameof(path));
@@ -34,6 +45,12 @@ public class ModuleFileManager : JsonFileManagerBase, IModuleFileManager, ITrans
             { "packages", new JObject() },
             { "imports", new JObject() }
         });
+
+        var slnFilePath = ModuleHelper.CalculateDotnetSlnFilePath(path);
+        if (!FileSystem.File.Exists(slnFilePath))
+        {
+            await _dotnetSlnFileService.CreateAsync(slnFilePath);
+        }
     }
 
     public async Task AddPackageAsync(string modulePath, string packagePath, string? folder = null)

@@ -468,7 +468,7 @@ public class KubernetesTunnelService : IKubernetesTunnelService, ITransientDepen
                 helm upgrade --install abp-wg-easy ./ -n {{profile.Namespace}} -f values.yaml --create-namespace --set image.repository="docker.io/weejewel/wg-easy" --set image.tag="{{wgEasyVersion}}" --set workload.main.podSpec.containers.main.env.WG_MTU=1420 --set workload.main.podSpec.containers.main.env.WG_HOST=abp-wg-easy-vpn --set workload.main.podSpec.containers.main.env.PASSWORD={{wireGuardPassword}} --set service.vpn.ports.vpn.port={{wgVpnPort}} --set service.main.ports.main.port={{wgPort}}
                 """
                 , out var isSucceed,
-                directory).IsNullOrEmpty() || !isSucceed)
+                directory).IsNullOrEmpty() || isSucceed != 0)
         {
             throw new AbpStudioException("AbpStudio:HelmInstallFailed").WithData("Name", "wg-easy");
         }
