@@ -1,0 +1,11 @@
+{{ model.namespaces }}
+
+namespace {{ model.namespace }};
+
+public class {{ model.class_name }} : {{ model.base_class_name }}
+{
+    public {{ model.class_name }}({{ model.constructor_parameters }})
+        : base({{ model.constructor_values }})
+    {
+    }
+}
