@@ -6,6 +6,7 @@ using Volo.Abp.Modularity;
 using Volo.Abp.Studio.Cli.Commands;
 using Volo.Abp.Studio.Cli.Commands.ModuleSource;
 using Volo.Abp.Studio.Cli.SolutionTemplates.Empty;
+using Volo.Abp.Studio.Cli.SolutionTemplates.Empty.Module;
 using Volo.Abp.Studio.Solutions;
 
 namespace Volo.Abp.Studio.Cli;
@@ -63,6 +64,7 @@ public class AbpStudioCliCoreModule : AbpModule
             // The default names below must match keys in the template dictionaries, or the lookup
             // throws a usage error.
             options.SolutionTemplateServices["empty"] = typeof(EmptySolutionTemplateCliService);
+            options.ModuleTemplateServices["empty:empty"] = typeof(EmptyModuleSolutionTemplateCliService);
             options.DefaultSolutionTemplateName = "empty";
             options.DefaultModuleTemplateName = "empty:empty";
         });

@@ -60,8 +60,8 @@ public class AddSourceCodeCommand : StudioConsoleCommandBase
         try
         {
             var module = await _masterModuleExplorer.FindAsync(
-                localPath: targetModulePath,
-                name: moduleName);
+                targetModulePath: targetModulePath,
+                referenceModuleName: moduleName);
 
             var targetPaths = GetTargetPaths(targetModulePath, module, addToSolutionFile);
 

@@ -79,7 +79,7 @@ public class KubernetesConnectCommand : StudioConsoleCommandBase
         var taskId = Guid.NewGuid();
         Logger.LogInformation("Creating a tunnel to kubernetes...");
 
-        await _kubernetesTunnelService.ConnectAsync(profile, taskId, solutionPath); 
+        await _kubernetesTunnelService.ConnectAsync(profile, taskId, solutionPath, default); 
 
         Logger.LogInformation("Tunnel created.");
 

@@ -79,9 +79,9 @@ public class NewPackageCommand : StudioConsoleCommandBase
             modulePath: modulePath, 
             templateName: template, 
             name: name,
-            addPackageInSubFolder: folder,
+            folder: folder,
             options: GetOptionsExcludingStandardParameters(commandLineArgs),
-            reorder: true);
+            analyze: true);
     }
 
     private static string GetName(CommandLineArgs commandLineArgs, string moduleName, string templateName)

@@ -76,9 +76,8 @@ public class StudioCliVersionService : ITransientDependency
         // update.
         var latestVersion = await NugetPackageManager.GetLatestVersionAsync(
             PackageId, 
-            allowPrerelease: false, 
-            includeUnlisted: false, 
-            includeTools: true
+            includeNightly: false, 
+            includeReleaseCandidates: false
         );
         
         // Equal or older feed versions return null, and callers treat null as "up to date".

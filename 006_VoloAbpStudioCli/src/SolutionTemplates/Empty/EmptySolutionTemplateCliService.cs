@@ -3,8 +3,6 @@ using Newtonsoft.Json.Linq;
 using Volo.Abp.Cli.Args;
 using Volo.Abp.Cli.Utils;
 using Volo.Abp.Studio.Cli.SolutionTemplates.Common;
-using Volo.Abp.Studio.PackageManagement;
-using Volo.Abp.Studio.Projects;
 using Volo.Abp.Studio.SolutionTemplates;
 using Volo.Abp.Studio.SolutionTemplates.Empty;
 
@@ -22,6 +20,14 @@ public class EmptySolutionTemplateCliService : SolutionTemplateCliService
         this.SetOutputFolder(config, commandLineArgs);
         // No asynchronous work is done here, so the config is returned as an already completed
         // task.
+        return Task.FromResult<SolutionBuilderTemplateConfig>(config);
+    }
+
+    public override Task<SolutionBuilderTemplateConfig> BuildTemplateConfigFromJsonAsync(CommandLineArgs commandLineArgs, JObject jsonArgs)
+    {
+        var config = new EmptySolutionTemplateConfig();
+        config.FillFromJson(jsonArgs);
+        this.SetOutputFolder(config, commandLineArgs);
         return Task.FromResult<SolutionBuilderTemplateConfig>(config);
     }
 }

@@ -3,8 +3,6 @@ using Newtonsoft.Json.Linq;
 using Volo.Abp.Cli.Args;
 using Volo.Abp.Cli.Utils;
 using Volo.Abp.Studio.Cli.SolutionTemplates.Common;
-using Volo.Abp.Studio.PackageManagement;
-using Volo.Abp.Studio.Projects;
 using Volo.Abp.Studio.SolutionTemplates;
 using Volo.Abp.Studio.SolutionTemplates.Empty.Module;
 
@@ -25,6 +23,16 @@ public class EmptyModuleSolutionTemplateCliService : SolutionTemplateCliService
         this.SetTargetSolution(config, commandLineArgs);
         // No asynchronous work is done here, so the config is returned as an already completed
         // task.
+        return Task.FromResult<SolutionBuilderTemplateConfig>(config);
+    }
+
+    public override Task<SolutionBuilderTemplateConfig> BuildTemplateConfigFromJsonAsync(CommandLineArgs commandLineArgs, JObject jsonArgs)
+    {
+        var config = new EmptyModuleSolutionTemplateConfig();
+        config.FillFromJson(jsonArgs);
+        this.SetOutputFolder(config, commandLineArgs);
+        this.SetSolutionFolder(config, commandLineArgs);
+        this.SetTargetSolution(config, commandLineArgs);
         return Task.FromResult<SolutionBuilderTemplateConfig>(config);
     }
 }
