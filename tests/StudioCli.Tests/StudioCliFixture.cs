@@ -4,8 +4,16 @@ using Spectre.Console;
 using Volo.Abp;
 using Volo.Abp.Studio.Cli;
 using Volo.Abp.Studio.Extensions;
+using Xunit;
 
 namespace StudioCli.Tests;
+
+/// <summary>The one application of the test run: every test class of the CLI joins this collection.</summary>
+[CollectionDefinition(Name)]
+public sealed class StudioCliCollection : ICollectionFixture<StudioCliFixture>
+{
+    public const string Name = "StudioCli";
+}
 
 /// <summary>
 /// Builds the application once, as Program does, in a temp home and temp folder, with the console

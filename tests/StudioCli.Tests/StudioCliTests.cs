@@ -6,7 +6,8 @@ using Xunit;
 
 namespace StudioCli.Tests;
 
-public class StudioCliTests : IClassFixture<StudioCliFixture>
+[Collection(StudioCliCollection.Name)]
+public class StudioCliTests
 {
     private readonly StudioCliFixture _cli;
 
