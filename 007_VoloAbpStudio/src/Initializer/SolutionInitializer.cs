@@ -57,7 +57,7 @@ public class SolutionInitializer : ISolutionInitializer, ITransientDependency
         await _moduleInitializer.InitializeAsync(modulePath, skipExisting: true);
 
         // add current module to solution
-        await _solutionManager.AddModuleAsync(solutionPath, modulePath);
+        await _solutionManager.AddModuleAsync(solutionPath, modulePath, skipExisting: true);
 
         _logger.LogInformation("Finding ABP Modules.");
 
@@ -71,7 +71,7 @@ public class SolutionInitializer : ISolutionInitializer, ITransientDependency
             var abpMdlFullPath = Path.Combine(slnFolder, moduleName);
 
             await _moduleInitializer.InitializeAsync(abpMdlFullPath, skipExisting: true);
-            await _solutionManager.AddModuleAsync(solutionPath, abpMdlFullPath);
+            await _solutionManager.AddModuleAsync(solutionPath, abpMdlFullPath, skipExisting: true);
         }
 
         await _runProfileInitializer.InitializeAsync(solutionPath);
