@@ -42,7 +42,7 @@ public class OldCliRunner : ITransientDependency
 
         var fileName = GetFileName();
 
-        var command = CliWrap.Cli.Wrap("\"" + Path.Combine(AbpStudioPaths.OldCliRoot, fileName)+ "\"")
+        var command = CliWrap.Cli.Wrap(Path.Combine(AbpStudioPaths.OldCliRoot, fileName))
             .WithArguments(string.Join(" ", args.SkipLast(1)))
             .WithWorkingDirectory(Directory.GetCurrentDirectory())
             .WithValidation(CommandResultValidation.None);
