@@ -6,4 +6,6 @@ public class ModuleInfo
     public string Name { get; set; } = null!;
 
     public string? Namespace { get; set; }
+
+    public string? DisplayName { get; set; }
 }
