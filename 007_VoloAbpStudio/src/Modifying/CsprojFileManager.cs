@@ -150,9 +150,14 @@ public class CsprojFileManager : ICsprojFileManager, ITransientDependency
         return true;
     }
 
-    /// <summary>The numeric part of the version, e.g. "9.1.0-rc.2" gives "9.1.0".</summary>
+    /// <summary>The numeric part of the version, e.g. "9.1.0-rc.2" gives "9.1.0"; no version (the latest was fetched) sets nothing.</summary>
     public async Task AddAssemblyVersionAsync(string csprojPath, string version)
     {
+        if (version == null)
+        {
+            return;
+        }
+
         await SetPropertyAsync(csprojPath, "AssemblyVersion", version.Split('-', '+')[0]);
     }
 
