@@ -12,6 +12,7 @@ public class AbpCliCoreModule : AbpModule
         Configure<AbpCliOptions>(options =>
         {
             options.Commands[HelpCommand.Name] = typeof(HelpCommand);
+            options.Commands["install-libs"] = typeof(InstallLibsCommand);
         });
     }
 }
