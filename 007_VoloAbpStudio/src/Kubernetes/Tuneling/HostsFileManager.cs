@@ -119,6 +119,12 @@ public class HostsFileManager : ITransientDependency
 
     public string GetHostsFilePath()
     {
+        // Setting ABP_STUDIO_HOSTS_FILE points the records at another file (tests and tries use a temp one).
+        if (!System.Environment.GetEnvironmentVariable("ABP_STUDIO_HOSTS_FILE").IsNullOrWhiteSpace())
+        {
+            return System.Environment.GetEnvironmentVariable("ABP_STUDIO_HOSTS_FILE")!;
+        }
+
         if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
         {
             return "/private/etc/hosts";

@@ -1,0 +1,2 @@
+image: snowdreamtech/frps:0.51.3
+bindPort: 7000

@@ -1,0 +1,4 @@
+$ErrorActionPreference = "Stop"
+$PSNativeCommandUseErrorActionPreference = $true
+$Context = "{{ layout.context }}"
+{{ content }}

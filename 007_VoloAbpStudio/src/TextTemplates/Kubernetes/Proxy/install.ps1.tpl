@@ -1,0 +1,1 @@
+helm upgrade --install abp-studio-proxy ./abp-studio-proxy -n {{ model.service_namespace }} --create-namespace --kube-context $Context
