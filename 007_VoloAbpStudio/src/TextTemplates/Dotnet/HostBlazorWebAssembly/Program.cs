@@ -1,0 +1,8 @@
+using Microsoft.AspNetCore.Components.WebAssembly.Hosting;
+using MyCompanyName.MyProjectName;
+
+var builder = WebAssemblyHostBuilder.CreateDefault(args);
+var application = await builder.AddApplicationAsync<{{ config.name | string.replace "." "" }}Module>(options => options.UseAutofac());
+var host = builder.Build();
+await application.InitializeApplicationAsync(host.Services);
+await host.RunAsync();
