@@ -8,6 +8,7 @@ using Volo.Abp.Cli;
 using Volo.Abp.Cli.Args;
 using Volo.Abp.Studio.Modules;
 using Volo.Abp.Studio.Modules.Installing;
+using Volo.Abp.Studio.Nuget;
 
 namespace Volo.Abp.Studio.Cli.Commands;
 
@@ -20,15 +21,18 @@ public class InstallModuleCommand : StudioConsoleCommandBase
     private readonly IRemoteModuleManager _remoteModuleManager;
     private readonly IModuleManager _moduleManager;
     private readonly IModuleStore _moduleStore;
+    private readonly INugetPackageManager _nugetPackageManager;
 
     public InstallModuleCommand(
         IRemoteModuleManager remoteModuleManager,
         IModuleManager moduleManager,
-        IModuleStore moduleStore)
+        IModuleStore moduleStore,
+        INugetPackageManager nugetPackageManager)
     {
         _remoteModuleManager = remoteModuleManager;
         _moduleManager = moduleManager;
         _moduleStore = moduleStore;
+        _nugetPackageManager = nugetPackageManager;
     }
 
     public override async Task ExecuteAsync(CommandLineArgs commandLineArgs)
@@ -41,11 +45,14 @@ public class InstallModuleCommand : StudioConsoleCommandBase
         var moduleName = commandLineArgs.Target!;
         var version = commandLineArgs.Options.GetOrNull(Options.Version.Short, Options.Version.Long);
         var targetModulePath = FindTargetModule(commandLineArgs, FileSystem);
+        // The import records the installed version; an unknown module is refused here, before the
+        // module file changes.
+        version ??= (await _nugetPackageManager.GetLatestVersionAsync(moduleName + ".Installer")).OriginalVersion;
 
         var targetModule = await _moduleStore.GetAsync(targetModulePath);
         if (targetModule.Imports.All(x => x.ModuleName != moduleName))
         {
-            await _moduleManager.ImportByNameAsync(targetModulePath, moduleName, version!);
+            await _moduleManager.ImportByNameAsync(targetModulePath, moduleName, version);
         }
 
         Logger.LogInformation("Installing {Module} to {Target}...", moduleName, targetModulePath);
