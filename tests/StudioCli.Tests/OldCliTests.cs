@@ -82,20 +82,9 @@ public class OldCliTests
     [Fact]
     public async Task Install_old_cli_fails_with_the_installers_message_when_the_tool_is_not_served()
     {
-        // The installer adds the maker's feed itself: the child `dotnet tool install` reads this home's
-        // NuGet.Config, whose proxy is a closed loopback port, so that feed is never reached.
-        var nugetConfig = Path.Combine(_cli.Root, "home", ".nuget", "NuGet", "NuGet.Config");
-        var config = await File.ReadAllTextAsync(nugetConfig);
-        await File.WriteAllTextAsync(nugetConfig, config.Replace("</configuration>",
-            """<config><add key="http_proxy" value="http://127.0.0.1:9" /></config></configuration>"""));
-        try
-        {
-            await _cli.RunAsync("install-old-cli", "-v", "9.0.0");
-        }
-        finally
-        {
-            await File.WriteAllTextAsync(nugetConfig, config);
-        }
+        // The installer adds the maker's feed itself: the child `dotnet tool install` reads the fixture
+        // home's NuGet.Config, whose proxy is a closed loopback port, so that feed is never reached.
+        await _cli.RunAsync("install-old-cli", "-v", "9.0.0");
 
         var output = await _cli.WaitForOutputAsync("AbpStudioException");
         Assert.Contains("Installing/Updating old CLI...", output);

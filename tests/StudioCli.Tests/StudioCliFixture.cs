@@ -41,9 +41,12 @@ public sealed class StudioCliFixture : IDisposable
         Environment.SetEnvironmentVariable("USERPROFILE", home);
         Environment.SetEnvironmentVariable("TMPDIR", TempFolder);
 
-        // No package source: the start-up version check fails as offline.
+        // No package source: the start-up version check fails as offline. The maker's feed that the
+        // code adds by itself goes to a proxy on a closed loopback port, so it is never reached.
         File.WriteAllText(Path.Combine(home, ".nuget", "NuGet", "NuGet.Config"),
-            "<configuration><packageSources><clear /></packageSources></configuration>");
+            "<configuration><packageSources><clear /></packageSources><config>" +
+            "<add key=\"http_proxy\" value=\"http://127.0.0.1:9\" /><add key=\"no_proxy\" value=\"127.0.0.1,localhost\" />" +
+            "</config></configuration>");
         SetExtensions("");
 
         _writer = TextWriter.Synchronized(new StringWriter(_output));
