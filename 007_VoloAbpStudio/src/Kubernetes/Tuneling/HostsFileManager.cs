@@ -42,6 +42,14 @@ public class HostsFileManager : ITransientDependency
         return AddRecordsToHostsFileAsync(records.Select(r => r.Ip + " " + r.Name).ToArray(), nameSpace);
     }
 
+    /// <summary>The address of the first record that names the host, or null.</summary>
+    public async Task<string?> FindIpAsync(string hostName)
+    {
+        var lines = await FileSystem.File.ReadAllLinesAsync(GetHostsFilePath());
+        return lines.Select(l => l.Split((char[]?)null, System.StringSplitOptions.RemoveEmptyEntries))
+            .FirstOrDefault(r => r.Length > 1 && !r[0].StartsWith('#') && r.Skip(1).Contains(hostName))?[0];
+    }
+
     public async Task RemoveRecordsFromHostsFileAsync(string nameSpace)
     {
         await RemoveRecordsFromHostsFileInternalAsync(nameSpace);

@@ -13,27 +13,35 @@ namespace Volo.Abp.Studio.Kubernetes.Tuneling;
 
 /// <summary>
 /// The WireGuard tunnel to the wg-easy server that kube-connect installs in the cluster. The client
-/// configuration comes from wg-easy's HTTP API (at abp-wg-easy:port, which the hosts file points at
-/// the service), and the tunnel is run by the WireGuard client: wg-quick, or wireguard.exe on
+/// configuration comes from wg-easy's HTTP API (at abp-wg-easy:port, the address the hosts file's
+/// record gives that name), and the tunnel is run by the WireGuard client: wg-quick, or wireguard.exe on
 /// Windows. The configuration is kept in the temp folder under the tunnel's name.
 /// </summary>
 public class WireGuardService : ITransientDependency
 {
     private readonly ICmdHelper _cmdHelper;
+    private readonly HostsFileManager _hostsFileManager;
 
-    public WireGuardService(ICmdHelper cmdHelper)
+    public WireGuardService(ICmdHelper cmdHelper, HostsFileManager hostsFileManager)
     {
         _cmdHelper = cmdHelper;
+        _hostsFileManager = hostsFileManager;
     }
 
     public async Task CreateWireGuardClient(string name, string password, int port)
     {
         using var client = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() })
         {
-            BaseAddress = new System.Uri($"http://abp-wg-easy:{port}/api/")
+            BaseAddress = new System.Uri($"http://{await _hostsFileManager.FindIpAsync("abp-wg-easy") ?? "abp-wg-easy"}:{port}/api/")
         };
 
-        (await client.PostAsJsonAsync("session", new { password })).EnsureSuccessStatusCode();
+        var session = await client.PostAsJsonAsync("session", new { password });
+        if (session.StatusCode == HttpStatusCode.Unauthorized)
+        {
+            throw new AbpStudioException("AbpStudio:WireGuardPasswordIncorrect");
+        }
+
+        session.EnsureSuccessStatusCode();
 
         var clientId = await FindClientIdAsync(client, name);
         if (clientId == null)
