@@ -1,0 +1,5 @@
+{
+  "Analyze": {
+    "PackagesPath": "{{ model.packages_path }}"
+  }
+}
