@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
+using YamlDotNet.Serialization;
 
 namespace k8s.KubeConfigModels
 {
@@ -13,6 +14,7 @@ namespace k8s.KubeConfigModels
         /// (the "env" key in JSON and YAML kubeconfigs).
         /// </summary>
         [JsonPropertyName("env")]
+        [YamlMember(Alias = "env")]
         public IList<Dictionary<string, string>> EnvironmentVariables { get; set; }
     }
 }
