@@ -24,8 +24,6 @@ public class Program
             // StudioCliService has already printed the error; the process only ends with a failure.
             Environment.ExitCode = 1;
         }
-
-        await application.ShutdownAsync();
     }
 
     public static async Task<IAbpApplication> CreateApplicationAsync()

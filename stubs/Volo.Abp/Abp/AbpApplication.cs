@@ -38,30 +38,17 @@ public static class AbpApplicationCreationOptionsExtensions
 
 public interface IAbpApplication : IDisposable
 {
-    Type StartupModuleType { get; }
-
-    IServiceCollection Services { get; }
-
     /// <summary>Null until CreateServiceProvider or Initialize runs.</summary>
     IServiceProvider ServiceProvider { get; }
 
     IServiceProvider CreateServiceProvider();
 
-    /// <summary>Builds the service provider if needed and runs each module's OnApplicationInitialization.</summary>
+    /// <summary>Builds the service provider if needed.</summary>
     Task InitializeAsync();
-
-    /// <summary>Runs each module's OnApplicationShutdown, the last module first.</summary>
-    Task ShutdownAsync();
 }
 
 public static class AbpApplicationFactory
 {
-    public static IAbpApplication Create<TStartupModule>(Action<AbpApplicationCreationOptions> optionsAction = null)
-        where TStartupModule : AbpModule
-    {
-        return Create(typeof(TStartupModule), optionsAction);
-    }
-
     public static IAbpApplication Create(Type startupModuleType, Action<AbpApplicationCreationOptions> optionsAction = null)
     {
         return new AbpApplication(startupModuleType, new ServiceCollection(), optionsAction);
@@ -76,9 +63,7 @@ public static class AbpApplicationFactory
 
 internal class AbpApplication : IAbpApplication
 {
-    public Type StartupModuleType { get; }
-
-    public IServiceCollection Services { get; }
+    private IServiceCollection Services { get; }
 
     public IServiceProvider ServiceProvider { get; private set; }
 
@@ -88,7 +73,6 @@ internal class AbpApplication : IAbpApplication
 
     public AbpApplication(Type startupModuleType, IServiceCollection services, Action<AbpApplicationCreationOptions> optionsAction)
     {
-        StartupModuleType = startupModuleType;
         Services = services;
 
         var options = new AbpApplicationCreationOptions(services);
@@ -116,11 +100,7 @@ internal class AbpApplication : IAbpApplication
         foreach (var module in _modules)
         {
             module.ServiceConfigurationContext = context;
-            module.PreConfigureServices(context);
-        }
 
-        foreach (var module in _modules)
-        {
             // A module's own classes are registered just before its ConfigureServices runs.
             if (registered.Add(module.GetType().Assembly))
             {
@@ -128,11 +108,6 @@ internal class AbpApplication : IAbpApplication
             }
 
             module.ConfigureServices(context);
-        }
-
-        foreach (var module in _modules)
-        {
-            module.PostConfigureServices(context);
         }
     }
 
@@ -197,26 +172,6 @@ internal class AbpApplication : IAbpApplication
     public Task InitializeAsync()
     {
         CreateServiceProvider();
-        var context = new ApplicationInitializationContext(ServiceProvider);
-        foreach (var module in _modules)
-        {
-            module.OnApplicationInitialization(context);
-        }
-
-        return Task.CompletedTask;
-    }
-
-    public Task ShutdownAsync()
-    {
-        if (ServiceProvider != null)
-        {
-            var context = new ApplicationShutdownContext(ServiceProvider);
-            for (var i = _modules.Count - 1; i >= 0; i--)
-            {
-                _modules[i].OnApplicationShutdown(context);
-            }
-        }
-
         return Task.CompletedTask;
     }
 

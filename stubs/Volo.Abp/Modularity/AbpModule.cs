@@ -9,23 +9,7 @@ public abstract class AbpModule
     /// <summary>Set by the application while it configures the services.</summary>
     protected internal ServiceConfigurationContext ServiceConfigurationContext { get; internal set; }
 
-    public virtual void PreConfigureServices(ServiceConfigurationContext context)
-    {
-    }
-
     public virtual void ConfigureServices(ServiceConfigurationContext context)
-    {
-    }
-
-    public virtual void PostConfigureServices(ServiceConfigurationContext context)
-    {
-    }
-
-    public virtual void OnApplicationInitialization(ApplicationInitializationContext context)
-    {
-    }
-
-    public virtual void OnApplicationShutdown(ApplicationShutdownContext context)
     {
     }
 
@@ -60,25 +44,5 @@ public class ServiceConfigurationContext
     public ServiceConfigurationContext(IServiceCollection services)
     {
         Services = services;
-    }
-}
-
-public class ApplicationInitializationContext
-{
-    public IServiceProvider ServiceProvider { get; }
-
-    public ApplicationInitializationContext(IServiceProvider serviceProvider)
-    {
-        ServiceProvider = serviceProvider;
-    }
-}
-
-public class ApplicationShutdownContext
-{
-    public IServiceProvider ServiceProvider { get; }
-
-    public ApplicationShutdownContext(IServiceProvider serviceProvider)
-    {
-        ServiceProvider = serviceProvider;
     }
 }
