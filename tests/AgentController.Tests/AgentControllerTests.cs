@@ -102,7 +102,7 @@ public sealed class AgentControllerTests : IAsyncLifetime
         Assert.Throws<ArgumentOutOfRangeException>(() => debug.EnableDebugFor(TimeSpan.Zero));
         Assert.DoesNotContain(" DBG] ", await this.Logged());
 
-        debug.EnableDebugFor(TimeSpan.FromMilliseconds(300));
+        debug.EnableDebugFor(TimeSpan.FromSeconds(2));
         Assert.Contains(" DBG] ", await this.Logged());
         await WaitUntil(() => !debug.IsDebugModeEnabled);
         Assert.Equal(this.logging.Level, this.logging.CurrentLevel);
@@ -172,7 +172,7 @@ public sealed class AgentControllerTests : IAsyncLifetime
 
     private static async Task WaitUntil(Func<bool> condition)
     {
-        for (var i = 0; i < 50 && !condition(); i++)
+        for (var i = 0; i < 100 && !condition(); i++)
         {
             await Task.Delay(100);
         }

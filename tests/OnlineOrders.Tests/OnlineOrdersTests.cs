@@ -44,11 +44,16 @@ namespace OnlineOrders.Tests
             return client;
         }
 
-        public object? Scalar(string sql)
+        public object? Scalar(string sql, string? value = null)
         {
             using var connection = new SqlConnection(Sql.ConnectionString);
             connection.Open();
             using var command = new SqlCommand(sql, connection);
+            if (value != null)
+            {
+                command.Parameters.AddWithValue("@v", value);
+            }
+
             return command.ExecuteScalar();
         }
 
@@ -166,9 +171,9 @@ namespace OnlineOrders.Tests
             var saved = (await response.Content.ReadFromJsonAsync<OrderResponse>())!;
             Assert.Matches(@"^\d{6}$", saved.Folio);
 
-            Assert.Equal("WEB C1", Convert.ToString(_f.Scalar($"SELECT PdvCta_NomCta FROM PdvCta WHERE PdvCta_Cta = '{saved.Folio}'"))!.Trim());
+            Assert.Equal("WEB C1", Convert.ToString(_f.Scalar("SELECT PdvCta_NomCta FROM PdvCta WHERE PdvCta_Cta = @v", saved.Folio))!.Trim());
             // The item, its modifier, its comment and the three reference lines (web order, payment folio and id).
-            Assert.Equal(6, Convert.ToInt32(_f.Scalar($"SELECT COUNT(*) FROM PdvCdx WHERE PdvCdx_Cta = '{saved.Folio}'")));
+            Assert.Equal(6, Convert.ToInt32(_f.Scalar("SELECT COUNT(*) FROM PdvCdx WHERE PdvCdx_Cta = @v", saved.Folio)));
             Assert.Equal("Ana", _f.Scalar("SELECT PdvCli_Nom FROM PdvCli"));
         }
 
@@ -197,16 +202,16 @@ namespace OnlineOrders.Tests
             {
                 foreach (var (version, iepsCalc) in new[] { (45, "null"), (46, "0") })
                 {
-                    _f.Scalar($"UPDATE PdvVersion SET PdvVersion_Vector = '{ones(version)}'");
+                    _f.Scalar("UPDATE PdvVersion SET PdvVersion_Vector = @v", ones(version));
                     var saved = (await (await _client.PostAsJsonAsync("/api/v1/orders", Order($"V-{version}"))).Content.ReadFromJsonAsync<OrderResponse>())!;
                     Assert.Equal(200, saved.Status);
-                    var value = _f.Scalar($"SELECT PdvCta_IepsCalc FROM PdvCta WHERE PdvCta_Cta = '{saved.Folio}'");
+                    var value = _f.Scalar("SELECT PdvCta_IepsCalc FROM PdvCta WHERE PdvCta_Cta = @v", saved.Folio);
                     Assert.Equal(iepsCalc, value is DBNull ? "null" : Convert.ToDecimal(value).ToString("0"));
                 }
             }
             finally
             {
-                _f.Scalar($"UPDATE PdvVersion SET PdvVersion_Vector = '{ones(46)}'");
+                _f.Scalar("UPDATE PdvVersion SET PdvVersion_Vector = @v", ones(46));
             }
         }
 

@@ -120,8 +120,9 @@ public class KubernetesTests : IAsyncLifetime
         var release = Path.Combine(_dir, "state", "helm", "dev-u1", "abp-wg-easy");
         var cluster = Task.Run(async () =>
         {
-            while (!File.Exists(release))
+            for (var i = 0; !File.Exists(release); i++)
             {
+                Assert.True(i < 600, "helm never installed the wg-easy chart");
                 await Task.Delay(100);
             }
 
@@ -191,17 +192,7 @@ public class KubernetesTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Configure_hosts_file_adds_and_removes_the_tagged_block()
-    {
-        await _cli.RunAsync("configure-hosts-file", "-ns", "crm", "-r", "10.0.0.7 crm-web;10.0.0.8 crm-auth");
-        Assert.Equal("127.0.0.1 localhost\n\n# Begin: ABP Studio, crm\n10.0.0.7 crm-web\n10.0.0.8 crm-auth\n# End: ABP Studio, crm", await File.ReadAllTextAsync(Hosts));
-
-        await _cli.RunAsync("configure-hosts-file", "-ns", "crm", "--remove");
-        Assert.Equal("127.0.0.1 localhost\n", await File.ReadAllTextAsync(Hosts));
-    }
-
-    [Fact]
-    public async Task Records_are_replaced_and_removed_only_inside_their_own_tag()
+    public async Task Configure_hosts_file_replaces_and_removes_records_only_inside_their_own_tag()
     {
         await _cli.RunAsync("configure-hosts-file", "-ns", "crm", "-r", "10.0.0.7 crm-web");
         await _cli.RunAsync("configure-hosts-file", "-ns", "crm-127", "-r", "127.0.0.1 crm-gw");

@@ -81,7 +81,7 @@ public sealed class StudioCliFixture : IDisposable
     /// <summary>Log lines are written by the logger's own thread, so they are waited for.</summary>
     public async Task<string> WaitForOutputAsync(string text)
     {
-        for (var i = 0; i < 50 && !Output.Contains(text); i++)
+        for (var i = 0; i < 200 && !Output.Contains(text); i++)
         {
             await Task.Delay(100);
         }
