@@ -73,20 +73,11 @@ public sealed class NugetFeedStandIn : IDisposable
 
     private static string BaseUrl(HttpRequest request) => $"{request.Scheme}://{request.Host}";
 
-    private static JsonObject ServiceIndex(string baseUrl)
+    private static JsonObject ServiceIndex(string baseUrl) => new()
     {
-        var resources = new JsonArray();
-        void Add(string url, params string[] types)
-        {
-            foreach (var type in types)
-            {
-                resources.Add(new JsonObject { ["@id"] = url, ["@type"] = type });
-            }
-        }
-
-        Add(baseUrl + "/v3-flatcontainer/", "PackageBaseAddress/3.0.0");
-        return new JsonObject { ["version"] = "3.0.0", ["resources"] = resources };
-    }
+        ["version"] = "3.0.0",
+        ["resources"] = new JsonArray(new JsonObject { ["@id"] = baseUrl + "/v3-flatcontainer/", ["@type"] = "PackageBaseAddress/3.0.0" })
+    };
 
     private IResult Versions(string id)
     {
