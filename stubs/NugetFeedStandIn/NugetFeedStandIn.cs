@@ -1,8 +1,10 @@
 // Stand-in for the maker's NuGet feeds (module installer and source-code packages, extension packages,
 // the CLI's own package). A loopback NuGet v3 feed over the .nupkg files found in a folder (read anew
-// on every request, so packages added later are served): the service index and the flat container
-// (PackageBaseAddress/3.0.0), the one resource the CLI's NuGet calls ask for. Ids and versions come
-// from the .nuspec inside each package; there is no push, delete, search or sign-in.
+// on every request, so packages added later are served): the service index, the flat container
+// (PackageBaseAddress/3.0.0) that the CLI's NuGet calls ask for, and the registration index
+// (RegistrationsBaseUrl/3.6.0, id and version of each package) that `dotnet tool install`/`update`
+// also read. Ids and versions come from the .nuspec inside each package; there is no push, delete,
+// search or sign-in.
 // Run by hand: dotnet run --project stubs/NugetFeedStandIn -- <port> <folder>
 // Point a client at it with a NuGet.Config source:
 //   <add key="feed" value="http://127.0.0.1:<port>/v3/index.json" allowInsecureConnections="true" />
@@ -37,6 +39,7 @@ public sealed class NugetFeedStandIn : IDisposable
         this.app.MapGet("/v3/index.json", (HttpRequest request) => Results.Json(ServiceIndex(BaseUrl(request))));
         this.app.MapGet("/v3-flatcontainer/{id}/index.json", (string id) => this.Versions(id));
         this.app.MapGet("/v3-flatcontainer/{id}/{version}/{file}", (string id, string version, string file) => this.Content(id, version, file));
+        this.app.MapGet("/v3/registration/{id}/index.json", (string id) => this.Registration(id));
     }
 
     /// <summary>The folder whose .nupkg files (subfolders included) are served.</summary>
@@ -76,8 +79,28 @@ public sealed class NugetFeedStandIn : IDisposable
     private static JsonObject ServiceIndex(string baseUrl) => new()
     {
         ["version"] = "3.0.0",
-        ["resources"] = new JsonArray(new JsonObject { ["@id"] = baseUrl + "/v3-flatcontainer/", ["@type"] = "PackageBaseAddress/3.0.0" })
+        ["resources"] = new JsonArray(
+            new JsonObject { ["@id"] = baseUrl + "/v3-flatcontainer/", ["@type"] = "PackageBaseAddress/3.0.0" },
+            new JsonObject { ["@id"] = baseUrl + "/v3/registration/", ["@type"] = "RegistrationsBaseUrl/3.6.0" })
     };
+
+    /// <summary>The registration index (package metadata) of a package: one page holding every version inline.</summary>
+    private IResult Registration(string id)
+    {
+        var packages = this.Find(id);
+        return packages.Count == 0 ? Results.NotFound() : Results.Json(new JsonObject
+        {
+            ["items"] = new JsonArray(new JsonObject
+            {
+                ["lower"] = Lower(packages[0].Version),
+                ["upper"] = Lower(packages[^1].Version),
+                ["items"] = new JsonArray(packages.Select(p => (JsonNode)new JsonObject
+                {
+                    ["catalogEntry"] = new JsonObject { ["id"] = p.Id, ["version"] = p.Version.ToNormalizedString() },
+                }).ToArray()),
+            }),
+        });
+    }
 
     private IResult Versions(string id)
     {

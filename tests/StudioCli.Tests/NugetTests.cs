@@ -13,7 +13,7 @@ namespace StudioCli.Tests;
 
 /// <summary>
 /// The loopback feed the NuGet tests fetch from (module Acme.Blog 1.0.0 and 1.1.0 as source code and
-/// installer, a newer CLI, an extension), named in the fixture home's NuGet.Config while they run.
+/// installer, a newer CLI tool, an extension), named in the fixture home's NuGet.Config while they run.
 /// </summary>
 public sealed class NugetFeed : IDisposable
 {
@@ -58,7 +58,7 @@ public sealed class NugetFeed : IDisposable
             });
         }
 
-        NupkgFile.Create(folder, "Volo.Abp.Studio.Cli", "2.0.0", new Dictionary<string, string> { ["tools/readme.txt"] = "stand-in" }, "DotnetTool");
+        PackTool(folder, "Volo.Abp.Studio.Cli", "2.0.0");
         NupkgFile.Create(folder, "Acme.Studio.Extension", "1.0.0", new Dictionary<string, string> { ["lib/net9.0/readme.txt"] = "stand-in" });
         ModuleList = Path.Combine(folder, "modules.json");
         File.WriteAllText(ModuleList, """{ "Modules": { "Acme.Blog": {}, "Acme.Forum": {} } }""");
@@ -69,6 +69,21 @@ public sealed class NugetFeed : IDisposable
     public static string Csproj(string references) =>
         "<Project Sdk=\"Microsoft.NET.Sdk\">\n  <PropertyGroup>\n    <TargetFramework>net10.0</TargetFramework>\n  </PropertyGroup>\n" +
         (references == "" ? "" : "  <ItemGroup>\n" + references + "  </ItemGroup>\n") + "</Project>\n";
+
+    /// <summary>Packs a one-line program as a .NET tool package (command "abp") into the folder.</summary>
+    private static void PackTool(string folder, string id, string version)
+    {
+        var project = Directory.CreateTempSubdirectory("studio-cli-tool-").FullName;
+        File.WriteAllText(Path.Combine(project, "Program.cs"), $"System.Console.WriteLine(\"tool {version}\");");
+        File.WriteAllText(Path.Combine(project, "Tool.csproj"), $"""
+            <Project Sdk="Microsoft.NET.Sdk"><PropertyGroup><OutputType>Exe</OutputType><TargetFramework>net10.0</TargetFramework>
+            <PackAsTool>true</PackAsTool><ToolCommandName>abp</ToolCommandName><PackageId>{id}</PackageId><Version>{version}</Version></PropertyGroup></Project>
+            """);
+        using var pack = Process.Start(new ProcessStartInfo("dotnet", ["pack", project, "-o", folder]) { RedirectStandardOutput = true })!;
+        pack.StandardOutput.ReadToEnd();
+        pack.WaitForExit();
+        Directory.Delete(project, true);
+    }
 
     /// <summary>Names the source (none: offline) and drops the sources NugetPackageManager keeps for the process.</summary>
     public void Use(string? source)
@@ -196,18 +211,16 @@ public class NugetTests : IClassFixture<NugetFeed>, IAsyncLifetime
 
         await RunAsync("cli", "check_version");
         Assert.Contains("A newer version of the ABP CLI is available: 2.0.0", _cli.Output);
+        Assert.Contains("Running: dotnet tool uninstall Volo.Abp.Studio.Cli -g", await RunProgramAsync("cli", "remove"));
+    }
 
-        // The command line ends its process, so the built program runs it (with the test's runtime
-        // files); stdout closes when the dotnet tool command it started has finished too.
-        var tests = Path.Combine(AppContext.BaseDirectory, "StudioCli.Tests.");
-        var cli = Process.Start(new ProcessStartInfo("dotnet", ["exec", "--runtimeconfig", tests + "runtimeconfig.json", "--depsfile", tests + "deps.json",
-            typeof(StudioCliService).Assembly.Location, "cli", "remove", "-scvc", "-sevc"])
-        {
-            RedirectStandardOutput = true
-        })!;
-        var output = await cli.StandardOutput.ReadToEndAsync();
-        await cli.WaitForExitAsync();
-        Assert.Contains("Running: dotnet tool uninstall Volo.Abp.Studio.Cli -g", output);
+    [Fact]
+    public async Task Cli_update_installs_the_newest_cli_tool_from_the_feed_into_the_global_tools()
+    {
+        var output = await RunProgramAsync("cli", "update");
+        Assert.Contains("Running: dotnet tool update Volo.Abp.Studio.Cli -g", output);
+        Assert.Contains("Tool 'volo.abp.studio.cli' (version '2.0.0') was successfully installed.", output);
+        Assert.True(Directory.Exists(Path.Combine(_cli.Root, "home/.dotnet/tools/.store/volo.abp.studio.cli/2.0.0")));
     }
 
     [Fact]
@@ -252,6 +265,23 @@ public class NugetTests : IClassFixture<NugetFeed>, IAsyncLifetime
     }
 
     private Task RunAsync(params string[] args) => _cli.RunAsync([.. args, "-scvc", "-sevc"]);
+
+    /// <summary>
+    /// Commands that end their process run in the built program (with the test's runtime files);
+    /// stdout closes when the dotnet tool command it started has finished too.
+    /// </summary>
+    private static async Task<string> RunProgramAsync(params string[] args)
+    {
+        var tests = Path.Combine(AppContext.BaseDirectory, "StudioCli.Tests.");
+        using var cli = Process.Start(new ProcessStartInfo("dotnet", ["exec", "--runtimeconfig", tests + "runtimeconfig.json", "--depsfile", tests + "deps.json",
+            typeof(StudioCliService).Assembly.Location, .. args, "-scvc", "-sevc"])
+        {
+            RedirectStandardOutput = true
+        })!;
+        var output = await cli.StandardOutput.ReadToEndAsync();
+        await cli.WaitForExitAsync();
+        return output;
+    }
 
     /// <summary>A solution with module Acme.Shop: one domain package, its .sln, and Acme.Blog imported (installed) at the version.</summary>
     private string CreateShop(string? blogVersion, string references = "")
