@@ -161,6 +161,10 @@ public class NugetTests : IClassFixture<NugetFeed>, IAsyncLifetime
         Assert.Contains("""<PackageReference Include="Acme.Blog.Domain" Version="1.1.0" />""", Read(shop, "src/Acme.Shop.Domain/Acme.Shop.Domain.csproj"));
         Assert.Contains("typeof(BlogDomainModule)", Read(shop, "src/Acme.Shop.Domain/ShopDomainModule.cs"));
 
+        // Over the existing import, the version installed is recorded.
+        await RunAsync("install-module", "Acme.Blog", "-t", Path.Combine(shop, "Acme.Shop.abpmdl"), "-v", "1.0.0");
+        Assert.Contains("\"version\": \"1.0.0\",\n      \"isInstalled\": true", Read(shop, "Acme.Shop.abpmdl").ReplaceLineEndings("\n"));
+
         var local = Path.Combine(_cli.Root, "local-blog");
         foreach (var (name, text) in NugetFeed.BlogSource)
         {

@@ -13,8 +13,8 @@ using Volo.Abp.Studio.Nuget;
 namespace Volo.Abp.Studio.Cli.Commands;
 
 /// <summary>
-/// Imports a module by name into the target module (unless it is imported already) and installs its
-/// packages from its installer package.
+/// Imports a module by name into the target module (or records the version in its existing import)
+/// and installs its packages from its installer package.
 /// </summary>
 public class InstallModuleCommand : StudioConsoleCommandBase
 {
@@ -53,6 +53,10 @@ public class InstallModuleCommand : StudioConsoleCommandBase
         if (targetModule.Imports.All(x => x.ModuleName != moduleName))
         {
             await _moduleManager.ImportByNameAsync(targetModulePath, moduleName, version);
+        }
+        else
+        {
+            await _moduleManager.ChangeImportVersionAsync(targetModulePath, moduleName, version);
         }
 
         Logger.LogInformation("Installing {Module} to {Target}...", moduleName, targetModulePath);
