@@ -13,7 +13,8 @@ namespace StudioCli.Tests;
 
 /// <summary>
 /// The loopback feed the NuGet tests fetch from (module Acme.Blog 1.0.0 and 1.1.0 as source code and
-/// installer, a newer CLI tool, an extension), named in the fixture home's NuGet.Config while they run.
+/// installer, module Volo.Blogging up to 1.2.0-rc.1 as installer and domain package, a newer CLI tool,
+/// an extension), named in the fixture home's NuGet.Config while they run.
 /// </summary>
 public sealed class NugetFeed : IDisposable
 {
@@ -44,6 +45,16 @@ public sealed class NugetFeed : IDisposable
                 using var entry = new StreamWriter(archive.CreateEntry(name).Open());
                 entry.Write(text);
             }
+        }
+
+        foreach (var version in new[] { "1.0.0", "1.1.0", "1.2.0-rc.1" })
+        {
+            NupkgFile.Create(folder, "Volo.Blogging.Domain", version, new Dictionary<string, string> { ["lib/net9.0/readme.txt"] = "stand-in" });
+            NupkgFile.Create(folder, "Volo.Blogging.Installer", version, new Dictionary<string, string>
+            {
+                ["content/Volo.Blogging.abpmdl"] = """{ "packages": { "Volo.Blogging.Domain": { "path": "src/Volo.Blogging.Domain/Volo.Blogging.Domain.abppkg" } } }""",
+                ["content/src/Volo.Blogging.Domain/Volo.Blogging.Domain.abppkg"] = """{ "role": "lib.domain" }""",
+            });
         }
 
         foreach (var version in new[] { "1.0.0", "1.1.0" })
@@ -179,21 +190,23 @@ public class NugetTests : IClassFixture<NugetFeed>, IAsyncLifetime
     }
 
     [Fact]
-    public async Task Update_and_switch_adjust_the_import_and_solution_versions_after_the_hosts_step()
+    public async Task Update_and_switch_to_preview_change_the_volo_package_versions_and_the_import_follows()
     {
         var project = "src/Acme.Shop.Domain/Acme.Shop.Domain.csproj";
-        var shop = CreateShop("1.0.0", """    <PackageReference Include="Acme.Blog.Domain" Version="1.1.0" />""" + "\n" +
-                                       """    <PackageReference Include="Volo.Abp.Ddd.Domain" Version="9.0.0" />""" + "\n");
+        var shop = CreateShop("1.0.0", """    <PackageReference Include="Volo.Blogging.Domain" Version="1.0.0" />""" + "\n" +
+                                       """    <PackageReference Include="Volo.Abp.Ddd.Domain" Version="9.0.0" />""" + "\n", "Volo.Blogging");
 
+        // The newest stable version; a Volo. package the feed lacks is left as it is (and so is the abpsln version read from it).
         await RunAsync("update", "-sn", Path.Combine(shop, "Acme.Shop.abpmdl"), "-abpsln", Path.Combine(shop, "Acme.Shop.abpsln"));
-        Assert.Contains("nothing was changed", _cli.Output);
+        Assert.Contains("""<PackageReference Include="Volo.Blogging.Domain" Version="1.1.0" />""", Read(shop, project));
         Assert.Contains("\"version\": \"1.1.0\"", Read(shop, "Acme.Shop.abpmdl"));
+        Assert.Contains("Volo.Abp.Ddd.Domain was not found in the package sources", _cli.Output);
+        Assert.Contains("""<PackageReference Include="Volo.Abp.Ddd.Domain" Version="9.0.0" />""", Read(shop, project));
         Assert.Contains("\"AbpFramework\": \"9.0.0\"", Read(shop, "Acme.Shop.abpsln"));
 
-        Write(shop, project, Read(shop, project).Replace("Version=\"1.1.0\"", "Version=\"1.0.0\""));
-        await RunAsync("switch-to-stable", "-d", shop);
-        Assert.Contains("latest stable versions", _cli.Output);
-        Assert.Contains("\"version\": \"1.0.0\"", Read(shop, "Acme.Shop.abpmdl"));
+        await RunAsync("switch-to-preview", "-d", shop);
+        Assert.Contains("""<PackageReference Include="Volo.Blogging.Domain" Version="1.2.0-rc.1" />""", Read(shop, project));
+        Assert.Contains("\"version\": \"1.2.0-rc.1\"", Read(shop, "Acme.Shop.abpmdl"));
     }
 
     [Fact]
@@ -287,13 +300,13 @@ public class NugetTests : IClassFixture<NugetFeed>, IAsyncLifetime
         return output;
     }
 
-    /// <summary>A solution with module Acme.Shop: one domain package, its .sln, and Acme.Blog imported (installed) at the version.</summary>
-    private string CreateShop(string? blogVersion, string references = "")
+    /// <summary>A solution with module Acme.Shop: one domain package, its .sln, and the module (Acme.Blog) imported (installed) at the version.</summary>
+    private string CreateShop(string? importVersion, string references = "", string import = "Acme.Blog")
     {
         var shop = Path.Combine(_cli.Root, "shop-" + Guid.NewGuid().ToString("N")[..8]);
         Write(shop, "Acme.Shop.abpsln", """{ "id": "1b0c4e4e-6f4a-4a43-9d2e-5c1c7f7f1a11", "modules": { "Acme.Shop": { "path": "Acme.Shop.abpmdl" } } }""");
         Write(shop, "Acme.Shop.abpmdl", """{ "packages": { "Acme.Shop.Domain": { "path": "src/Acme.Shop.Domain/Acme.Shop.Domain.abppkg" } }, "imports": {""" +
-                                        (blogVersion == null ? "" : $$""" "Acme.Blog": { "version": "{{blogVersion}}", "isInstalled": true } """) + "} }");
+                                        (importVersion == null ? "" : $$""" "{{import}}": { "version": "{{importVersion}}", "isInstalled": true } """) + "} }");
         Write(shop, "Acme.Shop.sln", "Microsoft Visual Studio Solution File, Format Version 12.00\nGlobal\nEndGlobal\n");
         Write(shop, "src/Acme.Shop.Domain/Acme.Shop.Domain.abppkg", """{ "role": "lib.domain" }""");
         Write(shop, "src/Acme.Shop.Domain/Acme.Shop.Domain.csproj", NugetFeed.Csproj(references));

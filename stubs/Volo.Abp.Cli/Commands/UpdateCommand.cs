@@ -1,27 +1,44 @@
-// Stands in for the command-line host's "update" command (namespace Volo.Abp.Cli.Commands). The
-// host's package updater is not rebuilt: this plain stand-in prints what it would update and changes
-// nothing.
+// Stands in for the command-line host's "update" command (namespace Volo.Abp.Cli.Commands). Its
+// NuGet part: every "Volo." package reference in the project files under the solution folder
+// (-sp/-sn, a folder or a file in it, else the current folder) gets the version -v, else the newest
+// stable version the configured sources hold. The npm part needs the maker's npm packages: it prints
+// what it would update and changes nothing.
 using System.Text;
 using Volo.Abp.Cli.Args;
+using Volo.Abp.Cli.Version;
 using Volo.Abp.DependencyInjection;
 
 namespace Volo.Abp.Cli.Commands;
 
 public class UpdateCommand : IConsoleCommand, ITransientDependency
 {
-    public Task ExecuteAsync(CommandLineArgs commandLineArgs)
+    private readonly PackageVersionCheckerService _packageVersionCheckerService;
+
+    public UpdateCommand(PackageVersionCheckerService packageVersionCheckerService)
+    {
+        _packageVersionCheckerService = packageVersionCheckerService;
+    }
+
+    public async Task ExecuteAsync(CommandLineArgs commandLineArgs)
     {
         var directory = commandLineArgs.Options.GetOrNull("sp", "solution-path") ??
                         commandLineArgs.Options.GetOrNull("sn", "solution-name") ??
                         Directory.GetCurrentDirectory();
-        var version = commandLineArgs.Options.GetOrNull("v", "version") ?? "the latest version";
+        directory = Directory.Exists(directory) ? directory : Path.GetDirectoryName(Path.GetFullPath(directory))!;
+        var version = commandLineArgs.Options.GetOrNull("v", "version");
         var kinds = new[] { "nuget", "npm" }.Where(commandLineArgs.Options.ContainsKey).ToArray();
 
-        Console.WriteLine(
-            $"Would update the {(kinds.Length == 0 ? "NuGet and npm" : string.Join(" and ", kinds))} packages in " +
-            $"'{directory}' to {version}; the package updater of the command-line host is not available here, so nothing was changed.");
+        if (kinds.Length == 0 || kinds.Contains("nuget"))
+        {
+            await VoloPackageReferences.SetVersionsAsync(directory, async id =>
+                version ?? (await _packageVersionCheckerService.GetLatestVersionOrNullAsync(id))?.Version.ToString());
+        }
 
-        return Task.CompletedTask;
+        if (kinds.Length == 0 || kinds.Contains("npm"))
+        {
+            Console.WriteLine($"Would update the npm packages in '{directory}' to {version ?? "the latest version"}; " +
+                              "the npm updater of the command-line host is not available here, so they were not changed.");
+        }
     }
 
     public string GetUsageInfo()
