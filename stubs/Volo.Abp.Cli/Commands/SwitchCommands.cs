@@ -10,63 +10,54 @@ using Volo.Abp.DependencyInjection;
 
 namespace Volo.Abp.Cli.Commands;
 
-public class SwitchToPreviewCommand : ITransientDependency
+public class SwitchToPreviewCommand : SwitchCommandBase
 {
-    private readonly PackageVersionCheckerService _packageVersionCheckerService;
-
     public SwitchToPreviewCommand(PackageVersionCheckerService packageVersionCheckerService)
+        : base(packageVersionCheckerService, includePreviews: true)
     {
-        _packageVersionCheckerService = packageVersionCheckerService;
-    }
-
-    public Task ExecuteAsync(CommandLineArgs commandLineArgs)
-    {
-        return VoloPackageReferences.SwitchAsync(commandLineArgs, _packageVersionCheckerService, includePreviews: true);
     }
 }
 
-public class SwitchToNightlyCommand : ITransientDependency
+public class SwitchToNightlyCommand : SwitchCommandBase
 {
-    private readonly PackageVersionCheckerService _packageVersionCheckerService;
-
     public SwitchToNightlyCommand(PackageVersionCheckerService packageVersionCheckerService)
+        : base(packageVersionCheckerService, includePreviews: true)
     {
-        _packageVersionCheckerService = packageVersionCheckerService;
-    }
-
-    public Task ExecuteAsync(CommandLineArgs commandLineArgs)
-    {
-        return VoloPackageReferences.SwitchAsync(commandLineArgs, _packageVersionCheckerService, includePreviews: true);
     }
 }
 
-public class SwitchToStableCommand : ITransientDependency
+public class SwitchToStableCommand : SwitchCommandBase
+{
+    public SwitchToStableCommand(PackageVersionCheckerService packageVersionCheckerService)
+        : base(packageVersionCheckerService, includePreviews: false)
+    {
+    }
+}
+
+public abstract class SwitchCommandBase : ITransientDependency
 {
     private readonly PackageVersionCheckerService _packageVersionCheckerService;
+    private readonly bool _includePreviews;
 
-    public SwitchToStableCommand(PackageVersionCheckerService packageVersionCheckerService)
+    protected SwitchCommandBase(PackageVersionCheckerService packageVersionCheckerService, bool includePreviews)
     {
         _packageVersionCheckerService = packageVersionCheckerService;
+        _includePreviews = includePreviews;
     }
 
     public Task ExecuteAsync(CommandLineArgs commandLineArgs)
-    {
-        return VoloPackageReferences.SwitchAsync(commandLineArgs, _packageVersionCheckerService, includePreviews: false);
-    }
-}
-
-internal static class VoloPackageReferences
-{
-    public static Task SwitchAsync(CommandLineArgs commandLineArgs, PackageVersionCheckerService packageVersionCheckerService, bool includePreviews)
     {
         var directory = commandLineArgs.Options.GetOrNull("sd", "solution-directory") ??
                         commandLineArgs.Options.GetOrNull("d", "directory") ??
                         Directory.GetCurrentDirectory();
 
-        return SetVersionsAsync(directory, async id =>
-            (await packageVersionCheckerService.GetLatestVersionOrNullAsync(id, includeNightly: includePreviews))?.Version.ToString());
+        return VoloPackageReferences.SetVersionsAsync(directory, async id =>
+            (await _packageVersionCheckerService.GetLatestVersionOrNullAsync(id, includeNightly: _includePreviews))?.Version.ToString());
     }
+}
 
+internal static class VoloPackageReferences
+{
     /// <summary>
     /// Every PackageReference whose id starts with "Volo." in the project files under the folder gets
     /// the version that versionOf gives for its id (asked once per id); where it gives none, the
