@@ -207,6 +207,10 @@ public class NugetTests : IClassFixture<NugetFeed>, IAsyncLifetime
         await RunAsync("switch-to-preview", "-d", shop);
         Assert.Contains("""<PackageReference Include="Volo.Blogging.Domain" Version="1.2.0-rc.1" />""", Read(shop, project));
         Assert.Contains("\"version\": \"1.2.0-rc.1\"", Read(shop, "Acme.Shop.abpmdl"));
+
+        // A bare solution file name is looked for in the current folder.
+        await _cli.RunInAsync(shop, "update", "-sn", "Acme.Shop.sln", "-v", "1.0.0", "-scvc", "-sevc");
+        Assert.Contains("\"version\": \"1.0.0\"", Read(shop, "Acme.Shop.abpmdl"));
     }
 
     [Fact]

@@ -24,21 +24,6 @@ public class PackageTests
         return Path.Combine(dir, "Acme.Shop.Catalog.abpmdl");
     }
 
-    /// <summary>add-package-ref and analyse work on the current folder.</summary>
-    private async Task RunInAsync(string folder, params string[] args)
-    {
-        var current = Directory.GetCurrentDirectory();
-        Directory.SetCurrentDirectory(folder);
-        try
-        {
-            await _cli.RunAsync(args);
-        }
-        finally
-        {
-            Directory.SetCurrentDirectory(current);
-        }
-    }
-
     private static string Read(string module, string package, string file) =>
         File.ReadAllText(Path.Combine(Path.GetDirectoryName(module)!, "src", package, file));
 
@@ -96,22 +81,22 @@ public class PackageTests
         await _cli.RunAsync("new-package", "-t", "lib.domain", "-m", module, "-f", "src");
         await _cli.RunAsync("new-package", "-t", "lib.application", "-m", module, "-f", "src");
 
-        await RunInAsync(Path.Combine(src, "Acme.Shop.Catalog.Application"), "add-package-ref", "Acme.Shop.Catalog.Domain");
+        await _cli.RunInAsync(Path.Combine(src, "Acme.Shop.Catalog.Application"), "add-package-ref", "Acme.Shop.Catalog.Domain");
 
         Assert.Contains("<ProjectReference Include=\"../Acme.Shop.Catalog.Domain/Acme.Shop.Catalog.Domain.csproj\" />",
             Read(module, "Acme.Shop.Catalog.Application", "Acme.Shop.Catalog.Application.csproj"));
         Assert.Contains("typeof(AcmeShopCatalogDomainModule)", Read(module, "Acme.Shop.Catalog.Application", "Shop.CatalogApplicationModule.cs"));
 
         // Refused: the same reference again, a reference back that closes a loop, a package of no module.
-        await RunInAsync(Path.Combine(src, "Acme.Shop.Catalog.Application"), "add-package-ref", "Acme.Shop.Catalog.Domain");
+        await _cli.RunInAsync(Path.Combine(src, "Acme.Shop.Catalog.Application"), "add-package-ref", "Acme.Shop.Catalog.Domain");
         Assert.Contains("AbpStudio:PackageAlreadyReferenced (Package: Acme.Shop.Catalog.Domain)", await _cli.WaitForOutputAsync("PackageAlreadyReferenced"));
 
-        await RunInAsync(Path.Combine(src, "Acme.Shop.Catalog.Domain"), "add-package-ref", "Acme.Shop.Catalog.Application");
+        await _cli.RunInAsync(Path.Combine(src, "Acme.Shop.Catalog.Domain"), "add-package-ref", "Acme.Shop.Catalog.Application");
         Assert.Contains("AbpStudio:CircularPackageReference (Package: Acme.Shop.Catalog.Application)", await _cli.WaitForOutputAsync("CircularPackageReference"));
         Assert.DoesNotContain("Application", Read(module, "Acme.Shop.Catalog.Domain", "Acme.Shop.Catalog.Domain.csproj"));
 
         var outside = await Assert.ThrowsAsync<KeyNotFoundException>(() =>
-            RunInAsync(Path.Combine(src, "Acme.Shop.Catalog.Domain"), "add-package-ref", "Acme.Blog.Domain"));
+            _cli.RunInAsync(Path.Combine(src, "Acme.Shop.Catalog.Domain"), "add-package-ref", "Acme.Blog.Domain"));
         Assert.Contains("'Acme.Blog.Domain'", outside.Message);
     }
 
@@ -123,7 +108,7 @@ public class PackageTests
 
         // The licence code of the developer key, which the refusing licence service never grants, is
         // read before any analyser project is written.
-        var error = await Assert.ThrowsAsync<NullReferenceException>(() => RunInAsync(Path.GetDirectoryName(module)!, "analyse"));
+        var error = await Assert.ThrowsAsync<NullReferenceException>(() => _cli.RunInAsync(Path.GetDirectoryName(module)!, "analyse"));
 
         Assert.Null(StudioModelHandler.DeveloperApiKey);
         Assert.Contains("StudioPackageAnalyzer.AnalyzeAsync", error.StackTrace);

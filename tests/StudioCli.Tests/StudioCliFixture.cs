@@ -78,6 +78,21 @@ public sealed class StudioCliFixture : IDisposable
         await Application.ServiceProvider.GetRequiredService<StudioCliService>().RunAsync(args);
     }
 
+    /// <summary>For commands that work on the current folder.</summary>
+    public async Task RunInAsync(string folder, params string[] args)
+    {
+        var current = Directory.GetCurrentDirectory();
+        Directory.SetCurrentDirectory(folder);
+        try
+        {
+            await RunAsync(args);
+        }
+        finally
+        {
+            Directory.SetCurrentDirectory(current);
+        }
+    }
+
     /// <summary>Log lines are written by the logger's own thread, so they are waited for.</summary>
     public async Task<string> WaitForOutputAsync(string text)
     {

@@ -80,7 +80,13 @@ public class StudioUpdateCommand : StudioConsoleCommandBase
             return moduleName;
         }
         
-        return FileSystem.Directory.GetFiles(FileSystem.Path.GetDirectoryName(moduleName)!, "*.abpmdl", SearchOption.TopDirectoryOnly).FirstOrDefault();
+        var moduleDirectory = FileSystem.Path.GetDirectoryName(moduleName);
+        if (moduleDirectory.IsNullOrWhiteSpace())
+        {
+            moduleDirectory = FileSystem.Directory.GetCurrentDirectory();
+        }
+
+        return FileSystem.Directory.GetFiles(moduleDirectory!, "*.abpmdl", SearchOption.TopDirectoryOnly).FirstOrDefault();
     }    
     
     /// <summary>
