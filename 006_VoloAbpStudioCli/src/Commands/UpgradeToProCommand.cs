@@ -68,7 +68,7 @@ public class UpgradeToProCommand : StudioConsoleCommandBase
         }
         
         var isAvailable = await solutionUpgradeAvailabilityChecker.CheckAsync(new SolutionUpgradeAvailabilityContext(
-            Directory.GetCurrentDirectory()
+            directoryArgument
         ));
         
         // A false result is reported as already Pro. It stops the command before any upgrader is
@@ -87,7 +87,7 @@ public class UpgradeToProCommand : StudioConsoleCommandBase
         }
 
         var context = new SolutionUpgradeContext(
-            Directory.GetCurrentDirectory(),
+            directoryArgument,
             moduleFile,
             templateType
         );
