@@ -669,7 +669,7 @@ public static class SolutionTemplateCliServiceExtensions
         CommandLineArgs commandLineArgs)
     {
         templateConfig.Aspire =
-            !commandLineArgs.Options.ContainsKey(Options.Aspire.Long);
+            commandLineArgs.Options.ContainsKey(Options.Aspire.Long);
 
         cliService.Logger.LogInformation(
             "Add .Net Aspire: " + (templateConfig.Aspire ? "Yes" : "No")
