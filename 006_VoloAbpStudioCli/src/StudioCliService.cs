@@ -106,7 +106,7 @@ public class StudioCliService : ITransientDependency
         }
         catch (Exception ex) when (ex is CliUsageException or AbpAuthorizationException)
         {
-            AnsiConsole.MarkupLine($"[bold OrangeRed1]:locked: {ex.Message}[/]");
+            AnsiConsole.MarkupLine($"[bold OrangeRed1]:locked: {Markup.Escape(ex.Message)}[/]");
         }
         catch (BusinessException exception)
         {
@@ -267,7 +267,7 @@ public class StudioCliService : ITransientDependency
     protected virtual async Task RunPromptAsync()
     {
         var commandLineText = GetCommandLineText();
-        while (true)
+        while (commandLineText != null)
         {
             try
             {
@@ -284,7 +284,7 @@ public class StudioCliService : ITransientDependency
             }
             catch (Exception ex) when (ex is CliUsageException or AbpAuthorizationException)
             {
-                AnsiConsole.MarkupLine($"[bold OrangeRed1]:locked: {ex.Message}[/]");
+                AnsiConsole.MarkupLine($"[bold OrangeRed1]:locked: {Markup.Escape(ex.Message)}[/]");
             }
             catch (BusinessException businessException)
             {

@@ -72,6 +72,15 @@ public class StudioCliTests
         // Missing required argument: the usage error is printed, not thrown.
         await _cli.RunAsync("batch");
         Assert.Contains("Must provide a file name/path", _cli.Output);
+
+        // A usage text with brackets is printed as it is.
+        await _cli.RunAsync("install-module");
+        Assert.Contains("abp install-module <module-name> [options]", _cli.Output);
+
+        // Input that ends without "exit" ends the prompt, also after a usage error there.
+        Console.SetIn(new StringReader("install-module\n"));
+        await _cli.RunAsync("prompt").WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.Contains("Module name is missing!", _cli.Output);
     }
 
     [Fact]
