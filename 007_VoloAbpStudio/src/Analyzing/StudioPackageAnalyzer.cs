@@ -420,8 +420,10 @@ public class StudioPackageAnalyzer : XmlFileManagerBase, IStudioPackageAnalyzer,
         
         if (abpCorePath == null)
         {
-            Publish(path, out var publishOutput);
-            abpCorePath = FindAbpCoreDll(publishOutput);
+            var publishFolder = Publish(path, out _);
+            abpCorePath = Directory.Exists(publishFolder)
+                ? Directory.GetFiles(publishFolder, "Volo.Abp.Core.dll", SearchOption.AllDirectories).FirstOrDefault()
+                : null;
 
             if (abpCorePath == null)
             {
