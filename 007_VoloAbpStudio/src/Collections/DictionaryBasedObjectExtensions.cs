@@ -63,13 +63,13 @@ public static class DictionaryBasedObjectExtensions
 
     public static TProperty GetPropertyOrException<TProperty>(this DictionaryBasedObject dictionaryBasedObject, string name, string exceptionMessage = null)
     {
-        var value = dictionaryBasedObject.GetPropertyOrDefault<TProperty>(name);
+        var value = dictionaryBasedObject.GetPropertyOrDefault(name);
         if (value == null)
         {
             throw new AbpStudioException(message: exceptionMessage ?? $"Property '{name}' is not found.");
         }
 
-        return value;
+        return dictionaryBasedObject.GetPropertyOrDefault<TProperty>(name);
     }
 
     public static string GetPropertyOrException(this DictionaryBasedObject dictionaryBasedObject, string name, string exceptionMessage = null)
