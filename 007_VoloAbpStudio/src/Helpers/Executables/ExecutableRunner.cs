@@ -59,7 +59,7 @@ public class ExecutableRunner : IExecutableRunner, ISingletonDependency
         if (PlatformHelper.GetPlatform() == RuntimePlatform.Windows)
         {
             cmd = CliWrap.Cli.Wrap("pwsh")
-                .WithArguments($"-Command \"{path}")
+                .WithArguments($"-Command \"{path}\"")
                 .WithWorkingDirectory(Path.GetDirectoryName(path))
                 .WithValidation(CommandResultValidation.None);
         }
