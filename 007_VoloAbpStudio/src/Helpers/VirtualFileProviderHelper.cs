@@ -30,7 +30,7 @@ public static class VirtualFileProviderHelper
         {
             var directoryPath = path + "/" + directory.Name;
             // With path "/t" and directory "src", "/t/src" is stored as "src".
-            fileEntries.Add(new FileEntry(directoryPath.Replace(path, string.Empty).RemovePreFix("/"), null, true));
+            fileEntries.Add(new FileEntry(directoryPath.RemovePreFix(path).RemovePreFix("/"), null, true));
             
             var subDirectories = virtualFileProvider.GetDirectoryContents(directoryPath).Where(x => x.IsDirectory).ToList();
             if (subDirectories.Count > 0)
@@ -51,7 +51,7 @@ public static class VirtualFileProviderHelper
         foreach (var directory in directories)
         {
             var directoryPath = rootPath + "/" + directory.Name;
-            fileEntries.Add(new FileEntry(directoryPath.Replace(templatePath, string.Empty).RemovePreFix("/"), null, true));
+            fileEntries.Add(new FileEntry(directoryPath.RemovePreFix(templatePath).RemovePreFix("/"), null, true));
             
             var subDirectories = virtualFileProvider.GetDirectoryContents(directoryPath).Where(x => x.IsDirectory).ToList();
             if (subDirectories.Count > 0)
