@@ -169,9 +169,9 @@ public class KubernetesTunnelService : IKubernetesTunnelService, ITransientDepen
         var wireGuardPassword = await GetWireGuardPasswordOrNullAsync(solution.Id, profile, isWgEasyHelmChartAlreadyInstalled);
         if (wireGuardPassword is null)
         {
-            // Eight hex characters from a new GUID with its dashes removed. It is saved before the
+            // The hex characters of a new GUID with its dashes removed. It is saved before the
             // chart is installed so that the server and later connections share the same value.
-            wireGuardPassword = Guid.NewGuid().ToString().Replace("-", "").Substring(0, 8);
+            wireGuardPassword = Guid.NewGuid().ToString().Replace("-", "");
             await SaveNewWireGuardPasswordSecretAsync(profile, solution.Id, wireGuardPassword);
         }
         await CheckIngressClass(kubernetesClient);
@@ -318,6 +318,7 @@ public class KubernetesTunnelService : IKubernetesTunnelService, ITransientDepen
         rollbackActions.Push(async () =>
         {
             await HostsFileManager.RemoveRecordsFromHostsFileAsync(profile.Namespace);
+            await HostsFileManager.RemoveRecordsFromHostsFileAsync(profile.Namespace + "-127");
         });
         await RetryAsync(
             actionToRetried: async () =>
@@ -407,6 +408,7 @@ public class KubernetesTunnelService : IKubernetesTunnelService, ITransientDepen
         Logger.LogInformation("Removing service ips from the hosts file...");
         await _taskStatusUpdater.UpdateAsync(taskId, "Removing service ips from the hosts file...");
         await HostsFileManager.RemoveRecordsFromHostsFileAsync(profile.Namespace);
+        await HostsFileManager.RemoveRecordsFromHostsFileAsync(profile.Namespace + "-127");
         await HostsFileManager.RemoveRecordsFromHostsFileAsync("wireguard");
         KubernetesConnectionStock.RemoveProfile(profile);
         // This runs last because the frpc container name and the hosts tags removed above were
@@ -654,7 +656,18 @@ public class KubernetesTunnelService : IKubernetesTunnelService, ITransientDepen
         {
             await RunPowershellScript(_fileSystem.Path.Combine(interceptionFolder, "uninstall.ps1"));
         });
-        await RunPowershellScript(_fileSystem.Path.Combine(interceptionFolder, "install.ps1"));
+        await RetryAsync(
+            actionToRetried: async () =>
+            {
+                await RunPowershellScript(_fileSystem.Path.Combine(interceptionFolder, "install.ps1"));
+            },
+            onRetry: (exception, _, retryCount, _) =>
+            {
+                Logger.LogWarning(
+                    $"Failed to installing interception service. Exception: {exception.Message} Retrying... ({retryCount})");
+            },
+            rollbackActions,
+            cancellationToken);
         await _taskStatusUpdater.UpdateAsync(taskId, $"Adding interception service ip to host file...");
         rollbackActions.Push(async () =>
         {
@@ -1049,7 +1062,7 @@ public class KubernetesTunnelService : IKubernetesTunnelService, ITransientDepen
             var processStartInfo = new ProcessStartInfo()
             {
                 FileName = "pwsh",
-                Arguments = $"-Command \"{file}",
+                Arguments = $"-File \"{file}\"",
                 WorkingDirectory = _fileSystem.Path.GetDirectoryName(file)!
             };
 
@@ -1263,7 +1276,7 @@ public class KubernetesTunnelService : IKubernetesTunnelService, ITransientDepen
         CmdHelper.RunCmd($"docker run" +
                          $" --restart=always" +
                          $" --network host -d -v" +
-                         $" {filePath}:/etc/frp/frpc.ini" +
+                         $" \"{filePath}:/etc/frp/frpc.ini\"" +
                          $" --name {CalculateProxyFrcpContainerName(nameSpace)} snowdreamtech/frpc:0.51.3");
     }
 
@@ -1284,7 +1297,7 @@ public class KubernetesTunnelService : IKubernetesTunnelService, ITransientDepen
         CmdHelper.RunCmd(
             $"docker run " +
             $"--restart=always " +
-            $"--network host -d -v {_fileSystem.Path.Combine(interceptionFolder, "frpc", "frpc.ini")}:/etc/frp/frpc.ini" +
+            $"--network host -d -v \"{_fileSystem.Path.Combine(interceptionFolder, "frpc", "frpc.ini")}:/etc/frp/frpc.ini\"" +
             $" --name {frcpContainerName} " +
             $"snowdreamtech/frpc:0.51.3");
     }
