@@ -91,7 +91,7 @@ public class AngularModuleInstaller : IAngularModuleInstaller, ITransientDepende
                         var relativePath = PathHelper.GetRelativePath(tsConfigJsonFile, System.IO.Path.Combine(System.IO.Path.GetDirectoryName(referenceModulePath), path), true);
                         pathArray.Add(relativePath);
                     }
-                    paths.Add(tsJsonPathRecordConfiguration.Name, pathArray);
+                    paths[tsJsonPathRecordConfiguration.Name] = pathArray;
                 }
             }
         }
