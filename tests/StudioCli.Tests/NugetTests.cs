@@ -176,6 +176,12 @@ public class NugetTests : IClassFixture<NugetFeed>, IAsyncLifetime
         await RunAsync("install-module", "Acme.Blog", "-t", Path.Combine(shop, "Acme.Shop.abpmdl"), "-v", "1.0.0");
         Assert.Contains("\"version\": \"1.0.0\",\n      \"isInstalled\": true", Read(shop, "Acme.Shop.abpmdl").ReplaceLineEndings("\n"));
 
+        // Into a non-layered app (a lone host project), the host references the module's packages.
+        var app = CreateShop(null);
+        Write(app, "src/Acme.Shop.Domain/Acme.Shop.Domain.abppkg", """{ "role": "host.mvc" }""");
+        await RunAsync("install-module", "Acme.Blog", "-t", Path.Combine(app, "Acme.Shop.abpmdl"));
+        Assert.Contains("""<PackageReference Include="Acme.Blog.Domain" Version="1.1.0" />""", Read(app, "src/Acme.Shop.Domain/Acme.Shop.Domain.csproj"));
+
         var local = Path.Combine(_cli.Root, "local-blog");
         foreach (var (name, text) in NugetFeed.BlogSource)
         {

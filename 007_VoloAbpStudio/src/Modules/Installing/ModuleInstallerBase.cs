@@ -584,8 +584,8 @@ public abstract class ModuleInstallerBase
     
     /// <summary>
     /// Order matters. The microservice shape is tested first, then the standard module shape, then
-    /// the non-layered shape. A lone host project is reported as Unknown, so GetTargetPackages does
-    /// not route it through the non-layered branches.
+    /// the non-layered shape. A lone host project is reported as NoLayers, so GetTargetPackages
+    /// routes it through the non-layered branches.
     /// </summary>
     protected TemplateType GetTargetModuleType(List<PackageInfo> packages)
     {
@@ -603,7 +603,7 @@ public abstract class ModuleInstallerBase
         {
             if (packages.Count == 1 && PackageTypes.IsHostProject(packages.First().Role))
             {
-                moduleType = TemplateType.Unknown; 
+                moduleType = TemplateType.NoLayers; 
             }          
             else if (IsNonLayeredBlazorWasmArchitecture(packages))
             {
