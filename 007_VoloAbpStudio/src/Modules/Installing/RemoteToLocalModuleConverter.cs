@@ -109,7 +109,7 @@ public class RemoteToLocalModuleConverter : IRemoteToLocalModuleConverter, ITran
         foreach (var masterModule in module.MasterModules)
         {
             await _modulePackageReferenceConverter.ConvertAsync(options[module.Name].OutputFolder,
-                new[] { options[module.Name].OutputFolder });
+                new[] { options[masterModule.Name].OutputFolder });
             await ConvertToProjectReferences(masterModule, targetFolder, options);
         }
     }
