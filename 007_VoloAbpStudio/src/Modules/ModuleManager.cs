@@ -189,7 +189,7 @@ public class ModuleManager : StudioDomainServiceBase, IModuleManager
         }
 
         // Rejects moving a folder into itself or below itself.
-        if (toFolderPath.StartsWith(folderPath))
+        if (toFolderPath == folderPath || toFolderPath.StartsWith(folderPath.EnsureEndsWith('/')))
         {
             throw new AbpStudioException("AbpStudio:ModuleNameRequiredForImportInfo");
         }
