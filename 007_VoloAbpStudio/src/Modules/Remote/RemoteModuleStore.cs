@@ -112,6 +112,11 @@ public class RemoteModuleStore : StudioDomainServiceBase, IRemoteModuleStore, IS
     {
         var sources = await _remoteModuleSourceFileManager.GetAllAsync();
 
+        foreach (var removedSource in _moduleSourceDictionary.Keys.Except(sources).ToList())
+        {
+            _moduleSourceDictionary.Remove(removedSource);
+        }
+
         foreach (var source in sources)
         {
             await RefreshSourceAsync(source);
