@@ -111,10 +111,11 @@ public abstract class PackageBuilderBase : IPackageBuilder, ITransientDependency
         {
             // Swaps the .abppkg extension for .csproj, e.g. ".../Acme.Domain/Acme.Domain.abppkg"
             // becomes ".../Acme.Domain/Acme.Domain.csproj". This relies on both files sharing a
-            // name and folder. The first framework starting with "net" wins, in the order the
-            // packages are enumerated.
+            // name and folder. The first framework starting with "net" but not "netstandard" wins,
+            // in the order the packages are enumerated.
             var found = (await CsprojFileManager.GetTargetFrameworksAsync(package.Path.RemovePostFix(".abppkg") + ".csproj"))
-                .FirstOrDefault(x => x.StartsWith("net", StringComparison.OrdinalIgnoreCase));
+                .FirstOrDefault(x => x.StartsWith("net", StringComparison.OrdinalIgnoreCase) &&
+                                     !x.StartsWith("netstandard", StringComparison.OrdinalIgnoreCase));
             if (found != null)
             {
                 return found;
@@ -440,7 +441,7 @@ public abstract class PackageBuilderBase : IPackageBuilder, ITransientDependency
         var nameParts = packageName.Split('.');
         foreach (var namePart in nameParts)
         {
-            if (namePart == packageSuffixParts.First())
+            if (namePart == packageSuffixParts.FirstOrDefault())
             {
                 packageSuffixParts.RemoveAt(0);
             }
