@@ -102,10 +102,10 @@ public class MvcPageOverrider : PageOverriderBase, IMvcPageOverrider, ITransient
 
        // Both the fully qualified and the short @model forms are rewritten. For example, "@model
        // Volo.Account.Web.Pages.Account.LoginModel" becomes "@model
-       // Volo.Account.Web.Pages.Account.MyLoginModel;".
-       content = Regex.Replace(content, "@model\\s*" + classFullName + "(\\s|;)", "@model " + overridePageClassNamespace + ";");
+       // Volo.Account.Web.Pages.Account.MyLoginModel", keeping the character that followed it.
+       content = Regex.Replace(content, "@model\\s*" + classFullName + "(\\s|;)", "@model " + overridePageClassNamespace + "$1");
        
-       content = Regex.Replace(content, "@model\\s*" + className + "(\\s|;)", "@model " +overrideClassName + ";");
+       content = Regex.Replace(content, "@model\\s*" + className + "(\\s|;)", "@model " +overrideClassName + "$1");
 
        return content;
     }
