@@ -63,8 +63,7 @@ public class AdministrativeManager : ISingletonDependency
         else if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
         {
             // The command goes into a uniquely named temp script that osascript runs with
-            // administrator privileges. Here the file name is quoted, while in StartAsAdminAsync
-            // it is not.
+            // administrator privileges. The file name is quoted here and in StartAsAdminAsync.
             var shellCommand = $"\"{fileName}\" {arguments}";
             var startScriptFile = Path.Combine(Path.GetTempPath(), $"start-abp-studio-{Guid.NewGuid()}.sh");
             File.WriteAllText(startScriptFile, shellCommand);
@@ -152,7 +151,7 @@ public class AdministrativeManager : ISingletonDependency
         }
         else if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
         {
-            var shellCommand = $"{fileName} {arguments}";
+            var shellCommand = $"\"{fileName}\" {arguments}";
             var startScriptFile = Path.Combine(Path.GetTempPath(), $"start-abp-studio-{Guid.NewGuid()}.sh");
             await File.WriteAllTextAsync(startScriptFile, shellCommand);
             CmdHelper.RunCmdAndGetOutput(
