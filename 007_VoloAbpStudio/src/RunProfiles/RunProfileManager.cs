@@ -161,7 +161,7 @@ public class RunProfileManager : StudioDomainServiceBase, IRunProfileManager
         }
 
         // A folder cannot be moved into itself or below itself.
-        if (toFolderPath.StartsWith(folderPath))
+        if (toFolderPath == folderPath || toFolderPath.StartsWith(folderPath.EnsureEndsWith('/')))
         {
             throw new AbpStudioException("AbpStudio:ModuleNameRequiredForImportInfo");
         }
