@@ -105,7 +105,8 @@ public class CliApplicationRunner : ApplicationRunner
 
     private async Task StartAndObserveAsync(Command command)
     {
-        command
+        var started = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var observeTask = command
             .Observe(Encoding.Default, Encoding.Default, default, _runCancellationTokenSource.Token)
             .ForEachAsync(cmdEvent =>
             {
@@ -113,6 +114,7 @@ public class CliApplicationRunner : ApplicationRunner
                 {
                     case StartedCommandEvent startedCommandEvent:
                         ProcessId = startedCommandEvent.ProcessId;
+                        started.TrySetResult(true);
                         break;
                     case StandardOutputCommandEvent standardOutputCommandEvent:
                         if (!standardOutputCommandEvent.Text.IsNullOrWhiteSpace())
@@ -159,6 +161,20 @@ public class CliApplicationRunner : ApplicationRunner
                         break;
                 }
             });
+
+        _ = observeTask.ContinueWith(t =>
+        {
+            if (t.IsFaulted)
+            {
+                started.TrySetException(t.Exception!.InnerExceptions);
+            }
+            else
+            {
+                started.TrySetResult(true);
+            }
+        }, TaskScheduler.Default);
+
+        await started.Task;
     }
 
     protected override async Task StopApplicationAsync(bool force = false)
