@@ -180,13 +180,13 @@ public class SecretsInfoLoader : JsonFileManagerBase, ISecretsInfoLoader, ITrans
         {
             if (profileName != null)
             {
-                return obj["kubernetesProfiles"]?[solutionId]?[profileName]?[key]?.ToString();
+                return obj["kubernetesProfiles"]?[solutionId]?[profileName]?[key]?.ToString() is { } profileValue ? Decrypt(profileValue) : null;
             }
 
-            return obj["solutions"]?[solutionId]?[key]?.ToString();
+            return obj["solutions"]?[solutionId]?[key]?.ToString() is { } solutionValue ? Decrypt(solutionValue) : null;
         }
 
-        return obj["global"]?[key]?.ToString();
+        return obj["global"]?[key]?.ToString() is { } globalValue ? Decrypt(globalValue) : null;
     }
 
     /// <summary>
