@@ -51,7 +51,7 @@ public class LocalReferenceConverterStep : SolutionBuildPipelineStep
                 return;
             }
 
-            foreach (XmlElement packageNode in packageNodes)
+            foreach (XmlElement packageNode in packageNodes.Cast<XmlElement>().ToList())
             {
                 var packageName = packageNode.Attributes["Include"].Value;
                 
