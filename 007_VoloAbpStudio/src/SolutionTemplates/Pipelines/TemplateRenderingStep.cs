@@ -20,49 +20,54 @@ public class TemplateRenderingStep : SolutionBuildPipelineStep
         // Helper state is static and process-wide, so two runs of this step must not overlap.
         RenderingHelpers.Context = context;
         
-        // Scripts run in name order, so a directory excluded by an earlier script skips its nested
-        // scripts.
-        var templatingSpecifiedFiles = context.Files.Where(x => x.Name.EndsWith("/.templating")).OrderBy(x => x.Name).ToArray();
-
-        foreach (var file in templatingSpecifiedFiles)
+        try
         {
-            
-            if(RenderingHelpers.ExcludedDirectories.Any(d => file.Name.StartsWith(d)))
-            { 
-                continue;
+            // Scripts run in name order, so a directory excluded by an earlier script skips its nested
+            // scripts.
+            var templatingSpecifiedFiles = context.Files.Where(x => x.Name.EndsWith("/.templating")).OrderBy(x => x.Name).ToArray();
+
+            foreach (var file in templatingSpecifiedFiles)
+            {
+
+                if(RenderingHelpers.ExcludedDirectories.Any(d => file.Name.StartsWith(d)))
+                { 
+                    continue;
+                }
+
+                RenderingHelpers.File = file;
+
+                // The rendered output is discarded; a script only acts through the helpers.
+                await Template.Parse(file.Content, file.Name).RenderAsync(context.ScribanTemplateContext);
             }
-            
-            RenderingHelpers.File = file;
-            
-            // The rendered output is discarded; a script only acts through the helpers.
-            await Template.Parse(file.Content, file.Name).RenderAsync(context.ScribanTemplateContext);
+
+
+            // Scripts inside excluded directories stay in the output unrendered.
+            context.Files.RemoveAll(x => 
+                !RenderingHelpers.ExcludedDirectories.Any(d => x.Name.StartsWith(d))
+                && x.Name.EndsWith("/.templating"));
+
+            // Snapshot, so helpers may add, delete or rename entries while this loop runs.
+            var filesWillRendering = context.Files.Where(x => 
+                !RenderingHelpers.ExcludedDirectories.Any(d => x.Name.StartsWith(d))
+            ).Where(x => !context.TemplateConfig.ExcludedFromRenderingFilePostfixes.Any(p => x.Name.EndsWith(p)))
+                .ToArray();
+            foreach (var file in filesWillRendering)
+            {
+                if (CanIgnoreByFileName(file.Name)) {
+                    continue;
+                }
+                RenderingHelpers.File = file;
+                file.SetContent(await Template.Parse(file.Content, file.Name)
+                    .RenderAsync(context.ScribanTemplateContext));
+            }
         }
-
-        
-        // Scripts inside excluded directories stay in the output unrendered.
-        context.Files.RemoveAll(x => 
-            !RenderingHelpers.ExcludedDirectories.Any(d => x.Name.StartsWith(d))
-            && x.Name.EndsWith("/.templating"));
-
-        // Snapshot, so helpers may add, delete or rename entries while this loop runs.
-        var filesWillRendering = context.Files.Where(x => 
-            !RenderingHelpers.ExcludedDirectories.Any(d => x.Name.StartsWith(d))
-        ).Where(x => !context.TemplateConfig.ExcludedFromRenderingFilePostfixes.Any(p => x.Name.EndsWith(p)))
-            .ToArray();
-        foreach (var file in filesWillRendering)
+        finally
         {
-            if (CanIgnoreByFileName(file.Name)) {
-                continue;
-            }
-            RenderingHelpers.File = file;
-            file.SetContent(await Template.Parse(file.Content, file.Name)
-                .RenderAsync(context.ScribanTemplateContext));
+            // Resets static state for the next run, even if a render throws.
+            RenderingHelpers.Context = null;
+            RenderingHelpers.File = null;
+            RenderingHelpers.ExcludedDirectories = new List<string>();
         }
-        
-        // Resets static state for the next run; skipped if any render throws.
-        RenderingHelpers.Context = null;
-        RenderingHelpers.File = null;
-        RenderingHelpers.ExcludedDirectories = new List<string>();
     }
 
     private static bool CanIgnoreByFileName(string fileName) {
