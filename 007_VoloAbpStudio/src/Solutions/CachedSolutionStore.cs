@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
@@ -20,7 +21,7 @@ public class CachedSolutionStore : ISolutionStore, ISingletonDependency
     public CachedSolutionStore(SolutionInfoLoader solutionInfoLoader)
     {
         _solutionInfoLoader = solutionInfoLoader;
-        _solutions = new Dictionary<string, SolutionInfo>(StringComparer.OrdinalIgnoreCase);
+        _solutions = new ConcurrentDictionary<string, SolutionInfo>(StringComparer.OrdinalIgnoreCase);
         _semaphore = new SemaphoreSlim(1, 1);
     }
 
