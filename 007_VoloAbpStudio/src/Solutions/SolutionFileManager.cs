@@ -466,7 +466,7 @@ public class SolutionFileManager : JsonFileManagerBase, ITransientDependency
                 if (module.Value is JObject moduleObject && moduleObject.ContainsKey("folder"))
                 {
                     var moduleFolderPath = moduleObject.Property("folder")!.Value.ToString();
-                    if (moduleFolderPath.StartsWith(folderPath))
+                    if (moduleFolderPath == folderPath || moduleFolderPath.StartsWith(folderPath + "/"))
                     {
                         // Example: moving "a/b" into "x" gives parent "a". A module in "a/b/c"
                         // becomes "/b/c" after the replace, then "x/b/c". With no target it
@@ -571,9 +571,9 @@ public class SolutionFileManager : JsonFileManagerBase, ITransientDependency
                 continue;
             }
             
-            // With an empty toFolder, every module that has a folder loses it, whatever fromFolder
-            // is. Otherwise only modules whose folder equals fromFolder exactly are moved.
-            if (string.IsNullOrEmpty(toFolder) && moduleObject.ContainsKey("folder"))
+            // With an empty toFolder, modules whose folder equals fromFolder lose it. Otherwise only
+            // modules whose folder equals fromFolder exactly are moved.
+            if (string.IsNullOrEmpty(toFolder) && moduleObject.ContainsKey("folder") && moduleObject.Property("folder")!.Value.ToString() == fromFolder)
             {
                 moduleObject.Remove("folder");
             }
@@ -716,12 +716,12 @@ public class SolutionFileManager : JsonFileManagerBase, ITransientDependency
 
         // Get the path of the module
         var moduleToken = moduleObjects[moduleName];
-        // Every occurrence of the old name in the path is replaced, directory parts included:
-        // "Acme/Acme.abpmdl" renamed to "Shop" becomes "Shop/Shop.abpmdl".
+        // Only the file name part of the path is renamed, directory parts stay:
+        // "Acme/Acme.abpmdl" renamed to "Shop" becomes "Acme/Shop.abpmdl".
         var modulePath = PathHelper.Normalize(moduleToken!.As<JObject>().Property("path")!.Value.ToString());
 
         // Calculate the new path
-        var newModulePath = modulePath.Replace(moduleName, newModuleName);
+        var newModulePath = Path.Combine(Path.GetDirectoryName(modulePath) ?? "", Path.GetFileName(modulePath).Replace(moduleName, newModuleName));
 
         // Update the path in the solution file
         moduleToken!.As<JObject>().Property("path")!.Value = newModulePath;
