@@ -367,9 +367,9 @@ public class SolutionManager : StudioDomainServiceBase, ISolutionManager
                 logLevel: LogLevel.Information);
         }
 
-        // Rejects a target that starts with the source path. This covers moving a folder into
-        // itself or into one of its descendants.
-        if (toFolderPath.StartsWith(folderPath))
+        // Rejects a target that is the source path or lies below it. This covers moving a folder
+        // into itself or into one of its descendants.
+        if (toFolderPath == folderPath || toFolderPath.StartsWith(folderPath.EnsureEndsWith('/')))
         {
             throw new AbpStudioException("AbpStudio:ModuleNameRequiredForImportInfo",
                 logLevel: LogLevel.Information);
