@@ -704,7 +704,7 @@ public class RunProfileFileManager : JsonFileManagerBase, ITransientDependency
                     // Application folders are rebased by string. For example, moving "a/b" into
                     // "x" gives parentFolder "a", so an application in "a/b/c" becomes "/b/c" and
                     // then "x/b/c". With no toFolderPath it becomes "b/c".
-                    if (currentFolder.StartsWith(folderPath))
+                    if (currentFolder == folderPath || currentFolder.StartsWith(folderPath + "/"))
                     {
                         var newFolder = currentFolder;
 
