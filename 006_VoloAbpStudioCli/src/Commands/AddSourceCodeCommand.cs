@@ -94,10 +94,10 @@ public class AddSourceCodeCommand : StudioConsoleCommandBase
             }
         };
 
-        foreach (var module2 in module.MasterModules)
+        foreach (var masterModule in module.MasterModules)
         {
             result = result
-                .Concat(GetTargetPaths(targetModulePath, module2, addToSolutionFile))
+                .Concat(GetTargetPaths(targetModulePath, masterModule, addToSolutionFile))
                 .ToDictionary(kvp => kvp.Key, kvp => kvp.Value);
         }
 

@@ -95,17 +95,17 @@ public class StudioUpdateCommand : StudioConsoleCommandBase
     /// </summary>
     private async Task<string?> FindAbpSolutionPathAsync(CommandLineArgs commandLineArgs)
     {
-        var moduleName = commandLineArgs.Options.GetOrNull(
+        var abpSolutionPath = commandLineArgs.Options.GetOrNull(
             Options.AbpSolution.Short,
             Options.AbpSolution.Long
         );
 
-        if (moduleName == null)
+        if (abpSolutionPath == null)
         {
             return FileSystem.Directory.GetFiles(FileSystem.Directory.GetCurrentDirectory(), "*.abpsln", SearchOption.TopDirectoryOnly).FirstOrDefault();
         }
 
-        return moduleName;
+        return abpSolutionPath;
     }    
 
     public override string GetUsageInfo()

@@ -803,11 +803,11 @@ public static class SolutionTemplateCliServiceExtensions
         
         // This reads SolutionName, so SetSolutionName has to run first on configs that carry a
         // solution name.
-        if (templateConfig is ITemplateConfigWithOutputFolderAndSolutionName)
+        if (templateConfig is ITemplateConfigWithOutputFolderAndSolutionName withSolutionName)
         {
             connectionString = connectionString.Replace(
                 "MyProjectName", 
-                ((ITemplateConfigWithOutputFolderAndSolutionName)templateConfig).SolutionName.ProjectName
+                withSolutionName.SolutionName.ProjectName
             );
         }
 
@@ -890,45 +890,45 @@ public static class SolutionTemplateCliServiceExtensions
         SolutionBuilderTemplateConfig templateConfig,
         CommandLineArgs commandLineArgs)
     {
-        if (templateConfig is ITemplateConfigWithOpenIddictAdminUiOption tcmi)
+        if (templateConfig is ITemplateConfigWithOpenIddictAdminUiOption withOpenIddictAdminUi)
         {
-            tcmi.OpenIddictAdmin = 
+            withOpenIddictAdminUi.OpenIddictAdmin = 
                 !(commandLineArgs.Options.ContainsKey(Options.Modules.NoOpenIddictAdminUi));
         }
         
-        if (templateConfig is ITemplateConfigWithChatModuleOption tcwcm)
+        if (templateConfig is ITemplateConfigWithChatModuleOption withChatModule)
         {
-            tcwcm.Chat = 
+            withChatModule.Chat = 
                 commandLineArgs.Options.ContainsKey(Options.Modules.Chat);
         }
         
-        if (templateConfig is ITemplateConfigWithGdprOption tcwg)
+        if (templateConfig is ITemplateConfigWithGdprOption withGdpr)
         {
-            tcwg.Gdpr = 
+            withGdpr.Gdpr = 
                 !(commandLineArgs.Options.ContainsKey(Options.Modules.NoGdpr));
         }
         
-        if (templateConfig is ITemplateConfigWithTextTemplateManagementOption tcwttm)
+        if (templateConfig is ITemplateConfigWithTextTemplateManagementOption withTextTemplateManagement)
         {
-            tcwttm.TextTemplateManagement = 
+            withTextTemplateManagement.TextTemplateManagement = 
                 !(commandLineArgs.Options.ContainsKey(Options.Modules.NoTextTemplateManagement));
         }
         
-        if (templateConfig is ITemplateConfigWithLanguageManagementOption tcwlm)
+        if (templateConfig is ITemplateConfigWithLanguageManagementOption withLanguageManagement)
         {
-            tcwlm.LanguageManagement = 
+            withLanguageManagement.LanguageManagement = 
                 !(commandLineArgs.Options.ContainsKey(Options.Modules.NoLanguageManagement));
         }
         
-        if (templateConfig is ITemplateConfigWithFileManagementModuleOption tcwfmmo)
+        if (templateConfig is ITemplateConfigWithFileManagementModuleOption withFileManagementModule)
         {
-            tcwfmmo.FileManagement = 
+            withFileManagementModule.FileManagement = 
                 commandLineArgs.Options.ContainsKey(Options.Modules.FileManagement);
         }
         
-        if (templateConfig is ITemplateConfigWithAuditLoggingOption tcwala)
+        if (templateConfig is ITemplateConfigWithAuditLoggingOption withAuditLogging)
         {
-            tcwala.AuditLogging =
+            withAuditLogging.AuditLogging =
                 !(commandLineArgs.Options.ContainsKey(Options.Modules.NoAuditLogging));
         }
     }
