@@ -334,19 +334,19 @@ public class StudioPackageAnalyzer : XmlFileManagerBase, IStudioPackageAnalyzer,
     
     private bool FindIfAnalyzerProjectNeedsWebHostingRecursively(PackageInfoWithDependencies package)
     {
-        var isInitiializerRequired = AnalyzerProjectHostingTypeRequiresWeb(package);
-        if (isInitiializerRequired == false)
+        var requiresWebHosting = AnalyzerProjectHostingTypeRequiresWeb(package);
+        if (requiresWebHosting == false)
         {
             foreach (var dependency in package.Dependencies)
             {
-                isInitiializerRequired = AnalyzerProjectHostingTypeRequiresWeb(dependency);
-                if (isInitiializerRequired )
+                requiresWebHosting = AnalyzerProjectHostingTypeRequiresWeb(dependency);
+                if (requiresWebHosting )
                 {
                     break;
                 }
             }
         }
-        return isInitiializerRequired;
+        return requiresWebHosting;
     }
     
     private bool AnalyzerProjectHostingTypeRequiresWeb(PackageInfo package)

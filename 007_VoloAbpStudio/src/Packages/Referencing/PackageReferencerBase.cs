@@ -40,8 +40,8 @@ public abstract class PackageReferencerBase : IPackageReferencer, ITransientDepe
     protected async Task AddReferenceToProjectFile(string targetPackage, string referencePackage)
     {
         var projectFileTargetPackage = targetPackage.Replace(".abppkg", ".csproj");
-        var relativeReferencePath = referencePackage.Replace(".abppkg", ".csproj");
-        await CsprojFileManager.AddProjectReferenceAsync(projectFileTargetPackage, relativeReferencePath);
+        var referenceCsprojPath = referencePackage.Replace(".abppkg", ".csproj");
+        await CsprojFileManager.AddProjectReferenceAsync(projectFileTargetPackage, referenceCsprojPath);
     }
 
     /// <summary>
@@ -72,7 +72,7 @@ public abstract class PackageReferencerBase : IPackageReferencer, ITransientDepe
             Definition = "Installing client side libraries",
             Task = async () =>
             {
-                var result = await CliWrap.Cli.Wrap("abp")
+                await CliWrap.Cli.Wrap("abp")
                     .WithArguments("install-libs")
                     .WithWorkingDirectory(directory)
                     .WithValidation(CommandResultValidation.None)
@@ -85,9 +85,9 @@ public abstract class PackageReferencerBase : IPackageReferencer, ITransientDepe
     /// The package folder itself is searched first, then all subfolders. With several matches, the
     /// first one the file system returns is used. Returns null when there is none.
     /// </summary>
-    private string? FindAbpModuleOfPackage(string packageCsprojPath)
+    private string? FindAbpModuleOfPackage(string packagePath)
     {
-        var directory = FileSystem.Path.GetDirectoryName(packageCsprojPath);
+        var directory = FileSystem.Path.GetDirectoryName(packagePath);
         return FileSystem.Directory.GetFiles(directory!, "*Module.cs", System.IO.SearchOption.TopDirectoryOnly)
             .FirstOrDefault() ?? FileSystem.Directory.GetFiles(directory!, "*Module.cs", System.IO.SearchOption.AllDirectories)
             .FirstOrDefault();

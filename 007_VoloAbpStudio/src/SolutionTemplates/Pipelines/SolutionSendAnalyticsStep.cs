@@ -143,10 +143,10 @@ public class SolutionSendAnalyticsStep : SolutionBuildPipelineStep
             optionsDictionary["PublicWebsite"] = templateWithPublicWebSite.PublicWebsite.ToString();
         }
 
-        var templateWithProzdvApp = context.TemplateConfig as ITemplateConfigWithProgressiveWebApp;
-        if (templateWithProzdvApp != null)
+        var templateWithProgressiveWebApp = context.TemplateConfig as ITemplateConfigWithProgressiveWebApp;
+        if (templateWithProgressiveWebApp != null)
         {
-            optionsDictionary["ProgressiveWebApp"] = templateWithProzdvApp.ProgressiveWebApp.ToString();
+            optionsDictionary["ProgressiveWebApp"] = templateWithProgressiveWebApp.ProgressiveWebApp.ToString();
         }
 
         var templateWithThemeSelection = context.TemplateConfig as ITemplateConfigWithThemeSelection;

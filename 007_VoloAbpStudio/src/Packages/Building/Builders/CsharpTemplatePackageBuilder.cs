@@ -11,8 +11,8 @@ public class CsharpTemplatePackageBuilder : PackageBuilderBase
 {
     public async override Task<List<PackageInfo>> BuildAsync(PackageBuilderContext context)
     {
-        var packages = await CreatePackageAsync(context);
-        return new List<PackageInfo> { packages };
+        var package = await CreatePackageAsync(context);
+        return new List<PackageInfo> { package };
     }
 
     private async Task<PackageInfo> CreatePackageAsync(PackageBuilderContext context)
