@@ -13,10 +13,6 @@ using System.ComponentModel;
 using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
-using MsSqlConn = Microsoft.Data.SqlClient.SqlConnection;
-using MsSqlComm = Microsoft.Data.SqlClient.SqlCommand;
-using MsSqlDataReader = Microsoft.Data.SqlClient.SqlDataReader;
-using MsSqlDataAdapter = Microsoft.Data.SqlClient.SqlDataAdapter;
 
 namespace VallaRix.Services
 {
@@ -185,7 +181,7 @@ namespace VallaRix.Services
                 string numImp = "1";
                 string epo = string.Empty;
                 string staAbi = "1";
-                string con = "";
+                string ctaPtr = "";
                 int fol = 0;
                 string folString = "000000";
                 decimal[] decLbl = new decimal[11];
@@ -277,8 +273,8 @@ namespace VallaRix.Services
                     // The stored procedure hands out the next bill number. It is taken before any
                     // insert, so a later failure leaves that number unused.
                     string sqlQuery = "EXEC dbo.sp_FolioCta";
-                    await using (var conn = new MsSqlConn(cnnPdv))
-                    await using (var comm = new MsSqlComm(sqlQuery, conn))
+                    await using (var conn = new SqlConnection(cnnPdv))
+                    await using (var comm = new SqlCommand(sqlQuery, conn))
                     {
                         comm.CommandType = CommandType.Text;
                         await conn.OpenAsync();
@@ -547,8 +543,8 @@ namespace VallaRix.Services
                                     "@PdvCta_92, @PdvCta_93, @PdvCta_94, @PdvCta_95, @PdvCta_96, @PdvCta_97, @PdvCta_98, @PdvCta_99,  @PdvCta_Dia, @PdvCta_Tip, @PdvCta_Hom, @PdvCta_Fwd," +
                                     " @PdvCta_Nota, @PdvCta_StaEsEfe, @PdvCta_SubCalc, @PdvCta_IvaCalc, @PdvCta_StaWeb" + parDelCtaIepsCalc + "); SELECT SCOPE_IDENTITY() ;";
 
-                    await using (var conn = new MsSqlConn(cnnPdv))
-                    await using (var comm = new MsSqlComm())
+                    await using (var conn = new SqlConnection(cnnPdv))
+                    await using (var comm = new SqlCommand())
                     {
                         comm.Connection = conn;
                         comm.CommandType = CommandType.Text;
@@ -610,9 +606,9 @@ namespace VallaRix.Services
                         }
 
                         await conn.OpenAsync();
-                        // con holds the identity as a string. The Int parameters below convert it
+                        // ctaPtr holds the identity as a string. The Int parameters below convert it
                         // when the command runs.
-                        con = Convert.ToString(comm.ExecuteScalar());
+                        ctaPtr = Convert.ToString(comm.ExecuteScalar());
                         comm.Parameters.Clear();
                     }
                 }
@@ -646,8 +642,8 @@ namespace VallaRix.Services
                                         " @PdvCdx_Mca, @PdvCdx_Reo, @PdvCdx_NomL, @PdvCdx_NomC, @PdvCdx_VodImp, @PdvCdx_StaAbi,@PdvCdx_Fwd, @PdvCdx_Bono, @PdvCdx_StaCort," +
                                         " @PdvCdx_TabIva, @PdvCdx_SubCalc, @PdvCdx_IvaCalc, @PdvCdx_DscCalc, @PdvCdx_DscPlu, @PdvCdx_AutDsc" + parDelCdxIepsCalc + ");";
 
-                    await using (var conn = new MsSqlConn(cnnPdv))
-                    await using (var comm = new MsSqlComm())
+                    await using (var conn = new SqlConnection(cnnPdv))
+                    await using (var comm = new SqlCommand())
                     {
                         // A single connection and command are reused for every line. Parameters
                         // must be cleared after each execute, or the next Add would duplicate the
@@ -660,8 +656,8 @@ namespace VallaRix.Services
                             foreach (PluOrder newPlu in orderTicket.Plus)
                             {
                                 string pluCve = string.Empty;
-                                string pluNameSmall = string.Empty;
-                                string pluNameBig = string.Empty;
+                                string pluLongName = string.Empty;
+                                string pluShortName = string.Empty;
                                 string Tbi = string.Empty;
 
                                 pluCve = newPlu.Plu ?? "";
@@ -706,31 +702,31 @@ namespace VallaRix.Services
                                 }
 
 
-                                // Column 1 of the PLU row is the short name and column 2 the long
+                                // Column 1 of the PLU row is the long name and column 2 the short
                                 // name. Unknown PLUs get empty names.
                                 if (pluCve == null || !idxPlu.TryGetValue(pluCve, out row))
                                 {
-                                    pluNameSmall = String.Empty;
+                                    pluLongName = String.Empty;
                                 }
                                 else
                                 {
-                                    pluNameSmall = row?[1].ToString() ?? "";
+                                    pluLongName = row?[1].ToString() ?? "";
                                 }
 
                                 if (pluCve == null || !idxPlu.TryGetValue(pluCve, out row))
                                 {
-                                    pluNameBig = String.Empty;
+                                    pluShortName = String.Empty;
                                 }
                                 else
                                 {
-                                    pluNameBig = row?[2].ToString() ?? "";
+                                    pluShortName = row?[2].ToString() ?? "";
                                 }
 
                                 bool isNotReferencedPlu = true;
 
                                 // Reference lines become zero-amount text lines. Their comment is
-                                // chosen by the Quantity code, and their long name is stored as
-                                // NULL. An unknown code falls back to the catalog short name.
+                                // chosen by the Quantity code, and their short name is stored as
+                                // NULL. An unknown code falls back to the catalog long name.
                                 if (pluCve == "88992")
                                 {
                                     string comment = "";
@@ -748,10 +744,10 @@ namespace VallaRix.Services
                                             break;
 
                                         default:
-                                            comment = pluNameSmall;
+                                            comment = pluLongName;
                                             break;
                                     }
-                                    pluNameSmall = comment;
+                                    pluLongName = comment;
                                     decPdt = default;
                                     decPn = default;
                                     decPs = default;
@@ -766,7 +762,7 @@ namespace VallaRix.Services
                                 comm.Connection = conn;
                                 comm.CommandType = CommandType.Text;
                                 comm.CommandText = sqlQuery;
-                                comm.Parameters.Add("@PdvCdx_Ptr", SqlDbType.Int).Value = con;
+                                comm.Parameters.Add("@PdvCdx_Ptr", SqlDbType.Int).Value = ctaPtr;
                                 comm.Parameters.Add("@PdvCdx_Hor", SqlDbType.Char).Value = hor;
                                 comm.Parameters.Add("@PdvCdx_Fec", SqlDbType.DateTime).Value = fec;
                                 comm.Parameters.Add("@PdvCdx_Pos", SqlDbType.Char).Value = pos;
@@ -786,7 +782,7 @@ namespace VallaRix.Services
                                 comm.Parameters.Add("@PdvCdx_Loc", SqlDbType.Char).Value = location;
                                 comm.Parameters.Add("@PdvCdx_Mca", SqlDbType.Char).Value = ".";
                                 comm.Parameters.Add("@Pdvcdx_Reo", SqlDbType.Char).Value = "1";
-                                comm.Parameters.Add("@PdvCdx_NomL", SqlDbType.Text).Value = pluNameSmall;
+                                comm.Parameters.Add("@PdvCdx_NomL", SqlDbType.Text).Value = pluLongName;
                                 comm.Parameters.Add("@PdvCdx_VodImp", SqlDbType.Char).Value = "0";
                                 comm.Parameters.Add("@PdvCdx_StaAbi", SqlDbType.Char).Value = staAbi;
                                 comm.Parameters.Add("@PdvCdx_Fwd", SqlDbType.Char).Value = "0";
@@ -801,7 +797,7 @@ namespace VallaRix.Services
 
                                 if (isNotReferencedPlu)
                                 {
-                                    comm.Parameters.Add("@PdvCdx_NomC", SqlDbType.Text).Value = pluNameBig;
+                                    comm.Parameters.Add("@PdvCdx_NomC", SqlDbType.Text).Value = pluShortName;
                                 }
                                 else
                                 {
@@ -822,13 +818,13 @@ namespace VallaRix.Services
                                     foreach (var subPlu in newPlu.SubPlus)
                                     {
                                         pluCve = "88990";
-                                        pluNameBig = "   " + subPlu.Description;
-                                        pluNameSmall = "   " + subPlu.Description;
+                                        pluShortName = "   " + subPlu.Description;
+                                        pluLongName = "   " + subPlu.Description;
 
                                         comm.Connection = conn;
                                         comm.CommandType = CommandType.Text;
                                         comm.CommandText = sqlQuery;
-                                        comm.Parameters.Add("@PdvCdx_Ptr", SqlDbType.Int).Value = con;
+                                        comm.Parameters.Add("@PdvCdx_Ptr", SqlDbType.Int).Value = ctaPtr;
                                         comm.Parameters.Add("@PdvCdx_Hor", SqlDbType.Char).Value = hor;
                                         comm.Parameters.Add("@PdvCdx_Fec", SqlDbType.DateTime).Value = fec;
                                         comm.Parameters.Add("@PdvCdx_Pos", SqlDbType.Char).Value = pos;
@@ -848,8 +844,8 @@ namespace VallaRix.Services
                                         comm.Parameters.Add("@PdvCdx_Loc", SqlDbType.Char).Value = location;
                                         comm.Parameters.Add("@PdvCdx_Mca", SqlDbType.Char).Value = ".";
                                         comm.Parameters.Add("@Pdvcdx_Reo", SqlDbType.Char).Value = "1";
-                                        comm.Parameters.Add("@PdvCdx_NomL", SqlDbType.Text).Value = pluNameSmall;
-                                        comm.Parameters.Add("@PdvCdx_NomC", SqlDbType.Text).Value = pluNameBig;
+                                        comm.Parameters.Add("@PdvCdx_NomL", SqlDbType.Text).Value = pluLongName;
+                                        comm.Parameters.Add("@PdvCdx_NomC", SqlDbType.Text).Value = pluShortName;
                                         comm.Parameters.Add("@PdvCdx_VodImp", SqlDbType.Char).Value = "0";
                                         comm.Parameters.Add("@PdvCdx_StaAbi", SqlDbType.Char).Value = staAbi;
                                         comm.Parameters.Add("@PdvCdx_Fwd", SqlDbType.Char).Value = "0";
@@ -876,13 +872,13 @@ namespace VallaRix.Services
                                 if ((newPlu.Comments ?? "") != "")
                                 {
                                     pluCve = "88990";
-                                    pluNameBig = "   " + newPlu.Comments;
-                                    pluNameSmall = "   " + newPlu.Comments;
+                                    pluShortName = "   " + newPlu.Comments;
+                                    pluLongName = "   " + newPlu.Comments;
 
                                     comm.Connection = conn;
                                     comm.CommandType = CommandType.Text;
                                     comm.CommandText = sqlQuery;
-                                    comm.Parameters.Add("@PdvCdx_Ptr", SqlDbType.Int).Value = con;
+                                    comm.Parameters.Add("@PdvCdx_Ptr", SqlDbType.Int).Value = ctaPtr;
                                     comm.Parameters.Add("@PdvCdx_Hor", SqlDbType.Char).Value = hor;
                                     comm.Parameters.Add("@PdvCdx_Fec", SqlDbType.DateTime).Value = fec;
                                     comm.Parameters.Add("@PdvCdx_Pos", SqlDbType.Char).Value = pos;
@@ -902,8 +898,8 @@ namespace VallaRix.Services
                                     comm.Parameters.Add("@PdvCdx_Loc", SqlDbType.Char).Value = location;
                                     comm.Parameters.Add("@PdvCdx_Mca", SqlDbType.Char).Value = ".";
                                     comm.Parameters.Add("@Pdvcdx_Reo", SqlDbType.Char).Value = "1";
-                                    comm.Parameters.Add("@PdvCdx_NomL", SqlDbType.Text).Value = pluNameSmall;
-                                    comm.Parameters.Add("@PdvCdx_NomC", SqlDbType.Text).Value = pluNameBig;
+                                    comm.Parameters.Add("@PdvCdx_NomL", SqlDbType.Text).Value = pluLongName;
+                                    comm.Parameters.Add("@PdvCdx_NomC", SqlDbType.Text).Value = pluShortName;
                                     comm.Parameters.Add("@PdvCdx_VodImp", SqlDbType.Char).Value = "0";
                                     comm.Parameters.Add("@PdvCdx_StaAbi", SqlDbType.Char).Value = staAbi;
                                     comm.Parameters.Add("@PdvCdx_Fwd", SqlDbType.Char).Value = "0";
@@ -930,13 +926,13 @@ namespace VallaRix.Services
                                 if (newPlu.Plu != "88992" && (orderTicket.OrderComments ?? "") != "")
                                 {
                                     pluCve = "88990";
-                                    pluNameBig = "   " + orderTicket.OrderComments;
-                                    pluNameSmall = "   " + orderTicket.OrderComments;
+                                    pluShortName = "   " + orderTicket.OrderComments;
+                                    pluLongName = "   " + orderTicket.OrderComments;
 
                                     comm.Connection = conn;
                                     comm.CommandType = CommandType.Text;
                                     comm.CommandText = sqlQuery;
-                                    comm.Parameters.Add("@PdvCdx_Ptr", SqlDbType.Int).Value = con;
+                                    comm.Parameters.Add("@PdvCdx_Ptr", SqlDbType.Int).Value = ctaPtr;
                                     comm.Parameters.Add("@PdvCdx_Hor", SqlDbType.Char).Value = hor;
                                     comm.Parameters.Add("@PdvCdx_Fec", SqlDbType.DateTime).Value = fec;
                                     comm.Parameters.Add("@PdvCdx_Pos", SqlDbType.Char).Value = pos;
@@ -956,8 +952,8 @@ namespace VallaRix.Services
                                     comm.Parameters.Add("@PdvCdx_Loc", SqlDbType.Char).Value = location;
                                     comm.Parameters.Add("@PdvCdx_Mca", SqlDbType.Char).Value = ".";
                                     comm.Parameters.Add("@Pdvcdx_Reo", SqlDbType.Char).Value = "1";
-                                    comm.Parameters.Add("@PdvCdx_NomL", SqlDbType.Text).Value = pluNameSmall;
-                                    comm.Parameters.Add("@PdvCdx_NomC", SqlDbType.Text).Value = pluNameBig;
+                                    comm.Parameters.Add("@PdvCdx_NomL", SqlDbType.Text).Value = pluLongName;
+                                    comm.Parameters.Add("@PdvCdx_NomC", SqlDbType.Text).Value = pluShortName;
                                     comm.Parameters.Add("@PdvCdx_VodImp", SqlDbType.Char).Value = "0";
                                     comm.Parameters.Add("@PdvCdx_StaAbi", SqlDbType.Char).Value = staAbi;
                                     comm.Parameters.Add("@PdvCdx_Fwd", SqlDbType.Char).Value = "0";
@@ -1011,8 +1007,8 @@ VALUES (@PdvPag_Ptr, @PdvPag_Hor, @PdvPag_Fec, @PdvPag_Pos, @PdvPag_Cta, @PdvPag
 @PdvPag_NomC, @PdvPag_Imp, @PdvPag_Pro, @PdvPag_Tca, @PdvPag_Nota, @PdvPag_Ext);
 ";
 
-                        await using (var conn = new MsSqlConn(cnnPdv))
-                        await using (var comm = new MsSqlComm())
+                        await using (var conn = new SqlConnection(cnnPdv))
+                        await using (var comm = new SqlCommand())
                         {
                             await conn.OpenAsync();
 
@@ -1021,8 +1017,8 @@ VALUES (@PdvPag_Ptr, @PdvPag_Hor, @PdvPag_Fec, @PdvPag_Pos, @PdvPag_Cta, @PdvPag
                             foreach (DataRow paymentRow in orderPayments.Rows)
                             {
                                 string pluCve = string.Empty;
-                                string pluNameSmall = string.Empty;
-                                string pluNameBig = string.Empty;
+                                string pluLongName = string.Empty;
+                                string pluShortName = string.Empty;
 
 
                                 if (paymentRow.Table.Columns.Contains("Plu"))
@@ -1036,26 +1032,26 @@ VALUES (@PdvPag_Ptr, @PdvPag_Hor, @PdvPag_Fec, @PdvPag_Pos, @PdvPag_Cta, @PdvPag
 
                                 if (pluCve == null || !idxPlu.TryGetValue(pluCve, out row))
                                 {
-                                    pluNameSmall = String.Empty;
+                                    pluLongName = String.Empty;
                                 }
                                 else
                                 {
-                                    pluNameSmall = row?[1].ToString() ?? "";
+                                    pluLongName = row?[1].ToString() ?? "";
                                 }
 
                                 if (pluCve == null || !idxPlu.TryGetValue(pluCve, out row))
                                 {
-                                    pluNameBig = String.Empty;
+                                    pluShortName = String.Empty;
                                 }
                                 else
                                 {
-                                    pluNameBig = row?[2].ToString() ?? "";
+                                    pluShortName = row?[2].ToString() ?? "";
                                 }
 
                                 comm.Connection = conn;
                                 comm.CommandType = CommandType.Text;
                                 comm.CommandText = sqlQuery;
-                                comm.Parameters.Add("@PdvPag_Ptr", SqlDbType.Int).Value = con;
+                                comm.Parameters.Add("@PdvPag_Ptr", SqlDbType.Int).Value = ctaPtr;
                                 comm.Parameters.Add("@PdvPag_Hor", SqlDbType.Char).Value = hor;
                                 comm.Parameters.Add("@PdvPag_Fec", SqlDbType.DateTime).Value = fec;
                                 comm.Parameters.Add("@PdvPag_Pos", SqlDbType.Char).Value = pos;
@@ -1066,8 +1062,8 @@ VALUES (@PdvPag_Ptr, @PdvPag_Hor, @PdvPag_Fec, @PdvPag_Pos, @PdvPag_Cta, @PdvPag
                                 comm.Parameters.Add("@PdvPag_Ord", SqlDbType.Char).Value = cashier;
                                 comm.Parameters.Add("@PdvPag_Loc", SqlDbType.Char).Value = location;
                                 comm.Parameters.Add("@PdvPag_Plu", SqlDbType.Char).Value = pluCve;
-                                comm.Parameters.Add("@PdvPag_NomL", SqlDbType.Char).Value = pluNameSmall;
-                                comm.Parameters.Add("@PdvPag_NomC", SqlDbType.Char).Value = pluNameBig;
+                                comm.Parameters.Add("@PdvPag_NomL", SqlDbType.Char).Value = pluLongName;
+                                comm.Parameters.Add("@PdvPag_NomC", SqlDbType.Char).Value = pluShortName;
                                 comm.Parameters.Add("@PdvPag_Imp", SqlDbType.Decimal).Value = decImp;
                                 comm.Parameters.Add("@PdvPag_Pro", SqlDbType.Decimal).Value = 0;
                                 // decTca comes from PdvPrm_Tca. It stays zero when that column is
@@ -1102,8 +1098,8 @@ VALUES (@PdvPag_Ptr, @PdvPag_Hor, @PdvPag_Fec, @PdvPag_Pos, @PdvPag_Cta, @PdvPag
                     // The stored procedure hands out the kitchen-ticket number. All kitchen rows
                     // and the PdvCtaTab row share it, which is how they are tied together.
                     string sqlQuery = "EXEC dbo.sp_FolioCmd";
-                    await using (var conn = new MsSqlConn(cnnPdv))
-                    await using (var comm = new MsSqlComm(sqlQuery, conn))
+                    await using (var conn = new SqlConnection(cnnPdv))
+                    await using (var comm = new SqlCommand(sqlQuery, conn))
                     {
                         comm.CommandType = CommandType.Text;
                         await conn.OpenAsync();
@@ -1126,8 +1122,8 @@ VALUES (@PdvPag_Ptr, @PdvPag_Hor, @PdvPag_Fec, @PdvPag_Pos, @PdvPag_Cta, @PdvPag
 
                 try
                 {
-                    await using (var conn = new MsSqlConn(cnnPdv))
-                    await using (var comm = new MsSqlComm())
+                    await using (var conn = new SqlConnection(cnnPdv))
+                    await using (var comm = new SqlCommand())
                     {
                         await conn.OpenAsync();
                         if (orderTicket.Plus != null && orderTicket.Plus.Count > 0)
@@ -1141,13 +1137,13 @@ VALUES (@PdvPag_Ptr, @PdvPag_Hor, @PdvPag_Fec, @PdvPag_Pos, @PdvPag_Cta, @PdvPag
                                     continue;
                                 }
 
-                                string pluNameSmall = String.Empty;
+                                string pluLongName = String.Empty;
                                 string pluCve = pluOrder.Plu;
                                 decPdt = pluOrder.Quantity;
 
                                 if (pluCve != null && idxPlu.TryGetValue(pluCve, out row))
                                 {
-                                    pluNameSmall = Convert.ToString(row[1]) ?? "";
+                                    pluLongName = Convert.ToString(row[1]) ?? "";
                                 }
 
                                 // Kitchen quantities are whole numbers. Math.Round uses banker's
@@ -1157,9 +1153,9 @@ VALUES (@PdvPag_Ptr, @PdvPag_Hor, @PdvPag_Fec, @PdvPag_Pos, @PdvPag_Cta, @PdvPag
                                 string sqlCmd = "INSERT INTO PdvCdxTab (PdvCdxTab_Cve, PdvCdxTab_Plu, PdvCdxTab_Can, PdvCdxTab_NomL, PdvCdxTab_Vod, PdvCdxTab_Not) " +
                                                 "VALUES (@Cve, @Plu, @Can, @NomL, '.', @Not)";
 
-                                await using (var sqlCmdPrincipal = new MsSqlComm(sqlCmd, conn))
+                                await using (var sqlCmdPrincipal = new SqlCommand(sqlCmd, conn))
                                 {
-                                    AddCdxTabParameters(sqlCmdPrincipal, cmdFol, pluCve, cmdCan.ToString(), pluNameSmall, not);
+                                    AddCdxTabParameters(sqlCmdPrincipal, cmdFol, pluCve, cmdCan.ToString(), pluLongName, not);
                                     await sqlCmdPrincipal.ExecuteNonQueryAsync();
 
                                     if (pluOrder.SubPlus != null && pluOrder.SubPlus.Count > 0)
@@ -1167,11 +1163,11 @@ VALUES (@PdvPag_Ptr, @PdvPag_Hor, @PdvPag_Fec, @PdvPag_Pos, @PdvPag_Cta, @PdvPag
                                         foreach (var subPlu in pluOrder.SubPlus)
                                         {
                                             pluCve = "88990";
-                                            pluNameSmall = "   " + subPlu.Description;
+                                            pluLongName = "   " + subPlu.Description;
 
-                                            await using (var sqlCmdMod = new MsSqlComm(sqlCmd, conn))
+                                            await using (var sqlCmdMod = new SqlCommand(sqlCmd, conn))
                                             {
-                                                AddCdxTabParameters(sqlCmdMod, cmdFol, pluCve, "0", pluNameSmall, not);
+                                                AddCdxTabParameters(sqlCmdMod, cmdFol, pluCve, "0", pluLongName, not);
                                                 await sqlCmdMod.ExecuteNonQueryAsync();
                                             }
                                         }
@@ -1180,11 +1176,11 @@ VALUES (@PdvPag_Ptr, @PdvPag_Hor, @PdvPag_Fec, @PdvPag_Pos, @PdvPag_Cta, @PdvPag
                                     if ((pluOrder.Comments ?? "") != "")
                                     {
                                         pluCve = "88990";
-                                        pluNameSmall = "   " + pluOrder.Comments;
+                                        pluLongName = "   " + pluOrder.Comments;
 
-                                        await using (var sqlCmdMod = new MsSqlComm(sqlCmd, conn))
+                                        await using (var sqlCmdMod = new SqlCommand(sqlCmd, conn))
                                         {
-                                            AddCdxTabParameters(sqlCmdMod, cmdFol, pluCve, "0", pluNameSmall, not);
+                                            AddCdxTabParameters(sqlCmdMod, cmdFol, pluCve, "0", pluLongName, not);
                                             await sqlCmdMod.ExecuteNonQueryAsync();
                                         }
                                     }
@@ -1194,11 +1190,11 @@ VALUES (@PdvPag_Ptr, @PdvPag_Hor, @PdvPag_Fec, @PdvPag_Pos, @PdvPag_Cta, @PdvPag
                                     if ((orderTicket.OrderComments ?? "") != "")
                                     {
                                         pluCve = "88990";
-                                        pluNameSmall = "   " + orderTicket.OrderComments;
+                                        pluLongName = "   " + orderTicket.OrderComments;
 
-                                        await using (var sqlCmdMod = new MsSqlComm(sqlCmd, conn))
+                                        await using (var sqlCmdMod = new SqlCommand(sqlCmd, conn))
                                         {
-                                            AddCdxTabParameters(sqlCmdMod, cmdFol, pluCve, "0", pluNameSmall, not);
+                                            AddCdxTabParameters(sqlCmdMod, cmdFol, pluCve, "0", pluLongName, not);
                                             await sqlCmdMod.ExecuteNonQueryAsync();
                                         }
                                     }
@@ -1228,9 +1224,9 @@ VALUES (@PdvPag_Ptr, @PdvPag_Hor, @PdvPag_Fec, @PdvPag_Pos, @PdvPag_Cta, @PdvPag
                     string sqlQuery = "INSERT INTO PdvCtaTab (PdvCtaTab_Cve, PdvCtaTab_Cta, PdvCtaTab_Emp, PdvCtaTab_Per, PdvCtaTab_Not, PdvCtaTab_Pos, PdvCtaTab_Tip, PdvCtaTab_Sta, PdvCtaTab_Cli, PdvCtaTab_Vta)" +
                                     "VALUES (@Cve, @Cta, @Emp, @Per, @Not, @Pos, @Tip, @Sta, @Cli, @Vta);SELECT SCOPE_IDENTITY();";
 
-                    await using (var conn = new MsSqlConn(cnnPdv))
-                    await using (var comm = new MsSqlComm())
-                    await using (var sqlCmd = new MsSqlComm(sqlQuery, conn))
+                    await using (var conn = new SqlConnection(cnnPdv))
+                    await using (var comm = new SqlCommand())
+                    await using (var sqlCmd = new SqlCommand(sqlQuery, conn))
                     {
                         sqlCmd.Parameters.Add("@Cve", SqlDbType.Int).Value = cmdFol;
                         sqlCmd.Parameters.Add("@Cta", SqlDbType.VarChar).Value = pdvCta ?? "";
@@ -1278,7 +1274,7 @@ VALUES (@PdvPag_Ptr, @PdvPag_Hor, @PdvPag_Fec, @PdvPag_Pos, @PdvPag_Cta, @PdvPag
         /// Binds the five kitchen-line parameters. Null PLU and name become empty strings. Quantity
         /// and line number are sent as text.
         /// </summary>
-        private static void AddCdxTabParameters(MsSqlComm comm, int cmdFol, string? pluCve, string can, string nomL, int not)
+        private static void AddCdxTabParameters(SqlCommand comm, int cmdFol, string? pluCve, string can, string nomL, int not)
         {
             comm.Parameters.Add("@Cve", SqlDbType.Int).Value = cmdFol;
             comm.Parameters.Add("@Plu", SqlDbType.VarChar).Value = pluCve ?? "";
@@ -1384,8 +1380,8 @@ VALUES (@PdvPag_Ptr, @PdvPag_Hor, @PdvPag_Fec, @PdvPag_Pos, @PdvPag_Cta, @PdvPag
                 string cnnPdv = $"{_contextService.MsSqlConn?.TrimEnd(';')};" +
                             $"Database={_contextService.PdvDbName}";
 
-                await using (var conn = new MsSqlConn(cnnPdv))
-                await using (var comm = new MsSqlComm())
+                await using (var conn = new SqlConnection(cnnPdv))
+                await using (var comm = new SqlCommand())
                 {
                     comm.Connection = conn;
                     comm.CommandType = CommandType.Text;
@@ -1491,14 +1487,14 @@ WHEN Not MATCHED THEN
             {
                 string cnnPdv = $"{_contextService.MsSqlConn?.TrimEnd(';')};" +
                             $"Database={_contextService.PdvDbName}";
-                await using (var conn = new MsSqlConn(cnnPdv))
+                await using (var conn = new SqlConnection(cnnPdv))
                 {
                     await conn.OpenAsync();
 
                     string cData = "SELECT PdvVersion_Vector FROM PdvVersion;";
 
-                    await using (var comm = new MsSqlComm(cData, conn))
-                    using (MsSqlDataReader reader = await comm.ExecuteReaderAsync())
+                    await using (var comm = new SqlCommand(cData, conn))
+                    using (SqlDataReader reader = await comm.ExecuteReaderAsync())
                     {
                         while (await reader.ReadAsync())
                         {
@@ -1591,12 +1587,12 @@ WHEN Not MATCHED THEN
                 // Only the four fixed table names above can reach this query text.
                 string query = $"SELECT * FROM {tableName}";
 
-                await using (var conn = new MsSqlConn(cnnPdv))
-                await using (var comm = new MsSqlComm(query, conn))
+                await using (var conn = new SqlConnection(cnnPdv))
+                await using (var comm = new SqlCommand(query, conn))
                 {
                     comm.CommandType = CommandType.Text;
 
-                    using (MsSqlDataAdapter sda = new MsSqlDataAdapter(comm))
+                    using (SqlDataAdapter sda = new SqlDataAdapter(comm))
                         await Task.Run(() => sda.Fill(dt));
                 }
 
