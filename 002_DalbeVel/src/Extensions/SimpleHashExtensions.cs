@@ -25,8 +25,8 @@ namespace DalbeVel.Extensions
                 Random oRandom = new Random();
                 // Min and max are equal, so Random.Next(32, 32) returns 32 and every generated
                 // salt is exactly 32 bytes.
-                int minSaltSize = (int)32;
-                int maxSaltSize = (int)32;
+                int minSaltSize = 32;
+                int maxSaltSize = 32;
 
                 // Generar valor random con el tamaño del salt.
                 int SaltSize = oRandom.Next(minSaltSize, maxSaltSize);
@@ -110,10 +110,8 @@ namespace DalbeVel.Extensions
                 hashWithSaltBytes[hashBytes.Length + i] = saltBytes[i];
 
             // Convertir el arreglo a Base64 string.
-            string hashValue = Convert.ToBase64String(hashWithSaltBytes);
-
             // Return a base64-encoded string.
-            return hashValue;
+            return Convert.ToBase64String(hashWithSaltBytes);
         }
 
         // Recibe el texto a comparar con el hash almacenado, el tipo de algoritmo hash utilizado y el valor del hash.

@@ -90,9 +90,7 @@ WHERE PdvPlu_Cve Like @plu AND PdvPlu_Cve NOT LIKE '9%';", connection))
 
                 // The table is turned into JSON and read back, so each column alias must match a
                 // Plu_Data property name.
-                List<Plu_Data> plu_data = JsonConvert.DeserializeObject<List<Plu_Data>>(JsonConvert.SerializeObject(dt));
-
-                return plu_data;
+                return JsonConvert.DeserializeObject<List<Plu_Data>>(JsonConvert.SerializeObject(dt));
             }
             catch (Exception ex)
             {

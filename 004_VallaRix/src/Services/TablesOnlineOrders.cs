@@ -58,9 +58,7 @@ namespace VallaRix.Services
 
                 // A table with no rows becomes an empty list, not null, so null only means the
                 // read failed.
-                List<TaxType> plu_data = JsonConvert.DeserializeObject<List<TaxType>>(JsonConvert.SerializeObject(dt));
-
-                return plu_data;
+                return JsonConvert.DeserializeObject<List<TaxType>>(JsonConvert.SerializeObject(dt));
             }
             catch (Exception ex)
             {
@@ -99,9 +97,7 @@ namespace VallaRix.Services
                     }
                 }
 
-                List<SalesType> plu_data = JsonConvert.DeserializeObject<List<SalesType>>(JsonConvert.SerializeObject(dt));
-
-                return plu_data;
+                return JsonConvert.DeserializeObject<List<SalesType>>(JsonConvert.SerializeObject(dt));
             }
             catch (Exception ex)
             {
