@@ -469,8 +469,8 @@ public class KubernetesTunnelService : IKubernetesTunnelService, ITransientDepen
                 $$"""
                 helm upgrade --install abp-wg-easy ./ -n {{profile.Namespace}} -f values.yaml --create-namespace --set image.repository="docker.io/weejewel/wg-easy" --set image.tag="{{wgEasyVersion}}" --set workload.main.podSpec.containers.main.env.WG_MTU=1420 --set workload.main.podSpec.containers.main.env.WG_HOST=abp-wg-easy-vpn --set workload.main.podSpec.containers.main.env.PASSWORD={{wireGuardPassword}} --set service.vpn.ports.vpn.port={{wgVpnPort}} --set service.main.ports.main.port={{wgPort}}
                 """
-                , out var isSucceed,
-                directory).IsNullOrEmpty() || isSucceed != 0)
+                , out var exitCode,
+                directory).IsNullOrEmpty() || exitCode != 0)
         {
             throw new AbpStudioException("AbpStudio:HelmInstallFailed").WithData("Name", "wg-easy");
         }
@@ -694,17 +694,17 @@ public class KubernetesTunnelService : IKubernetesTunnelService, ITransientDepen
         await _taskStatusUpdater.UpdateAsync(taskId, $"Starting FRP Client...");
         // "<namespace>-<service>-frpc". RemoveServiceInterceptionAsync computes the same name to
         // stop this container.
-        var frcpContainerName = CalculateInterceptionFrcpContainerName(serviceNamespace, serviceName);
+        var frpcContainerName = CalculateInterceptionFrpcContainerName(serviceNamespace, serviceName);
         rollbackActions.Push(async () =>
         {
-            await StopClientInterceptionFrcpAsync(frcpContainerName);
+            await StopClientInterceptionFrpcAsync(frpcContainerName);
         });
         await RetryAsync(
             actionToRetried: async () =>
             {
                 await StartClientInterceptionFrpcAsync(
                     interceptionFolder,
-                    frcpContainerName);
+                    frpcContainerName);
             },
             onRetry: async (exception, _, retryCount, _) =>
             {
@@ -824,7 +824,7 @@ public class KubernetesTunnelService : IKubernetesTunnelService, ITransientDepen
             serviceName,
             serviceName);
         await _taskStatusUpdater.UpdateAsync(taskId, $"Stopping FRP Client...");
-        await StopClientInterceptionFrcpAsync(CalculateInterceptionFrcpContainerName(serviceNamespace, serviceName));
+        await StopClientInterceptionFrpcAsync(CalculateInterceptionFrpcContainerName(serviceNamespace, serviceName));
         await _taskStatusUpdater.UpdateAsync(taskId, $"Removing interception service ip from host file...");
         await HostsFileManager.RemoveRecordsFromHostsFileAsync(interceptionServiceName);
         await _taskStatusUpdater.UpdateAsync(taskId, $"Uninstalling interception service...");
@@ -851,12 +851,12 @@ public class KubernetesTunnelService : IKubernetesTunnelService, ITransientDepen
         return interceptionServiceName;
     }
 
-    private string CalculateInterceptionFrcpContainerName(string serviceNamespace, string serviceName)
+    private string CalculateInterceptionFrpcContainerName(string serviceNamespace, string serviceName)
     {
         return $"{CheckKubernetesName(serviceNamespace, nameof(serviceNamespace))}-{CheckKubernetesName(serviceName, nameof(serviceName))}-frpc";
     }
 
-    private string CalculateProxyFrcpContainerName(string nameSpace)
+    private string CalculateProxyFrpcContainerName(string nameSpace)
     {
         return $"{CheckKubernetesName(nameSpace, nameof(nameSpace))}-frpc";
     }
@@ -917,52 +917,44 @@ public class KubernetesTunnelService : IKubernetesTunnelService, ITransientDepen
                 }
             };
         _fileSystem.Directory.CreateDirectory(directory);
-        var file = _fileSystem.File;
         var filePath = _fileSystem.Path.Combine(directory, "install.ps1");
-        await file.WriteAllTextAsync(filePath,
+        await _fileSystem.File.WriteAllTextAsync(filePath,
             await TemplateRenderer.RenderAsync("Kubernetes.Intercept.Install.ps1", model, null,
                 layout));
-        file = _fileSystem.File;
         filePath = _fileSystem.Path.Combine(directory, "uninstall.ps1");
-        await file.WriteAllTextAsync(filePath,
+        await _fileSystem.File.WriteAllTextAsync(filePath,
             await TemplateRenderer.RenderAsync("Kubernetes.Intercept.Unnstall.ps1", model, null,
                 layout));
-        file = _fileSystem.File;
         filePath = _fileSystem.Path.Combine(directory, environmentVariablesFileContainerName, "Chart.yaml");
         _fileSystem.Directory.CreateDirectory(_fileSystem.Path.Combine(directory,
             environmentVariablesFileContainerName));
-        await file.WriteAllTextAsync(filePath,
+        await _fileSystem.File.WriteAllTextAsync(filePath,
             await TemplateRenderer.RenderAsync("Kubernetes.Intercept.Charts.Chart.yaml", model, null, null));
-        file = _fileSystem.File;
         filePath = _fileSystem.Path.Combine(directory, environmentVariablesFileContainerName, "values.yaml");
-        await file.WriteAllTextAsync(filePath,
+        await _fileSystem.File.WriteAllTextAsync(filePath,
             await TemplateRenderer.RenderAsync("Kubernetes.Intercept.Charts.Values.yaml", model, null, null));
         _fileSystem.Directory.CreateDirectory(_fileSystem.Path.Combine(directory, environmentVariablesFileContainerName,
             "templates"));
-        file = _fileSystem.File;
         filePath = _fileSystem.Path.Combine(directory, environmentVariablesFileContainerName, "templates",
             environmentVariablesFileContainerName + ".yaml");
-        await file.WriteAllTextAsync(filePath,
+        await _fileSystem.File.WriteAllTextAsync(filePath,
             await TemplateRenderer.RenderAsync("Kubernetes.Intercept.Charts.Interception.yaml", model,
                 null, null));
-        file = _fileSystem.File;
         filePath = _fileSystem.Path.Combine(directory, environmentVariablesFileContainerName, "templates",
             environmentVariablesFileContainerName + "-service.yaml");
-        await file.WriteAllTextAsync(filePath,
+        await _fileSystem.File.WriteAllTextAsync(filePath,
             await TemplateRenderer.RenderAsync("Kubernetes.Intercept.Charts.InterceptionService.yaml", model,
                 null, null));
-        file = _fileSystem.File;
         filePath = _fileSystem.Path.Combine(directory, environmentVariablesFileContainerName, "templates",
             environmentVariablesFileContainerName + "-frps-ini.yaml");
-        await file.WriteAllTextAsync(filePath,
+        await _fileSystem.File.WriteAllTextAsync(filePath,
             await TemplateRenderer.RenderAsync("Kubernetes.Intercept.Charts.InterceptionFrpsIni.yaml", model, null,
                 null));
         
         var frpcDirectory = _fileSystem.Path.Combine(directory, "frpc");
         _fileSystem.Directory.CreateDirectory(frpcDirectory);
-        file = _fileSystem.File;
         filePath = _fileSystem.Path.Combine(frpcDirectory, "frpc.ini");
-        await file.WriteAllTextAsync(filePath,
+        await _fileSystem.File.WriteAllTextAsync(filePath,
             await TemplateRenderer.RenderAsync("Kubernetes.Intercept.Charts.Frpc.frpc.ini.yaml", model, null,
                 null));
     }
@@ -995,47 +987,39 @@ public class KubernetesTunnelService : IKubernetesTunnelService, ITransientDepen
                 }
             };
         _fileSystem.Directory.CreateDirectory(directory);
-        var file = _fileSystem.File;
         var filePath = _fileSystem.Path.Combine(directory, "install.ps1");
-        await file.WriteAllTextAsync(filePath,
+        await _fileSystem.File.WriteAllTextAsync(filePath,
             await TemplateRenderer.RenderAsync("Kubernetes.Proxy.Install.ps1", model, null,
                 layout));
-        file = _fileSystem.File;
         filePath = _fileSystem.Path.Combine(directory, "uninstall.ps1");
-        await file.WriteAllTextAsync(filePath,
+        await _fileSystem.File.WriteAllTextAsync(filePath,
             await TemplateRenderer.RenderAsync("Kubernetes.Proxy.Unnstall.ps1", model, null,
                 layout));
         _fileSystem.Directory.CreateDirectory(_fileSystem.Path.Combine(directory, "abp-studio-proxy"));
-        file = _fileSystem.File;
         filePath = _fileSystem.Path.Combine(directory, "abp-studio-proxy", "Chart.yaml");
-        await file.WriteAllTextAsync(filePath,
+        await _fileSystem.File.WriteAllTextAsync(filePath,
             await TemplateRenderer.RenderAsync("Kubernetes.Proxy.Charts.Chart.yaml", model, null));
-        file = _fileSystem.File;
         filePath = _fileSystem.Path.Combine(directory, "abp-studio-proxy", "values.yaml");
-        await file.WriteAllTextAsync(filePath,
+        await _fileSystem.File.WriteAllTextAsync(filePath,
             await TemplateRenderer.RenderAsync("Kubernetes.Proxy.Charts.Values.yaml", model, null));
         _fileSystem.Directory.CreateDirectory(_fileSystem.Path.Combine(directory, "abp-studio-proxy", "templates"));
-        file = _fileSystem.File;
         filePath = _fileSystem.Path.Combine(directory, "abp-studio-proxy", "templates", "abp-studio-proxy.yaml");
-        await file.WriteAllTextAsync(filePath,
+        await _fileSystem.File.WriteAllTextAsync(filePath,
             await TemplateRenderer.RenderAsync("Kubernetes.Proxy.Charts.Proxy.yaml", model, null));
-        file = _fileSystem.File;
         filePath = _fileSystem.Path.Combine(directory, "abp-studio-proxy", "templates",
             "abp-studio-proxy-service.yaml");
-        await file.WriteAllTextAsync(filePath,
+        await _fileSystem.File.WriteAllTextAsync(filePath,
             await TemplateRenderer.RenderAsync("Kubernetes.Proxy.Charts.ProxyService.yaml", model,
                 null));
-        file = _fileSystem.File;
         filePath = _fileSystem.Path.Combine(directory, "abp-studio-proxy", "templates",
             "abp-studio-proxy-configmap-ini.yaml");
-        await file.WriteAllTextAsync(filePath,
+        await _fileSystem.File.WriteAllTextAsync(filePath,
             await TemplateRenderer.RenderAsync("Kubernetes.Proxy.Charts.ProxyConfigmapIni.yaml",
                 model, null));
         var frpcDirectory = _fileSystem.Path.Combine(directory, "frpc");
         _fileSystem.Directory.CreateDirectory(frpcDirectory);
-        file = _fileSystem.File;
         filePath = _fileSystem.Path.Combine(frpcDirectory, "frpc.ini");
-        await file.WriteAllTextAsync(filePath,
+        await _fileSystem.File.WriteAllTextAsync(filePath,
             await TemplateRenderer.RenderAsync("Kubernetes.Proxy.Charts.Frpc.frpc.ini.yaml", model, null,
                 null));
     }
@@ -1108,22 +1092,22 @@ public class KubernetesTunnelService : IKubernetesTunnelService, ITransientDepen
         string serviceName,
         string projectFolderPath)
     {
-        var pods = (await client.CoreV1.ListNamespacedPodAsync(serviceNamespace)).Items.FirstOrDefault(x =>
+        var pod = (await client.CoreV1.ListNamespacedPodAsync(serviceNamespace)).Items.FirstOrDefault(x =>
             x.Metadata.Name.StartsWith(serviceName) && !x.Metadata.Name.Contains("-abp-studio-intrcptn"));
-        if (pods is null)
+        if (pod is null)
         {
             throw new UserFriendlyException("Could not find " + serviceName + " pod!");
         }
 
-        var container = pods.Spec.Containers.FirstOrDefault(x => x.Name == serviceName);
+        var container = pod.Spec.Containers.FirstOrDefault(x => x.Name == serviceName);
         if (container is null)
         {
             throw new UserFriendlyException("Could not find container!");
         }
 
         // ToDictionary throws when a name repeats, which fails the attempt.
-        var testEnv = container.Env?.ToDictionary(e => e.Name, e => e.Value);
-        if (testEnv is null)
+        var environmentVariables = container.Env?.ToDictionary(e => e.Name, e => e.Value);
+        if (environmentVariables is null)
         {
             return;
         }
@@ -1133,7 +1117,7 @@ public class KubernetesTunnelService : IKubernetesTunnelService, ITransientDepen
         // Writes one KEY=VALUE per line, joined with the platform newline, replacing any existing
         // file.
         await _fileSystem.File.WriteAllTextAsync(_fileSystem.Path.Combine(envFileDirectory,"abpstudio.env"),
-            string.Join(Environment.NewLine, testEnv.Select(x => x.Key + "=" + x.Value)));
+            string.Join(Environment.NewLine, environmentVariables.Select(x => x.Key + "=" + x.Value)));
     }
 
     /// <summary>
@@ -1163,10 +1147,10 @@ public class KubernetesTunnelService : IKubernetesTunnelService, ITransientDepen
         await client.CoreV1.ReplaceNamespacedServiceAsync(service, serviceName, serviceNamespace);
         // Pods are found in the namespace by the previous app label. If the old selector had no
         // "app" key, nothing is deleted.
-        if (removeExistingPods && serviceSelector.TryGetValue("app", out var serviceName1))
+        if (removeExistingPods && serviceSelector.TryGetValue("app", out var previousAppLabel))
         {
             var pods = await client.CoreV1.ListNamespacedPodAsync(serviceNamespace,
-                labelSelector: "app=" + serviceName1);
+                labelSelector: "app=" + previousAppLabel);
             foreach (var item in pods.Items)
             {
                 await client.CoreV1.DeleteNamespacedPodAsync(item.Metadata.Name, item.Metadata.NamespaceProperty);
@@ -1277,7 +1261,7 @@ public class KubernetesTunnelService : IKubernetesTunnelService, ITransientDepen
                          $" --restart=always" +
                          $" --network host -d -v" +
                          $" \"{filePath}:/etc/frp/frpc.ini\"" +
-                         $" --name {CalculateProxyFrcpContainerName(nameSpace)} snowdreamtech/frpc:0.51.3");
+                         $" --name {CalculateProxyFrpcContainerName(nameSpace)} snowdreamtech/frpc:0.51.3");
     }
 
     /// <summary>
@@ -1285,27 +1269,27 @@ public class KubernetesTunnelService : IKubernetesTunnelService, ITransientDepen
     /// </summary>
     private async Task StopClientProxyFrpcAsync(string nameSpace)
     {
-        var frcpContainerName = CalculateProxyFrcpContainerName(nameSpace);
-        CmdHelper.RunCmdAndGetOutput("docker stop " + frcpContainerName);
-        CmdHelper.RunCmdAndGetOutput("docker container rm " + frcpContainerName);
+        var frpcContainerName = CalculateProxyFrpcContainerName(nameSpace);
+        CmdHelper.RunCmdAndGetOutput("docker stop " + frpcContainerName);
+        CmdHelper.RunCmdAndGetOutput("docker container rm " + frpcContainerName);
     }
 
     private async Task StartClientInterceptionFrpcAsync(
         string interceptionFolder,
-        string frcpContainerName)
+        string frpcContainerName)
     {
         CmdHelper.RunCmd(
             $"docker run " +
             $"--restart=always " +
             $"--network host -d -v \"{_fileSystem.Path.Combine(interceptionFolder, "frpc", "frpc.ini")}:/etc/frp/frpc.ini\"" +
-            $" --name {frcpContainerName} " +
+            $" --name {frpcContainerName} " +
             $"snowdreamtech/frpc:0.51.3");
     }
 
-    private async Task StopClientInterceptionFrcpAsync(string frcpContainerName)
+    private async Task StopClientInterceptionFrpcAsync(string frpcContainerName)
     {
-        CmdHelper.RunCmdAndGetOutput("docker stop " + frcpContainerName);
-        CmdHelper.RunCmdAndGetOutput("docker container rm " + frcpContainerName);
+        CmdHelper.RunCmdAndGetOutput("docker stop " + frpcContainerName);
+        CmdHelper.RunCmdAndGetOutput("docker container rm " + frpcContainerName);
     }
 
     /// <summary>
