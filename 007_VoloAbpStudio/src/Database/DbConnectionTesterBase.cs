@@ -65,9 +65,9 @@ public abstract class DbConnectionTesterBase
     /// by ';' is removed: "Server=a;Database=b" keeps its trailing "Database=b", while
     /// "Server=a;Database=b;" becomes "Server=a;".
     /// </summary>
-    protected static string NormalizeConnectionString(string connString, bool normalizeDoubleBackspaces = false)
+    protected static string NormalizeConnectionString(string connString, bool normalizeDoubleBackslashes = false)
     {
-        if (normalizeDoubleBackspaces)
+        if (normalizeDoubleBackslashes)
         {
             // When asked, doubled backslashes inside the Server value are collapsed, so
             // "Server=.\\SQLEXPRESS;" becomes "Server=.\SQLEXPRESS;". The match is case-sensitive

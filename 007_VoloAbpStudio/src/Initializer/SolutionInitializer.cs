@@ -61,8 +61,8 @@ public class SolutionInitializer : ISolutionInitializer, ITransientDependency
 
         _logger.LogInformation("Finding ABP Modules.");
 
-        var soln = FindSubFolderSolutions(directoryPath);
-        foreach (var subSolutionPath in soln)
+        var subSolutionPaths = FindSubFolderSolutions(directoryPath);
+        foreach (var subSolutionPath in subSolutionPaths)
         {
             var slnName = Path.GetFileName(subSolutionPath);
             var slnFolder = Path.GetDirectoryName(subSolutionPath);
@@ -91,11 +91,11 @@ public class SolutionInitializer : ISolutionInitializer, ITransientDependency
             return Path.Combine(directoryPath, solutionName + ".abpsln");
         }
 
-        var directories = _fileSystem.Directory.GetFiles(directoryPath, "*.sln", SearchOption.TopDirectoryOnly);
+        var solutionFiles = _fileSystem.Directory.GetFiles(directoryPath, "*.sln", SearchOption.TopDirectoryOnly);
 
-        if (directories.Length == 1)
+        if (solutionFiles.Length == 1)
         {
-            var name = Path.GetFileName(directories.First());
+            var name = Path.GetFileName(solutionFiles.First());
             return Path.Combine(directoryPath, name.Replace(".sln", "") + ".abpsln");
         }
 

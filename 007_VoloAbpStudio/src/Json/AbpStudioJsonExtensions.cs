@@ -69,23 +69,23 @@ public static class AbpStudioJsonExtensions
     /// </summary>
     public static bool TryRemoveProperty(this JObject obj, string propertyName)
     {
-        string[] strArray = propertyName.Split(':');
-        JObject jobject;
-        switch (strArray.Length)
+        string[] pathParts = propertyName.Split(':');
+        JObject current;
+        switch (pathParts.Length)
         {
             case 0:
                 return false;
             case 1:
-                return obj.Remove(strArray[0]);
+                return obj.Remove(pathParts[0]);
             default:
-                jobject = obj[strArray[0]] as JObject;
-                for (int index = 1; index < strArray.Length - 1; ++index)
+                current = obj[pathParts[0]] as JObject;
+                for (int index = 1; index < pathParts.Length - 1; ++index)
                 {
-                    if (jobject == null)
+                    if (current == null)
                         return false;
-                    jobject = jobject[strArray[index]] as JObject;
+                    current = current[pathParts[index]] as JObject;
                 }
-                return jobject?.Remove(strArray[strArray.Length - 1]) ?? false;
+                return current?.Remove(pathParts[pathParts.Length - 1]) ?? false;
         }
     }
 }

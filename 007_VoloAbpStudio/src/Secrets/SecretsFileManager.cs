@@ -100,12 +100,11 @@ public class SecretsFileManager : JsonFileManagerBase, ISecretsFileManager, ITra
     }
 
     /// <summary>
-    /// Public callers pass the solution id as solutionName. profilesName selects the run or
-    /// Kubernetes section.
+    /// profilesName selects the run or Kubernetes section.
     /// </summary>
-    private async Task SaveProfileSecretsAsync(string solutionName, string profilesName, string profileName, SecretInfo secrets)
+    private async Task SaveProfileSecretsAsync(string solutionId, string profilesName, string profileName, SecretInfo secrets)
     {
-        Check.NotNullOrWhiteSpace(solutionName, nameof(solutionName));
+        Check.NotNullOrWhiteSpace(solutionId, nameof(solutionId));
         Check.NotNullOrWhiteSpace(profileName, nameof(profileName));
         Check.NotNull(secrets, nameof(secrets));
 
@@ -114,7 +113,7 @@ public class SecretsFileManager : JsonFileManagerBase, ISecretsFileManager, ITra
         var json = await GetJsonObjectAsync(AbpStudioPaths.SecretsFile);
 
         var profilesJobj = json.GetOrCreateProperty(profilesName);
-        var solutionJobj = profilesJobj.GetOrCreateProperty(solutionName);
+        var solutionJobj = profilesJobj.GetOrCreateProperty(solutionId);
         var profileJobj = solutionJobj.GetOrCreateProperty(profileName);
         
         profileJobj.RemoveAll();
@@ -132,7 +131,7 @@ public class SecretsFileManager : JsonFileManagerBase, ISecretsFileManager, ITra
             
             if (solutionJobj.Count == 0)
             {
-                profilesJobj.Property(solutionName)!.Remove();
+                profilesJobj.Property(solutionId)!.Remove();
                 
                 if (profilesJobj.Count == 0)
                 {
@@ -157,9 +156,9 @@ public class SecretsFileManager : JsonFileManagerBase, ISecretsFileManager, ITra
     /// <summary>
     /// Works inside one profile type of one solution. All three names must be non-blank.
     /// </summary>
-    private async Task UpdateProfileNameAsync(string solutionName, string profilesName, string oldProfileName, string newProfileName)
+    private async Task UpdateProfileNameAsync(string solutionId, string profilesName, string oldProfileName, string newProfileName)
     {
-        Check.NotNullOrWhiteSpace(solutionName, nameof(solutionName));
+        Check.NotNullOrWhiteSpace(solutionId, nameof(solutionId));
         Check.NotNullOrWhiteSpace(oldProfileName, nameof(oldProfileName));
         Check.NotNullOrWhiteSpace(newProfileName, nameof(newProfileName));
         
@@ -167,8 +166,8 @@ public class SecretsFileManager : JsonFileManagerBase, ISecretsFileManager, ITra
         
         var json = await GetJsonObjectAsync(AbpStudioPaths.SecretsFile);
 
-        var runProfilesJobj = json.GetOrCreateProperty(profilesName);
-        var solutionJobj = runProfilesJobj.GetOrCreateProperty(solutionName);
+        var profilesJobj = json.GetOrCreateProperty(profilesName);
+        var solutionJobj = profilesJobj.GetOrCreateProperty(solutionId);
         
         solutionJobj.GetOrCreateProperty(oldProfileName)
             .Rename(newProfileName);
