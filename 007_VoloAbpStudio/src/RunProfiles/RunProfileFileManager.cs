@@ -425,19 +425,19 @@ public class RunProfileFileManager : JsonFileManagerBase, ITransientDependency
             jFiles.Remove(path);
         }
 
-        string? normalizedPath = null;
+        string? relativePath = null;
         
         if (FileSystem.Path.IsPathRooted(path))
         {
-            normalizedPath = PathHelper.GetRelativePath(filePath, path);
+            relativePath = PathHelper.GetRelativePath(filePath, path);
         }
         
-        if (normalizedPath != null)
+        if (relativePath != null)
         {
-            if (jFiles?[normalizedPath] != null)
+            if (jFiles?[relativePath] != null)
             {
                 pathDeleted = true;
-                jFiles.Remove(normalizedPath);
+                jFiles.Remove(relativePath);
             }
         }
 
@@ -631,14 +631,14 @@ public class RunProfileFileManager : JsonFileManagerBase, ITransientDependency
         var deletedFolderName = folderNames.Last();
         var jRoot = await GetJsonObjectAsync(profilePath);
         var jFolders = (JObject)jRoot["folders"];
-        var jFolderToRemove = jFolders;
+        var jParentFolder = jFolders;
 
         foreach (var folderName in folderNames.SkipLast(1))
         {
-            jFolderToRemove = (JObject)((JObject)jFolderToRemove["items"])[folderName];
+            jParentFolder = (JObject)((JObject)jParentFolder["items"])[folderName];
         }
 
-        var jItems = (jFolderToRemove["items"] as JObject)!;
+        var jItems = (jParentFolder["items"] as JObject)!;
         jItems.Remove(deletedFolderName);
         
         // An "items" object left empty is dropped. If that empties the root "folders" too, the
@@ -646,7 +646,7 @@ public class RunProfileFileManager : JsonFileManagerBase, ITransientDependency
         // "folders" from the file.
         if (!jItems.HasValues)
         {
-            jFolderToRemove.Remove("items");
+            jParentFolder.Remove("items");
         }
 
         if (!jFolders.HasValues)
@@ -668,28 +668,28 @@ public class RunProfileFileManager : JsonFileManagerBase, ITransientDependency
         // Example: "a/b/c" gives parentFolder "a/b". A single-segment path gives "", because
         // Take(0) joins to an empty string.
         var parentFolder = folderPath.Length == 1 ? "" : string.Join('/', folderNames.Take(folderNames.Length - 1));
-        var toJProperty = jRoot.GetOrCreateProperty("folders");
+        var targetFolderObject = jRoot.GetOrCreateProperty("folders");
 
         if (!string.IsNullOrWhiteSpace(toFolderPath))
         {
             foreach (var to in toFolderPath.Split('/'))
             {
-                toJProperty = toJProperty["items"]![to] as JObject;
+                targetFolderObject = targetFolderObject["items"]![to] as JObject;
             }
         }
         
-        var fromJProperty = jRoot.GetOrCreateProperty("folders");
+        var folderObject = jRoot.GetOrCreateProperty("folders");
         foreach (var from in folderNames)
         {
-            fromJProperty = fromJProperty["items"]![from] as JObject;
+            folderObject = folderObject["items"]![from] as JObject;
         }
 
         // JContainer.Add clones a token that already has a parent, so the copy lands in the
         // destination "items" and the original stays in place until the next line removes it from
         // its own parent "items" object (JProperty, then JObject). An empty toFolderPath puts the
         // folder under the root "folders".
-        toJProperty!.GetOrCreateProperty("items").Add(folderNames.Last(), fromJProperty);
-        ((fromJProperty!.Parent!.Parent as JObject)!).Remove(folderNames.Last());
+        targetFolderObject!.GetOrCreateProperty("items").Add(folderNames.Last(), folderObject);
+        ((folderObject!.Parent!.Parent as JObject)!).Remove(folderNames.Last());
         
         var jApplications = jRoot["applications"] as JObject;
 
@@ -777,11 +777,11 @@ public class RunProfileFileManager : JsonFileManagerBase, ITransientDependency
         var jMetadata = jRoot.GetOrCreateProperty("metadata");
 
         //Remove the deleted properties.
-        foreach (var jProperty in jMetadata.Properties().Select(x => x.Name.ToString()).ToList())
+        foreach (var key in jMetadata.Properties().Select(x => x.Name.ToString()).ToList())
         {
-            if (!metadata.ContainsKey(jProperty))
+            if (!metadata.ContainsKey(key))
             {
-                jMetadata.Remove(jProperty);
+                jMetadata.Remove(key);
             }
         }
         
@@ -825,9 +825,9 @@ public class RunProfileFileManager : JsonFileManagerBase, ITransientDependency
         var jFolder = jRoot.GetOrCreateProperty("folders");
 
         // Each segment must already exist under the previous folder's "items".
-        foreach (var jProperty in folder.Split('/'))
+        foreach (var folderName in folder.Split('/'))
         {
-            jFolder = jFolder["items"]![jProperty] as JObject;
+            jFolder = jFolder["items"]![folderName] as JObject;
         }
 
         var jExecution = jFolder!.GetOrCreateProperty("execution");

@@ -45,10 +45,10 @@ public class RunProfileManager : StudioDomainServiceBase, IRunProfileManager
             var currentFolders = folderNames.Take(index + 1).ToList();
             if (!FolderExists(profile, currentFolders))
             {
-                var filteredPath = string.Join('/', currentFolders);
-                if (!filteredPath.IsNullOrEmpty())
+                var folderPathToCreate = string.Join('/', currentFolders);
+                if (!folderPathToCreate.IsNullOrEmpty())
                 {
-                    await _runProfileFileManager.CreateFolderAsync(profilePath, filteredPath);
+                    await _runProfileFileManager.CreateFolderAsync(profilePath, folderPathToCreate);
                 }
             }
         }
@@ -168,8 +168,8 @@ public class RunProfileManager : StudioDomainServiceBase, IRunProfileManager
 
         // This is the current parent: "a/b/c" gives "a/b" and a top-level folder gives "". Moving
         // a folder to its current parent does nothing.
-        var currentPath = folderNames.Length == 1 ? "" : string.Join('/', folderNames.Take(folderNames.Length - 1));
-        if (currentPath.Equals(toFolderPath))
+        var parentFolderPath = folderNames.Length == 1 ? "" : string.Join('/', folderNames.Take(folderNames.Length - 1));
+        if (parentFolderPath.Equals(toFolderPath))
         {
             return;
         }

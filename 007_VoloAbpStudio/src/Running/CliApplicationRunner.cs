@@ -247,14 +247,14 @@ public class CliApplicationRunner : ApplicationRunner
         EnvironmentVariables = applicationInfo.EnvironmentVariables;
 
         // GetDirectoryName can return null, and then the working directory is left as given.
-        var profilePath = Path.GetDirectoryName(applicationInfo.Profile.Path);
-        if (profilePath is not null
+        var profileDirectory = Path.GetDirectoryName(applicationInfo.Profile.Path);
+        if (profileDirectory is not null
             && !Path.IsPathRooted(WorkingDirectory))
         {
             // A relative working directory is resolved against the profile file's folder and
             // written back to ApplicationInfo, e.g. profile /repo/run/dev.json with "app" gives
             // /repo/run/app.
-            WorkingDirectory = ApplicationInfo[Parameters.WorkingDirectory] = Path.Combine(profilePath, WorkingDirectory);
+            WorkingDirectory = ApplicationInfo[Parameters.WorkingDirectory] = Path.Combine(profileDirectory, WorkingDirectory);
         }
     }
 }

@@ -63,14 +63,14 @@ public class DotnetProjectApplicationRunner : ApplicationRunner
         EnvironmentVariables = applicationInfo.EnvironmentVariables;
 
         //We are doing it here serve the profile path correctly.
-        var file = Path.GetDirectoryName(applicationInfo.Profile.Path);
+        var profileDirectory = Path.GetDirectoryName(applicationInfo.Profile.Path);
 
         // A relative path is resolved against the profile's folder and written back into
         // ApplicationInfo, so later readers see the full path. For example, "src/A/A.csproj" in
         // /w/app.json gives /w/src/A/A.csproj, and an absolute path is kept as it is.
-        if (file != null)
+        if (profileDirectory != null)
         {
-            ProjectPath = ApplicationInfo["path"] = Path.GetFullPath(ProjectPath, file);
+            ProjectPath = ApplicationInfo["path"] = Path.GetFullPath(ProjectPath, profileDirectory);
         }
 
         // "/w/src/A/A.csproj" gives "A".

@@ -75,7 +75,7 @@ public class SolutionFileManager : JsonFileManagerBase, ITransientDependency
         Check.NotNullOrWhiteSpace(profileName, nameof(profileName));
         Check.NotNull(metadata, nameof(metadata));
         
-        var relativeRunProfilePath = PathHelper.GetRelativePath(solutionPath, profilePath, true);
+        var relativeProfilePath = PathHelper.GetRelativePath(solutionPath, profilePath, true);
             
         var solutionObject = await GetJsonObjectAsync(solutionPath);
             
@@ -97,7 +97,7 @@ public class SolutionFileManager : JsonFileManagerBase, ITransientDependency
         // The entry is added to the tree before the profile file is created. The tree is saved
         // only after that, so a failure while creating the file leaves the solution file
         // unchanged.
-        kubernetesProfiles.Add(profileName, new JObject(new JProperty("path",relativeRunProfilePath)));
+        kubernetesProfiles.Add(profileName, new JObject(new JProperty("path",relativeProfilePath)));
 
         // An existing profile file is only registered, and its config and metadata are left
         // untouched.
@@ -119,7 +119,7 @@ public class SolutionFileManager : JsonFileManagerBase, ITransientDependency
         Check.NotNullOrWhiteSpace(newProfileName, nameof(newProfileName));
         Check.NotNullOrWhiteSpace(profilePath, nameof(profilePath));
         
-        var relativeRunProfilePath = PathHelper.GetRelativePath(solutionPath, profilePath, true);
+        var relativeProfilePath = PathHelper.GetRelativePath(solutionPath, profilePath, true);
             
         var solutionObject = await GetJsonObjectAsync(solutionPath);
 
@@ -150,12 +150,12 @@ public class SolutionFileManager : JsonFileManagerBase, ITransientDependency
         var pathToken = kubernetesProfiles[newProfileName]["path"];
         if (pathToken == null)
         {
-            ((JObject)kubernetesProfiles[newProfileName]!).Add("path", relativeRunProfilePath);
+            ((JObject)kubernetesProfiles[newProfileName]!).Add("path", relativeProfilePath);
         }
-        else if (relativeRunProfilePath != pathToken.ToString())
+        else if (relativeProfilePath != pathToken.ToString())
         {
             oldProfilePath = pathToken.ToString();
-            kubernetesProfiles[newProfileName]!["path"] = relativeRunProfilePath;
+            kubernetesProfiles[newProfileName]!["path"] = relativeProfilePath;
         }
         
         // When the path changed, the old file is moved to profilePath before its config and

@@ -377,11 +377,11 @@ public class SolutionManager : StudioDomainServiceBase, ISolutionManager
 
         // The parent of the source: "a/b/c" gives "a/b", and "a" gives "". If that equals the
         // target, the folder is already there.
-        var existingFolderNames = oldFolderNames.Length == 1
+        var parentFolderPath = oldFolderNames.Length == 1
             ? ""
             : string.Join('/', oldFolderNames.Take(oldFolderNames.Length - 1));
 
-        if (existingFolderNames.Equals(toFolderPath))
+        if (parentFolderPath.Equals(toFolderPath))
         {
             return;
         }

@@ -115,17 +115,17 @@ public class LocalModuleInstaller : ModuleInstallerBase, ITransientDependency, I
         );
     }
 
-    public async Task UninstallAsync(string targetModulePath, string referenceModuleName)
+    public async Task UninstallAsync(string targetModulePath, string referenceModulePath)
     {
-        await UninstallInternalAsync(targetModulePath, referenceModuleName);
+        await UninstallInternalAsync(targetModulePath, referenceModulePath);
         // References are removed before the installed flag is cleared. The partial uninstall below
         // removes references but never touches the flag.
-        await _moduleFileManager.SetImportedModuleAsUnInstalledAsync(targetModulePath, referenceModuleName);
+        await _moduleFileManager.SetImportedModuleAsUnInstalledAsync(targetModulePath, referenceModulePath);
     }
     
-    public async Task UninstallPartlyAsync(string targetModulePath, string referenceModuleName, List<PackageMatch> packagesToUninstall)
+    public async Task UninstallPartlyAsync(string targetModulePath, string referenceModulePath, List<PackageMatch> packagesToUninstall)
     {
-        await UninstallInternalAsync(targetModulePath, referenceModuleName, packagesToUninstall);
+        await UninstallInternalAsync(targetModulePath, referenceModulePath, packagesToUninstall);
     }
     
     private async Task UninstallInternalAsync(string targetModulePath, string referenceModulePath, List<PackageMatch> packagesToUninstall = null)

@@ -61,7 +61,7 @@ public abstract class ModuleInstallerBase
         PackageInfoWithAnalyze referencePackage, 
         bool skipPostInstallingOperations = false)
     {
-        var modelBuilderConfigurationMethods = FindModalBuilderConfigurationMethod(referencePackage);
+        var modelBuilderConfigurationMethods = FindModelBuilderConfigurationMethods(referencePackage);
 
         // The data context is only modified when the package provides at least one extension
         // method.
@@ -71,25 +71,25 @@ public abstract class ModuleInstallerBase
         }
     }
 
-    protected List<string> FindModalBuilderConfigurationMethod(PackageInfoWithAnalyze package)
+    protected List<string> FindModelBuilderConfigurationMethods(PackageInfoWithAnalyze package)
     {
          // A package with no analysis yields an empty list. Cast throws if content tagged
          // EfCoreDbContext is not that model type.
-         var efCoreModalBuilderExtensions = package.Analyze?.Contents
+         var efCoreModelBuilderExtensions = package.Analyze?.Contents
             .Where(y => y.ContentType == AnalyzeContentTypes.EfCoreDbContext)
             .Cast<EfCoreDbContextAnalyzeModel>();
 
-         if (efCoreModalBuilderExtensions is null)
+         if (efCoreModelBuilderExtensions is null)
          {
              return new List<string>();
          }
 
          var list = new List<string>();
-         foreach (var efCoreModalBuilderExtension in efCoreModalBuilderExtensions)
+         foreach (var efCoreModelBuilderExtension in efCoreModelBuilderExtensions)
          {
              // Builds fully qualified names, e.g. namespace "MyApp.EntityFrameworkCore" and name
              // "ConfigureMyModule" give "MyApp.EntityFrameworkCore.ConfigureMyModule".
-             efCoreModalBuilderExtension.ModelBuilderExtensionMethods.ForEach(x => list.Add($"{x.Namespace}.{x.Name}"));
+             efCoreModelBuilderExtension.ModelBuilderExtensionMethods.ForEach(x => list.Add($"{x.Namespace}.{x.Name}"));
          }
 
          return list;

@@ -46,10 +46,10 @@ public class RemoteModuleManager : ModuleInstallerBase, IRemoteModuleManager, IT
     private readonly IAbpModuleFileManager _abpModuleFileManager;
     private readonly ICsprojFileManager _csprojFileManager;
     private readonly ProjectNpmPackageAdder _npmPackageAdder;
-    private readonly StudioProjectNpmPackageManager _studioNpmPackageAdder;
+    private readonly StudioProjectNpmPackageManager _studioNpmPackageManager;
     private readonly IAngularModuleInstaller _angularModuleInstaller;
 
-    public RemoteModuleManager(ILogger<RemoteModuleManager> logger, IAsyncTaskService asyncTaskService, AbpCliManager abpCliManager, INugetSourceCodeStore nugetSourceCodeStore, IModuleInfoLoader moduleInfoLoader, IPackageInfoLoader packageInfoLoader, IAnalyzeLoader analyzeLoader, IModuleStore moduleStore, IPackageManager packageManager, IStringLocalizer<RemoteModuleManager> localizer, IModuleFileManager moduleFileManager, IPackageStore packageStore, IAbpModuleFileManager abpModuleFileManager, ICsprojFileManager csprojFileManager, ProjectNpmPackageAdder npmPackageAdder, IEfCoreDbContextModifier efCoreDbContextModifier, StudioProjectNpmPackageManager studioNpmPackageAdder, System.IO.Abstractions.IFileSystem fileSystem, IAngularModuleInstaller angularModuleInstaller, NugetPackageManager nugetPackageManager) : base(packageStore, fileSystem, efCoreDbContextModifier)
+    public RemoteModuleManager(ILogger<RemoteModuleManager> logger, IAsyncTaskService asyncTaskService, AbpCliManager abpCliManager, INugetSourceCodeStore nugetSourceCodeStore, IModuleInfoLoader moduleInfoLoader, IPackageInfoLoader packageInfoLoader, IAnalyzeLoader analyzeLoader, IModuleStore moduleStore, IPackageManager packageManager, IStringLocalizer<RemoteModuleManager> localizer, IModuleFileManager moduleFileManager, IPackageStore packageStore, IAbpModuleFileManager abpModuleFileManager, ICsprojFileManager csprojFileManager, ProjectNpmPackageAdder npmPackageAdder, IEfCoreDbContextModifier efCoreDbContextModifier, StudioProjectNpmPackageManager studioNpmPackageManager, System.IO.Abstractions.IFileSystem fileSystem, IAngularModuleInstaller angularModuleInstaller, NugetPackageManager nugetPackageManager) : base(packageStore, fileSystem, efCoreDbContextModifier)
     {
         _nugetPackageManager = nugetPackageManager;
         _logger = logger;
@@ -66,7 +66,7 @@ public class RemoteModuleManager : ModuleInstallerBase, IRemoteModuleManager, IT
         _abpModuleFileManager = abpModuleFileManager;
         _csprojFileManager = csprojFileManager;
         _npmPackageAdder = npmPackageAdder;
-        _studioNpmPackageAdder = studioNpmPackageAdder;
+        _studioNpmPackageManager = studioNpmPackageManager;
         _angularModuleInstaller = angularModuleInstaller;
     }
 
@@ -183,7 +183,7 @@ public class RemoteModuleManager : ModuleInstallerBase, IRemoteModuleManager, IT
                 // project's folder as an MVC package.
                 foreach (var dependency in referenceModulePackage.NpmDependencies)
                 {
-                    await _studioNpmPackageAdder.RemoveMvcPackageAsync(Path.GetDirectoryName(targetModulePackage.Path),
+                    await _studioNpmPackageManager.RemoveMvcPackageAsync(Path.GetDirectoryName(targetModulePackage.Path),
                         new NpmPackageInfo()
                         {
                             Name = dependency.Name,

@@ -31,13 +31,13 @@ public class RemoteModuleSourceFileManager : XmlFileManagerBase, IRemoteModuleSo
 
         var storeNode = xmlDocument.CreateElement("Store");
 
-        var attribute1 = xmlDocument.CreateAttribute("Name");
-        attribute1.Value = name;
-        storeNode.Attributes.Append(attribute1);
+        var nameAttribute = xmlDocument.CreateAttribute("Name");
+        nameAttribute.Value = name;
+        storeNode.Attributes.Append(nameAttribute);
 
-        var attribute2 = xmlDocument.CreateAttribute("Path");
-        attribute2.Value = path;
-        storeNode.Attributes.Append(attribute2);
+        var pathAttribute = xmlDocument.CreateAttribute("Path");
+        pathAttribute.Value = path;
+        storeNode.Attributes.Append(pathAttribute);
 
         xmlDocument["AbpModuleStores"].AppendChild(storeNode);
 
