@@ -60,8 +60,9 @@ public class StudioUpdateCommand : StudioConsoleCommandBase
 
     /// <summary>
     /// With no --solution-name, the current directory is searched. A name ending in ".abpmdl" is
-    /// returned unchecked. Any other value is treated as a path whose directory is searched. For
-    /// example, "C:\work\Acme\Acme.sln" searches "C:\work\Acme".
+    /// returned unchecked. Any other value is treated as a path whose directory is searched, a
+    /// relative one from the current directory. For example, "C:\work\Acme\Acme.sln" searches
+    /// "C:\work\Acme", and "Acme.sln" the current directory.
     /// </summary>
     private async Task<string?> FindModulePathAsync(CommandLineArgs commandLineArgs)
     {
@@ -80,13 +81,7 @@ public class StudioUpdateCommand : StudioConsoleCommandBase
             return moduleName;
         }
         
-        var moduleDirectory = FileSystem.Path.GetDirectoryName(moduleName);
-        if (moduleDirectory.IsNullOrWhiteSpace())
-        {
-            moduleDirectory = FileSystem.Directory.GetCurrentDirectory();
-        }
-
-        return FileSystem.Directory.GetFiles(moduleDirectory!, "*.abpmdl", SearchOption.TopDirectoryOnly).FirstOrDefault();
+        return FileSystem.Directory.GetFiles(FileSystem.Path.GetDirectoryName(FileSystem.Path.GetFullPath(moduleName))!, "*.abpmdl", SearchOption.TopDirectoryOnly).FirstOrDefault();
     }    
     
     /// <summary>
