@@ -66,14 +66,15 @@ public class OldCliTests
     [Fact]
     public async Task Bundle_runs_the_old_cli_of_the_projects_version()
     {
-        var project = Directory.CreateDirectory(Path.Combine(_cli.Root, "bundle", "Acme.Blazor")).FullName;
+        var project = Directory.CreateDirectory(Path.Combine(_cli.Root, "My Projects", "Acme.Blazor")).FullName;
         await File.WriteAllTextAsync(Path.Combine(project, "Acme.Blazor.csproj"),
             """<Project><ItemGroup><PackageReference Include="Volo.Abp.AspNetCore.Components.WebAssembly" Version="8.3.0" /></ItemGroup></Project>""");
 
         // The installed version matches, so nothing is installed; only -f and -t are passed on.
         await _cli.RunAsync("bundle", "-wd", project, "-f", "-t", "webassembly", "-x", "y");
-        Assert.Contains($"old CLI stand-in: bundle --working-directory {project} -f -t webassembly\n",
-            await _cli.WaitForOutputAsync("old CLI stand-in"));
+        var output = await _cli.WaitForOutputAsync("old CLI stand-in");
+        Assert.Contains($"old CLI stand-in: bundle --working-directory {project} -f -t webassembly\n", output);
+        Assert.Contains($"argument: {project}\n", output);
 
         // Without -v, a folder without a project file gives no version.
         await Assert.ThrowsAsync<BundlingException>(() => _cli.RunAsync("bundle", "-wd", Path.GetDirectoryName(project)!));

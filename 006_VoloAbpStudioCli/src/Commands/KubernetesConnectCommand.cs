@@ -146,7 +146,7 @@ public class KubernetesConnectCommand : StudioConsoleCommandBase
         
         var secrets = await _secretsInfoLoader.LoadKubernetesProfileSecretsAsync(solution.Id, profileName);
         
-        secrets.Add(AbpStudioConsts.WireGuardPasswordSecretKey, password);
+        secrets[AbpStudioConsts.WireGuardPasswordSecretKey] = password;
         
         await _secretsFileManager.SaveKubernetesProfileSecretsAsync(solution.Id, profileName, secrets);
     }

@@ -193,7 +193,7 @@ public class OldCliInstaller : ITransientDependency
                     _logger.LogInformation("Installing with Administrator privileges...");
                     // Relaunches this executable elevated with the same version and stops here;
                     // the elevated process installs again and changes PATH.
-                    _administrativeManager.StartAsAdmin(Process.GetCurrentProcess().MainModule!.FileName, "install-old-cli -v" + version);
+                    _administrativeManager.StartAsAdmin(Process.GetCurrentProcess().MainModule!.FileName, "install-old-cli -v " + version);
                     return;
                 }
 
@@ -208,7 +208,7 @@ public class OldCliInstaller : ITransientDependency
             if (!_administrativeManager.IsAdministrator)
             {
                 _logger.LogInformation("Installing requires superuser privileges...");
-                _administrativeManager.StartAsAdmin(Process.GetCurrentProcess().MainModule!.FileName, "install-old-cli -v" + version);
+                _administrativeManager.StartAsAdmin(Process.GetCurrentProcess().MainModule!.FileName, "install-old-cli -v " + version);
                 return;
             }
 

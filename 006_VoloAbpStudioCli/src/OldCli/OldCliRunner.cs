@@ -37,13 +37,13 @@ public class OldCliRunner : ITransientDependency
             await _oldCliInstaller.InstallAsync();
         }
 
-        // Rewrites args in place before they are joined into the command line.
+        // Rewrites args in place before they are passed on.
         AdjustMicroserviceTemplateNameIfNeeded(args);
 
         var fileName = GetFileName();
 
         var command = CliWrap.Cli.Wrap(Path.Combine(AbpStudioPaths.OldCliRoot, fileName))
-            .WithArguments(string.Join(" ", args.SkipLast(1)))
+            .WithArguments(args.SkipLast(1))
             .WithWorkingDirectory(Directory.GetCurrentDirectory())
             .WithValidation(CommandResultValidation.None);
 

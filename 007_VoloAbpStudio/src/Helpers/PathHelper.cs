@@ -29,7 +29,7 @@ public static class PathHelper
         var baseUri = new Uri(basePath);
         var targetUri = new Uri(targetPath);
 
-        return baseUri.MakeRelativeUri(targetUri).ToString();
+        return Uri.UnescapeDataString(baseUri.MakeRelativeUri(targetUri).ToString());
     }
 
     public static string EnsureForwardSlash(string path)

@@ -116,7 +116,8 @@ public class RunProfileInitializer : IRunProfileInitializer, ITransientDependenc
                 angularName,
                 "./start.ps1",
                 workingDirectory: PathHelper.GetRelativePath(filePath, angularProjectPath, false),
-                launchUrl: "http://localhost:4200");
+                launchUrl: "http://localhost:4200",
+                folderPath: angularName);
         }
 
         // Docker Dependencies

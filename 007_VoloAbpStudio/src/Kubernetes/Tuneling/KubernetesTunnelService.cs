@@ -390,7 +390,7 @@ public class KubernetesTunnelService : IKubernetesTunnelService, ITransientDepen
         foreach (var interception in interceptions)
         {
             await RemoveServiceInterceptionAsync(
-                profile.Context,
+                interception.ServiceContext,
                 interception.ServiceNamespace,
                 interception.ServiceName,
                 interception.ApplicationPath,
