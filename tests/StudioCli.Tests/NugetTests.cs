@@ -3,9 +3,11 @@ using System.Diagnostics;
 using System.IO.Compression;
 using System.Reflection;
 using System.Text;
+using Microsoft.Extensions.DependencyInjection;
 using Stubs.NugetFeed;
 using Volo.Abp.Studio.Cli;
 using Volo.Abp.Studio.Cli.Commands;
+using Volo.Abp.Studio.Modules.Installing;
 using Volo.Abp.Studio.Nuget;
 using Xunit;
 
@@ -193,6 +195,23 @@ public class NugetTests : IClassFixture<NugetFeed>, IAsyncLifetime
         Assert.Contains("\"path\": \"../local-blog/Acme.Blog.abpmdl\"", Read(shop, "Acme.Shop.abpmdl"));
         Assert.Contains("""<ProjectReference Include="../../../local-blog/src/Acme.Blog.Domain/Acme.Blog.Domain.csproj" />""",
             Read(shop, "src/Acme.Shop.Domain/Acme.Shop.Domain.csproj"));
+    }
+
+    [Fact]
+    public async Task Uninstalling_a_local_module_removes_its_references_and_marks_the_import_uninstalled()
+    {
+        var local = Path.Combine(_cli.Root, "local-blog", "Acme.Blog.abpmdl");
+        foreach (var (name, text) in NugetFeed.BlogSource)
+        {
+            Write(Path.GetDirectoryName(local)!, name, text);
+        }
+
+        var shop = CreateShop(null);
+        await RunAsync("install-local-module", local, "-t", Path.Combine(shop, "Acme.Shop.abpmdl"));
+
+        await _cli.Application.ServiceProvider.GetRequiredService<ILocalModuleInstaller>().UninstallAsync(Path.Combine(shop, "Acme.Shop.abpmdl"), local);
+        Assert.Contains("\"isInstalled\": false", Read(shop, "Acme.Shop.abpmdl"));
+        Assert.DoesNotContain("Acme.Blog.Domain", Read(shop, "src/Acme.Shop.Domain/Acme.Shop.Domain.csproj"));
     }
 
     [Fact]

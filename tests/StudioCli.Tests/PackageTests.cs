@@ -1,5 +1,10 @@
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Volo.Abp.Studio.Licensing;
+using Volo.Abp.Studio.Package;
+using Volo.Abp.Studio.Packages;
+using Volo.Abp.Studio.Packages.Analyzing;
+using Volo.Abp.Studio.Packages.Referencing;
 using Xunit;
 
 namespace StudioCli.Tests;
@@ -113,5 +118,32 @@ public class PackageTests
         Assert.Null(StudioModelHandler.DeveloperApiKey);
         Assert.Contains("StudioPackageAnalyzer.AnalyzeAsync", error.StackTrace);
         Assert.Contains("Analysing 2 package(s)...", await _cli.WaitForOutputAsync("Analysing"));
+    }
+
+    [Fact]
+    public async Task Reference_potentials_find_indirect_references_and_the_analysis_store_follows_the_file_hash()
+    {
+        // Utils is searched first and reaches neither Domain nor Domain.Shared, which the host reaches through Application.
+        var dir = Directory.CreateTempSubdirectory("pkg-").FullName;
+        var references = new Dictionary<string, string> { ["Utils"] = "", ["Domain.Shared"] = "", ["Domain"] = "Domain.Shared", ["Application"] = "Domain", ["Host"] = "Application" };
+        foreach (var (name, reference) in references)
+        {
+            File.WriteAllText(Path.Combine(dir, $"A.{name}.abppkg"), "{}");
+            File.WriteAllText(Path.Combine(dir, $"A.{name}.csproj"), reference == "" ? "<Project />" : $"<Project><ItemGroup><ProjectReference Include=\"A.{reference}.csproj\" /></ItemGroup></Project>");
+        }
+
+        File.WriteAllText(Path.Combine(dir, "A.abpmdl"), new JObject { ["packages"] = new JObject(references.Keys.Select(n => new JProperty("A." + n, new JObject { ["path"] = $"A.{n}.abppkg" }))) }.ToString());
+        var services = _cli.Application.ServiceProvider;
+        var potentials = await services.GetRequiredService<IPackageManager>().GetPotentialReferenceListAsync(Path.Combine(dir, "A.abpmdl"), Path.Combine(dir, "A.Host.abppkg"));
+        Assert.Equal(PackageReferenceCompatibility.IndirectlyReferenced, potentials.Single(p => p.Name == "A.Domain.Shared").Compatibility);
+
+        // A new hash in the analysis file replaces the cached analysis.
+        var package = new PackageInfo(Path.Combine(dir, "A.Domain.abppkg"), null);
+        File.WriteAllText(package.Path + ".analyze.json", """{ "hash": "h1" }""");
+        await services.GetRequiredService<IAnalyzeStore>().GetOrNullAsync(package);
+        File.WriteAllText(package.Path + ".analyze.json", """{ "hash": "h2", "contents": [ { "contentType": "aggregateRoot", "name": "Book" } ] }""");
+        var model = await services.GetRequiredService<IAnalyzeStore>().GetOrNullAsync(package);
+        Assert.Equal("h2", model.Hash);
+        Assert.Single(model.Contents);
     }
 }

@@ -1,5 +1,7 @@
 using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.DependencyInjection;
 using Volo.Abp.Studio.Database;
+using Volo.Abp.Studio.Scriban;
 using Xunit;
 
 namespace StudioCli.Tests;
@@ -38,5 +40,19 @@ public class RemainingTests
         Assert.True(existing.ConnectionSuccess, existing.ErrorMessage);
         Assert.True(existing.DatabaseExists);
         Assert.True(existing.HasTables);
+    }
+
+    [Fact]
+    public async Task Template_validation_excludes_whole_folder_and_file_names_only()
+    {
+        var dir = Directory.CreateTempSubdirectory("templates-").FullName;
+        Directory.CreateDirectory(Path.Combine(dir, "obj"));
+        foreach (var file in new[] { "ModelBinder.cs", "ObjectMapper.cs", "obj/Generated.cs" })
+        {
+            File.WriteAllText(Path.Combine(dir, file), "{{ if }}");
+        }
+
+        var results = await _fixture.Application.ServiceProvider.GetRequiredService<ScribanValidationService>().ValidateTemplatesInDirectoryAsync(dir);
+        Assert.Equal(["ModelBinder.cs", "ObjectMapper.cs"], results.Where(r => !r.IsValid).Select(r => Path.GetFileName(r.TemplateName)).Order());
     }
 }

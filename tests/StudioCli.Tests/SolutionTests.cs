@@ -1,5 +1,8 @@
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Volo.Abp.Studio;
+using Volo.Abp.Studio.RunProfiles;
+using Volo.Abp.Studio.Solutions;
 using Xunit;
 
 namespace StudioCli.Tests;
@@ -47,6 +50,9 @@ public class SolutionTests
         Assert.Contains("**/.abpstudio/", File.ReadAllText(Path.Combine(dir, ".gitignore")));
         Assert.Equal("Acme.Shop.Catalog.abpmdl",
             Json(Path.Combine(dir, "Acme.Shop.abpsln")).SelectToken("modules['Acme.Shop.Catalog'].path")!.ToString());
+        await _cli.RunAsync("new-module", "Acme.Shop.Blog", "-o", Directory.CreateDirectory(Path.Combine(dir, "My Modules")).FullName);
+        Assert.Equal("My Modules/Acme.Shop.Blog.abpmdl",
+            Json(Path.Combine(dir, "Acme.Shop.abpsln")).SelectToken("modules['Acme.Shop.Blog'].path")!.ToString());
 
         // Outside any solution, one named after the module is created first.
         var outside = NewFolder();
@@ -80,14 +86,16 @@ public class SolutionTests
     public async Task Init_solution_initialises_a_dotnet_solution_and_runs_again()
     {
         var dir = NewFolder();
-        foreach (var (name, sdk) in new[] { ("Acme.Crm.Web", "Microsoft.NET.Sdk.Web"), ("Acme.Crm.Domain", "Microsoft.NET.Sdk") })
+        foreach (var (folder, name, sdk) in new[] { ("Crm Web", "Acme.Crm.Web", "Microsoft.NET.Sdk.Web"), ("Acme.Crm.Domain", "Acme.Crm.Domain", "Microsoft.NET.Sdk") })
         {
-            Directory.CreateDirectory(Path.Combine(dir, "src", name));
-            File.WriteAllText(Path.Combine(dir, "src", name, name + ".csproj"), $"<Project Sdk=\"{sdk}\"></Project>");
+            Directory.CreateDirectory(Path.Combine(dir, "src", folder));
+            File.WriteAllText(Path.Combine(dir, "src", folder, name + ".csproj"), $"<Project Sdk=\"{sdk}\"></Project>");
         }
 
+        Directory.CreateDirectory(Path.Combine(dir, "angular"));
+
         File.WriteAllText(Path.Combine(dir, "Acme.Crm.sln"),
-            "Project(\"{FAE04EC0-301F-11D3-BF4B-00C04F79EFBC}\") = \"Acme.Crm.Web\", \"src\\Acme.Crm.Web\\Acme.Crm.Web.csproj\", \"{6C96CB70-4B59-4542-9B6C-67A40E02F404}\"\nEndProject\n" +
+            "Project(\"{FAE04EC0-301F-11D3-BF4B-00C04F79EFBC}\") = \"Acme.Crm.Web\", \"src\\Crm Web\\Acme.Crm.Web.csproj\", \"{6C96CB70-4B59-4542-9B6C-67A40E02F404}\"\nEndProject\n" +
             "Project(\"{FAE04EC0-301F-11D3-BF4B-00C04F79EFBC}\") = \"Acme.Crm.Domain\", \"src\\Acme.Crm.Domain\\Acme.Crm.Domain.csproj\", \"{6933E431-400D-495B-A8F8-E3DF737F65F4}\"\nEndProject\n");
 
         await _cli.RunAsync("init-solution", "-d", dir);
@@ -105,11 +113,13 @@ public class SolutionTests
 
         var packages = Json(Path.Combine(dir, "Acme.Crm.abpmdl"))["packages"]!;
         Assert.Equal("src/Acme.Crm.Domain/Acme.Crm.Domain.abppkg", packages["Acme.Crm.Domain"]!["path"]!.ToString());
-        Assert.Equal("host.mvc", Json(Path.Combine(dir, "src", "Acme.Crm.Web", "Acme.Crm.Web.abppkg"))["role"]!.ToString());
+        Assert.Equal("host.mvc", Json(Path.Combine(dir, "src", "Crm Web", "Acme.Crm.Web.abppkg"))["role"]!.ToString());
 
-        // Only the host project is run by the profile.
+        // The host project and the Angular app, in its own folder, are run by the profile.
         var applications = Json(Path.Combine(dir, "etc", "abp-studio", "run-profiles", "Default.abprun.json"))["applications"]!;
-        Assert.Equal("../../../src/Acme.Crm.Web/Acme.Crm.Web.csproj", Assert.Single(applications.Children<JProperty>()).Value["path"]!.ToString());
+        Assert.Equal(2, applications.Count());
+        Assert.Equal("../../../src/Crm Web/Acme.Crm.Web.csproj", applications["Acme.Crm.Web"]!["path"]!.ToString());
+        Assert.Equal("Angular", applications["Angular"]!["folder"]!.ToString());
     }
 
     [Fact]
@@ -120,5 +130,33 @@ public class SolutionTests
 
         Assert.Contains("AbpStudio:SolutionNotSpecified", await _cli.WaitForOutputAsync("SolutionNotSpecified"));
         Assert.Empty(Directory.GetFiles(dir));
+    }
+
+    private T Get<T>() where T : notnull => _cli.Application.ServiceProvider.GetRequiredService<T>();
+
+    [Fact]
+    public async Task Folder_moves_drop_only_the_leading_parent_and_an_empty_target_clears_only_the_folder_moved()
+    {
+        var solution = Path.Combine(NewFolder(), "A.abpsln");
+        var profile = Path.Combine(NewFolder(), "A.abprun.json");
+        File.WriteAllText(solution, """{ "folders": { "items": { "Modules": { "items": { "SharedModules": {} } }, "x": {} } }, "modules": { "M": { "path": "M.abpmdl", "folder": "Modules/SharedModules" } } }""");
+        File.WriteAllText(profile, """{ "folders": { "items": { "Services": { "items": { "IdentityServices": {} } }, "x": {} } }, "applications": { "I": { "folder": "Services/IdentityServices" }, "A": { "folder": "a" }, "B": { "folder": "b" } } }""");
+
+        await Get<SolutionFileManager>().MoveFolderAsync(solution, "Modules/SharedModules", "x");
+        await Get<RunProfileFileManager>().MoveFolderAsync(profile, "Services/IdentityServices", "x");
+        await Get<RunProfileFileManager>().MoveApplicationsToFolderAsync(profile, "a", "");
+
+        Assert.Equal("x/SharedModules", Json(solution).SelectToken("modules.M.folder")!.ToString());
+        Assert.Equal(["x/IdentityServices", null, "b"], Json(profile)["applications"]!.Children<JProperty>().Select(a => a.Value["folder"]?.ToString()));
+    }
+
+    [Fact]
+    public async Task Run_profile_loading_detects_a_maui_project()
+    {
+        var profile = Path.Combine(NewFolder(), "A.abprun.json");
+        File.WriteAllText(Path.Combine(Path.GetDirectoryName(profile)!, "App.csproj"), "<Project><PropertyGroup><TargetFrameworks>net9.0-android;net9.0-ios</TargetFrameworks></PropertyGroup></Project>");
+        File.WriteAllText(profile, """{ "applications": { "App": { "type": "dotnet-project", "path": "App.csproj" } } }""");
+
+        Assert.True((await Get<RunProfileInfoLoader>().LoadAsync(profile)).Applications["App"].IsMauiProject);
     }
 }

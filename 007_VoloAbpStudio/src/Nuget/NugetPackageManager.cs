@@ -211,10 +211,9 @@ public class NugetPackageManager : INugetPackageManager, ITransientDependency
 
     public virtual async Task DownloadAsync(string packageId, string? version = null, bool useOnlyPublicNuGet = false)
     {
-        // Without a version, the latest stable one is resolved across all configured sources,
-        // ignoring useOnlyPublicNuGet and nightly feeds. The download below still searches nightly
-        // feeds.
-        var nugetVersion = version == null ? await GetLatestVersionAsync(packageId) : new NuGetVersion(version);
+        // Without a version, the latest stable one is resolved on the sources useOnlyPublicNuGet
+        // selects, without nightly feeds. The download below still searches nightly feeds.
+        var nugetVersion = version == null ? await GetLatestVersionAsync(packageId, useOnlyPublicNuGet: useOnlyPublicNuGet) : new NuGetVersion(version);
         
         var package = new MemoryStream();
         

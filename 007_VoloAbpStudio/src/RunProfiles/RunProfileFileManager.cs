@@ -604,10 +604,10 @@ public class RunProfileFileManager : JsonFileManagerBase, ITransientDependency
                 continue;
             }
             
-            // An empty toFolder clears "folder" from every application that has one, whatever
-            // fromFolder is. Otherwise only an exact string match on fromFolder is moved, so
+            // An empty toFolder clears "folder" from the applications whose folder equals
+            // fromFolder. Otherwise only an exact string match on fromFolder is moved, so
             // applications in subfolders are not matched.
-            if (string.IsNullOrEmpty(toFolder) && jApplication.ContainsKey("folder"))
+            if (string.IsNullOrEmpty(toFolder) && jApplication.ContainsKey("folder") && jApplication.Property("folder")!.Value.ToString() == fromFolder)
             {
                 jApplication.Remove("folder");
             }
@@ -702,15 +702,15 @@ public class RunProfileFileManager : JsonFileManagerBase, ITransientDependency
                     var currentFolder = jApplication.Property("folder")!.Value.ToString();
 
                     // Application folders are rebased by string. For example, moving "a/b" into
-                    // "x" gives parentFolder "a", so an application in "a/b/c" becomes "/b/c" and
-                    // then "x/b/c". With no toFolderPath it becomes "b/c".
+                    // "x" gives parentFolder "a", so an application in "a/b/c" becomes "b/c" and
+                    // then "x/b/c". With no toFolderPath it stays "b/c".
                     if (currentFolder == folderPath || currentFolder.StartsWith(folderPath + "/"))
                     {
                         var newFolder = currentFolder;
 
                         if (!string.IsNullOrEmpty(parentFolder))
                         {
-                            newFolder = newFolder.Replace(parentFolder, "");
+                            newFolder = newFolder.RemovePreFix(parentFolder + "/");
                         }
 
                         if (!string.IsNullOrEmpty(toFolderPath))

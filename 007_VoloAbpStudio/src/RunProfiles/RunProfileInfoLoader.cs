@@ -115,13 +115,13 @@ public class RunProfileInfoLoader : JsonFileManagerBase, ITransientDependency
                 runnable
             );
 
-            // The path is stored normalized. The MAUI check runs only for "dotnet" applications
-            // that have a path.
+            // The path is stored normalized. The MAUI check runs only for "dotnet-project"
+            // applications that have a path.
             var path = applicationValue.Property("path")?.Value.ToString();
             if (path != null)
             {
                 applicationInfo["path"] = PathHelper.Normalize(path);
-                if (applicationType == "dotnet")
+                if (applicationType == Running.DotnetProjectApplicationRunner.Type)
                 {
                     await SetIsMauiProjectAsync(applicationInfo, profile);
                 }

@@ -132,11 +132,11 @@ public class ScribanValidationService : ITransientDependency
             })
             .Where(file =>
             {
-                // Each pattern is a case-insensitive substring test on the path relative to
-                // directoryPath. So "bin" also excludes "docs/cabinet.md".
+                // A pattern must equal, ignoring case, a whole folder or file name of the path
+                // relative to directoryPath. So "bin" excludes "bin/a.cs" but not "docs/cabinet.md".
                 var relativePath = Path.GetRelativePath(directoryPath, file);
                 return !excludePatterns.Any(pattern => 
-                    relativePath.Contains(pattern, StringComparison.OrdinalIgnoreCase));
+                    relativePath.Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).Contains(pattern, StringComparer.OrdinalIgnoreCase));
             });
 
         // Files are read one after another, and results keep the enumeration order.

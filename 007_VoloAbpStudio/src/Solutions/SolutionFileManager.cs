@@ -469,12 +469,12 @@ public class SolutionFileManager : JsonFileManagerBase, ITransientDependency
                     if (moduleFolderPath == folderPath || moduleFolderPath.StartsWith(folderPath + "/"))
                     {
                         // Example: moving "a/b" into "x" gives parent "a". A module in "a/b/c"
-                        // becomes "/b/c" after the replace, then "x/b/c". With no target it
-                        // becomes "b/c" once trimmed.
+                        // becomes "b/c" once the leading "a/" is removed, then "x/b/c". With no
+                        // target it stays "b/c".
                         var newFolderPath = moduleFolderPath;
                         if (!string.IsNullOrEmpty(parentFolderPath))
                         {
-                            newFolderPath = newFolderPath.Replace(parentFolderPath, "");
+                            newFolderPath = newFolderPath.RemovePreFix(parentFolderPath + "/");
                         }
 
                         if (!string.IsNullOrEmpty(toFolderPath))

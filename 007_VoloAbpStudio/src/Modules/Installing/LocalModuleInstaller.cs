@@ -120,7 +120,7 @@ public class LocalModuleInstaller : ModuleInstallerBase, ITransientDependency, I
         await UninstallInternalAsync(targetModulePath, referenceModulePath);
         // References are removed before the installed flag is cleared. The partial uninstall below
         // removes references but never touches the flag.
-        await _moduleFileManager.SetImportedModuleAsUnInstalledAsync(targetModulePath, referenceModulePath);
+        await _moduleFileManager.SetImportedModuleAsUnInstalledAsync(targetModulePath, FileSystem.Path.GetFileName(referenceModulePath).RemovePostFix(".abpmdl"));
     }
     
     public async Task UninstallPartlyAsync(string targetModulePath, string referenceModulePath, List<PackageMatch> packagesToUninstall)

@@ -35,15 +35,16 @@ public class CachedAnalyzeStore : IAnalyzeStore, ISingletonDependency
         
         try
         {
-            // Once cached, a path keeps its first model for the lifetime of this singleton.
+            // A cached model is kept while its hash equals the one just loaded; otherwise the
+            // loaded model replaces it.
             var model = _packageModels.GetOrDefault(packageInfo.Path);
 
-            if (model != null)
+            if (model != null && model.Hash == packageModel.Hash)
             {
                 return model;
             }
 
-            return _packageModels[packageInfo.Path] = await _analyzeLoader.TryLoadOrNullAsync(packageInfo);
+            return _packageModels[packageInfo.Path] = packageModel;
         }
         finally
         {

@@ -136,9 +136,9 @@ public class PackageReferencePotentialExplorer : StudioDomainServiceBase, IPacka
     private async Task<List<string>> DetectIndirectlyReferencedProjects(List<string> targetPackageDependencies, List<PackageInfo> packages)
     {
         var indirectlyReferencedProjects = new List<string>();
-        var checkedProjects = new Dictionary<string, bool>();
         foreach (var package in packages)
         {
+            var checkedProjects = new Dictionary<string, bool>();
             foreach (var targetPackageDependency in targetPackageDependencies)
             {
                 if (await SearchDependencyRecursivelyAsync(package.Path, targetPackageDependency, checkedProjects))
