@@ -184,31 +184,30 @@ public class NugetTests : IClassFixture<NugetFeed>, IAsyncLifetime
         await RunAsync("install-module", "Acme.Blog", "-t", Path.Combine(app, "Acme.Shop.abpmdl"));
         Assert.Contains("""<PackageReference Include="Acme.Blog.Domain" Version="1.1.0" />""", Read(app, "src/Acme.Shop.Domain/Acme.Shop.Domain.csproj"));
 
+        (shop, _) = await InstallLocalBlogAsync();
+        Assert.Contains("\"path\": \"../local-blog/Acme.Blog.abpmdl\"", Read(shop, "Acme.Shop.abpmdl"));
+        Assert.Contains("""<ProjectReference Include="../../../local-blog/src/Acme.Blog.Domain/Acme.Blog.Domain.csproj" />""",
+            Read(shop, "src/Acme.Shop.Domain/Acme.Shop.Domain.csproj"));
+    }
+
+    /// <summary>A new shop with the Acme.Blog source in the folder local-blog installed by install-local-module.</summary>
+    private async Task<(string Shop, string Module)> InstallLocalBlogAsync()
+    {
         var local = Path.Combine(_cli.Root, "local-blog");
         foreach (var (name, text) in NugetFeed.BlogSource)
         {
             Write(local, name, text);
         }
 
-        shop = CreateShop(null);
+        var shop = CreateShop(null);
         await RunAsync("install-local-module", Path.Combine(local, "Acme.Blog.abpmdl"), "-t", Path.Combine(shop, "Acme.Shop.abpmdl"));
-        Assert.Contains("\"path\": \"../local-blog/Acme.Blog.abpmdl\"", Read(shop, "Acme.Shop.abpmdl"));
-        Assert.Contains("""<ProjectReference Include="../../../local-blog/src/Acme.Blog.Domain/Acme.Blog.Domain.csproj" />""",
-            Read(shop, "src/Acme.Shop.Domain/Acme.Shop.Domain.csproj"));
+        return (shop, Path.Combine(local, "Acme.Blog.abpmdl"));
     }
 
     [Fact]
     public async Task Uninstalling_a_local_module_removes_its_references_and_marks_the_import_uninstalled()
     {
-        var local = Path.Combine(_cli.Root, "local-blog", "Acme.Blog.abpmdl");
-        foreach (var (name, text) in NugetFeed.BlogSource)
-        {
-            Write(Path.GetDirectoryName(local)!, name, text);
-        }
-
-        var shop = CreateShop(null);
-        await RunAsync("install-local-module", local, "-t", Path.Combine(shop, "Acme.Shop.abpmdl"));
-
+        var (shop, local) = await InstallLocalBlogAsync();
         await _cli.Application.ServiceProvider.GetRequiredService<ILocalModuleInstaller>().UninstallAsync(Path.Combine(shop, "Acme.Shop.abpmdl"), local);
         Assert.Contains("\"isInstalled\": false", Read(shop, "Acme.Shop.abpmdl"));
         Assert.DoesNotContain("Acme.Blog.Domain", Read(shop, "src/Acme.Shop.Domain/Acme.Shop.Domain.csproj"));

@@ -3,6 +3,7 @@ using Volo.Abp.DependencyInjection;
 using Volo.Abp.Studio.Helpers;
 using Volo.Abp.Studio.Json;
 using Volo.Abp.Studio.Modifying;
+using Volo.Abp.Studio.Running;
 
 namespace Volo.Abp.Studio.RunProfiles;
 
@@ -121,7 +122,7 @@ public class RunProfileInfoLoader : JsonFileManagerBase, ITransientDependency
             if (path != null)
             {
                 applicationInfo["path"] = PathHelper.Normalize(path);
-                if (applicationType == Running.DotnetProjectApplicationRunner.Type)
+                if (applicationType == DotnetProjectApplicationRunner.Type)
                 {
                     await SetIsMauiProjectAsync(applicationInfo, profile);
                 }

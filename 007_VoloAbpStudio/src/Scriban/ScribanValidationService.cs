@@ -134,9 +134,9 @@ public class ScribanValidationService : ITransientDependency
             {
                 // A pattern must equal, ignoring case, a whole folder or file name of the path
                 // relative to directoryPath. So "bin" excludes "bin/a.cs" but not "docs/cabinet.md".
-                var relativePath = Path.GetRelativePath(directoryPath, file);
+                var names = Path.GetRelativePath(directoryPath, file).Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                 return !excludePatterns.Any(pattern => 
-                    relativePath.Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).Contains(pattern, StringComparer.OrdinalIgnoreCase));
+                    names.Contains(pattern, StringComparer.OrdinalIgnoreCase));
             });
 
         // Files are read one after another, and results keep the enumeration order.
