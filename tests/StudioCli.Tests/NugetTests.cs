@@ -7,6 +7,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Stubs.NugetFeed;
 using Volo.Abp.Studio.Cli;
 using Volo.Abp.Studio.Cli.Commands;
+using Volo.Abp.Studio.Modifying;
 using Volo.Abp.Studio.Modules.Installing;
 using Volo.Abp.Studio.Nuget;
 using Xunit;
@@ -208,9 +209,14 @@ public class NugetTests : IClassFixture<NugetFeed>, IAsyncLifetime
     public async Task Uninstalling_a_local_module_removes_its_references_and_marks_the_import_uninstalled()
     {
         var (shop, local) = await InstallLocalBlogAsync();
+        // Another module of the Acme.Blog namespace stays listed, so its using must stay too.
+        var moduleFile = "src/Acme.Shop.Domain/ShopDomainModule.cs";
+        await _cli.Application.ServiceProvider.GetRequiredService<IAbpModuleFileManager>().AddDependencyAsync(Path.Combine(shop, moduleFile), "Acme.Blog.BlogSharedModule");
         await _cli.Application.ServiceProvider.GetRequiredService<ILocalModuleInstaller>().UninstallAsync(Path.Combine(shop, "Acme.Shop.abpmdl"), local);
         Assert.Contains("\"isInstalled\": false", Read(shop, "Acme.Shop.abpmdl"));
         Assert.DoesNotContain("Acme.Blog.Domain", Read(shop, "src/Acme.Shop.Domain/Acme.Shop.Domain.csproj"));
+        Assert.DoesNotContain("typeof(BlogDomainModule)", Read(shop, moduleFile));
+        Assert.Contains("using Acme.Blog;", Read(shop, moduleFile));
     }
 
     [Fact]

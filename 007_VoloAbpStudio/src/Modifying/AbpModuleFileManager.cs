@@ -87,12 +87,16 @@ public class AbpModuleFileManager : IAbpModuleFileManager, ITransientDependency
             $"typeof\\s*\\(\\s*{moduleName}\\s*\\)",
             string.Empty);
 
-        // Leading whitespace goes with the using so no blank line remains. A using on the first
-        // line leaves the break after it, which the TrimStart below removes.
-        fileContent = Regex.Replace(
-            fileContent,
-            $"\\s*using\\s*{@namespace.Replace(".", "\\.")}\\s*;",
-            string.Empty);
+        // The using goes only when no typeof is left, since a remaining one may name a module of
+        // the same namespace. Leading whitespace goes with the using so no blank line remains. A
+        // using on the first line leaves the break after it, which the TrimStart below removes.
+        if (!Regex.IsMatch(fileContent, "typeof\\s*\\("))
+        {
+            fileContent = Regex.Replace(
+                fileContent,
+                $"\\s*using\\s*{@namespace.Replace(".", "\\.")}\\s*;",
+                string.Empty);
+        }
 
         await FileSystem.File.WriteAllTextAsync(filePath, fileContent.TrimStart());
     }

@@ -136,9 +136,14 @@ public class DotnetProjectApplicationRunner : ApplicationRunner
                 throw new ArgumentOutOfRangeException();
         }
 
-        // Both sources are disposed after every stop, and the next RunAsync creates fresh ones.
+        // Both sources are disposed after a stop, and the next RunAsync creates fresh ones. The
+        // forceful one is disposed only once it has fired, as disposing it earlier would cancel
+        // its delayed cancellation and leave the process running.
         _runGracefulCancellationTokenSource?.Dispose();
-        _runForcefulCancellationTokenSource?.Dispose();
+        if (_runForcefulCancellationTokenSource?.IsCancellationRequested == true)
+        {
+            _runForcefulCancellationTokenSource.Dispose();
+        }
     }
 
     #region functions
