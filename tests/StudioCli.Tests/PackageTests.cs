@@ -74,7 +74,7 @@ public class PackageTests
         Assert.NotNull(Package(module, "Acme.Shop.Catalog.Tool"));
 
         await _cli.RunAsync("new-package", "-t", "lib.unknown", "-n", "Acme.Shop.Catalog.Unknown", "-m", module);
-        Assert.Contains("AbpStudio:UndefinedPackageTemplate (Name: lib.unknown)", await _cli.WaitForOutputAsync("UndefinedPackageTemplate"));
+        Assert.Contains("AbpStudio:UndefinedPackageTemplate (Name: lib.unknown)", await _cli.WaitForOutputAsync("UndefinedPackageTemplate ("));
         Assert.Null(Package(module, "Acme.Shop.Catalog.Unknown"));
     }
 
@@ -94,10 +94,10 @@ public class PackageTests
 
         // Refused: the same reference again, a reference back that closes a loop, a package of no module.
         await _cli.RunInAsync(Path.Combine(src, "Acme.Shop.Catalog.Application"), "add-package-ref", "Acme.Shop.Catalog.Domain");
-        Assert.Contains("AbpStudio:PackageAlreadyReferenced (Package: Acme.Shop.Catalog.Domain)", await _cli.WaitForOutputAsync("PackageAlreadyReferenced"));
+        Assert.Contains("AbpStudio:PackageAlreadyReferenced (Package: Acme.Shop.Catalog.Domain)", await _cli.WaitForOutputAsync("PackageAlreadyReferenced ("));
 
         await _cli.RunInAsync(Path.Combine(src, "Acme.Shop.Catalog.Domain"), "add-package-ref", "Acme.Shop.Catalog.Application");
-        Assert.Contains("AbpStudio:CircularPackageReference (Package: Acme.Shop.Catalog.Application)", await _cli.WaitForOutputAsync("CircularPackageReference"));
+        Assert.Contains("AbpStudio:CircularPackageReference (Package: Acme.Shop.Catalog.Application)", await _cli.WaitForOutputAsync("CircularPackageReference ("));
         Assert.DoesNotContain("Application", Read(module, "Acme.Shop.Catalog.Domain", "Acme.Shop.Catalog.Domain.csproj"));
 
         var outside = await Assert.ThrowsAsync<KeyNotFoundException>(() =>
